@@ -1,0 +1,12 @@
+    namespace ComponentAnalysisEditor
+    {
+        internal sealed class AssistantChatMessage
+        {
+            public AssistantChatMessage()
+            {
+            }
+
+            public string Role { get; set; }
+            public string Text { get; set; }
+        }
+    }

@@ -1,0 +1,11 @@
+using System.Security.Cryptography;
+
+namespace ComponentAnalysisEditor
+{
+    public enum CalibrationWeightingMode
+    {
+        None,
+        InverseX,
+        InverseXSquare
+    }
+}

@@ -1,0 +1,10 @@
+namespace ComponentAnalysisEditor
+{
+    public enum StatisticsReportKind
+    {
+        OplsDa,
+        Volcano,
+        BoxPlot,
+        Dendrogram
+    }
+}

@@ -102,7 +102,7 @@ namespace ComponentAnalysisEditor
     /// <summary>Evaluation outcome: the code and, when the red branch occurred, the reason that caused it.</summary>
     public sealed class PeakJudgementResult
     {
-        public PeakJudgementResult(string code, string reason)
+        public PeakJudgementResult(string code, string reason = null)
         {
             Code = code ?? "4";
             Reason = reason ?? "";

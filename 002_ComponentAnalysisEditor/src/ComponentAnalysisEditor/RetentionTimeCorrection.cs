@@ -103,6 +103,12 @@ namespace ComponentAnalysisEditor
         internal static bool Finite(double value) { return !double.IsNaN(value) && !double.IsInfinity(value); }
     }
 
+    /// <summary>A missing or ambiguous internal RT standard: a warning, since existing peak results are kept.</summary>
+    public sealed class RetentionTimeStandardWarningException : Exception
+    {
+        public RetentionTimeStandardWarningException(string message) : base(message) { }
+    }
+
     public sealed class RetentionTimeCorrectionContext
     {
         private readonly Dictionary<Sample, double> sampleShifts;

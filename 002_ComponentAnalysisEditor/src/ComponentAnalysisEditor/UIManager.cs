@@ -3,7 +3,6 @@ using Arction.Wpf.Charting.Annotations;
 using Arction.Wpf.Charting.Axes;
 using Arction.Wpf.Charting.SeriesXY;
 using Arction.Wpf.Charting.Views.ViewXY;
-using MCAT_v2;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

@@ -16,7 +16,8 @@ namespace ComponentAnalysisEditor
         NonZeroDataPointCount,
         QuantifierQualifierApexDifferenceMinutes,
         CalculatedConcentration,
-        IsCalibrationSample
+        IsCalibrationSample,
+        DetectionSignalToNoise
     }
 
     public enum PeakFlowComparison

@@ -1,4 +1,3 @@
-using ComponentAnalysisEditor.Data;
 using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;

@@ -1,5 +1,3 @@
-using ComponentAnalysisEditor.Data;
-using Microsoft.Office.Interop.Excel;
 using System;
 using System.Collections.Generic;
 using System.Threading;

@@ -35,30 +35,33 @@ namespace Arction.Wpf.Charting.Views.ViewXY
 
         public void ZoomToFit()
         {
-            var points = PointLineSeries.Where(s => s.Visible && s.Points != null)
-                .SelectMany(s => s.Points.Select(p => Tuple.Create((AxisBase)s.AxisX, (AxisBase)s.AxisY, p.X, p.Y)))
-                .Concat(PolygonSeries.Where(s => s.Visible && s.Points != null)
-                .SelectMany(s => s.Points.Select(p => Tuple.Create((AxisBase)s.AxisX, (AxisBase)s.AxisY, p.X, p.Y))))
-                .ToList();
+            var lines = PointLineSeries.Where(s => s.Visible && s.Points != null).ToList();
+            var polygons = PolygonSeries.Where(s => s.Visible && s.Points != null).ToList();
             foreach (var axis in XAxes)
             {
-                Fit(axis, points.Where(t => t.Item1 == axis).Select(t => t.Item3));
+                Fit(axis, lines.Where(s => s.AxisX == axis).SelectMany(s => s.Points.Select(p => p.X))
+                    .Concat(polygons.Where(s => s.AxisX == axis).SelectMany(s => s.Points.Select(p => p.X))));
             }
             foreach (var axis in YAxes)
             {
-                Fit(axis, points.Where(t => t.Item2 == axis).Select(t => t.Item4));
+                Fit(axis, lines.Where(s => s.AxisY == axis).SelectMany(s => s.Points.Select(p => p.Y))
+                    .Concat(polygons.Where(s => s.AxisY == axis).SelectMany(s => s.Points.Select(p => p.Y))));
             }
         }
 
         static void Fit(AxisBase axis, IEnumerable<double> values)
         {
-            var finite = values.Where(v => !double.IsNaN(v) && !double.IsInfinity(v)).ToList();
-            if (finite.Count == 0)
+            double min = double.PositiveInfinity;
+            double max = double.NegativeInfinity;
+            foreach (double v in values.Where(v => !double.IsNaN(v) && !double.IsInfinity(v)))
+            {
+                min = Math.Min(min, v);
+                max = Math.Max(max, v);
+            }
+            if (min > max)
             {
                 return;
             }
-            double min = finite.Min();
-            double max = finite.Max();
             if (min == max)
             {
                 min -= 1;

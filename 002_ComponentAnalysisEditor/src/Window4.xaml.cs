@@ -1,13 +1,7 @@
 using Arction.Wpf.Charting;
 using Arction.Wpf.Charting.Annotations;
 using Arction.Wpf.Charting.Axes;
-using Arction.Wpf.Charting.ChartTools;
-using Arction.Wpf.Charting.Markers;
-using Arction.Wpf.Charting.Palettes;
-using Arction.Wpf.Charting.Series3D;
 using Arction.Wpf.Charting.Titles;
-using Arction.Wpf.Charting.Views.View2D;
-using Arction.Wpf.Charting.Views.View3D;
 using Clearcore2.Data.AnalystDataProvider;
 using MCAT.Automation.Orchestration;
 using MCAT.Automation.Support;

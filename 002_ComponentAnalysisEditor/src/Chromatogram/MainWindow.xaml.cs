@@ -1,7 +1,6 @@
 using Arction.Wpf.Charting;
 using Arction.Wpf.Charting.Annotations;
 using Arction.Wpf.Charting.Axes;
-using Arction.Wpf.Charting.LineStyles;
 using Arction.Wpf.Charting.SeriesXY;
 using ComponentAnalysisEditor.Axes;
 using Microsoft.Win32;

@@ -13,7 +13,6 @@ using System.Net.Http;
 using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Controls;
-using Arction.Wpf.Charting.Markers;
 using TextBox = System.Windows.Controls.TextBox;
 using SpreadsheetGear.Wpf.Ribbon.Windows;
 using System.IO;

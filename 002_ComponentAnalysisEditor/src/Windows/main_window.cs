@@ -1,17 +1,8 @@
 using Arction.Wpf.Charting;
 using Arction.Wpf.Charting.Annotations;
 using Arction.Wpf.Charting.Axes;
-using Arction.Wpf.Charting.Banding;
-using Arction.Wpf.Charting.DataCursor;
-using Arction.Wpf.Charting.LineMarkers;
-using Arction.Wpf.Charting.Numeric;
-using Arction.Wpf.Charting.Palettes;
-using Arction.Wpf.Charting.RectTools;
 using Arction.Wpf.Charting.SeriesXY;
 using Arction.Wpf.Charting.Titles;
-using Arction.Wpf.Charting.Utils;
-using Arction.Wpf.Charting.ViewPolar;
-using Arction.Wpf.Charting.Views;
 using Arction.Wpf.Charting.Views.ViewXY;
 using ChemSpiderApiSample;
 using ComponentAnalysisEditor;

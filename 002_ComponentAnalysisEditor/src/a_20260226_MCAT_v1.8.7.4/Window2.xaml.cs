@@ -33,7 +33,6 @@ using System.Diagnostics.Eventing.Reader;
 using System.Diagnostics.Contracts;
 using System.Windows.Forms;
 using Syncfusion.XlsIO;
-using Arction.Wpf.Charting.Views.ViewPolar;
 using System.Windows.Controls.Ribbon;
 using System.Windows.Documents;
 using System.Data.OleDb;

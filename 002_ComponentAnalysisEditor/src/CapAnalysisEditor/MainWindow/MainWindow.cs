@@ -20,7 +20,6 @@ namespace ComponentAnalysisEditor
     using Arction.Wpf.Charting;
     using Arction.Wpf.Charting.Annotations;
     using Arction.Wpf.Charting.Axes;
-    using Arction.Wpf.Charting.LineStyles;
     using Arction.Wpf.Charting.Titles;
     using Arction.Wpf.Charting.Views.ViewXY;
     using Arction.Wpf.Charting.SeriesXY;

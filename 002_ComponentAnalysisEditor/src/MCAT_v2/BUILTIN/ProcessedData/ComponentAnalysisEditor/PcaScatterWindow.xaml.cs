@@ -1,7 +1,6 @@
 using Arction.Wpf.Charting;
 using Arction.Wpf.Charting.Axes;
 using Arction.Wpf.Charting.Annotations;
-using Arction.Wpf.Charting.Legends;
 using Arction.Wpf.Charting.SeriesXY;
 using Arction.Wpf.Charting.Titles;
 using Arction.Wpf.Charting.Views.ViewXY;

@@ -16,10 +16,6 @@ namespace ComponentAnalysisEditor
 {
     public partial class MainWindow : Window
     {
-        private readonly Dictionary<GridViewColumnHeader, object> originalHeaderBackgrounds = new Dictionary<GridViewColumnHeader, object>();
-        private readonly Dictionary<GridViewColumnHeader, object> originalHeaderForegrounds = new Dictionary<GridViewColumnHeader, object>();
-        private readonly Dictionary<GridViewColumnHeader, object> originalHeaderBorderBrushes = new Dictionary<GridViewColumnHeader, object>();
-
         private Style CreateListViewItemStyle(bool darkMode, bool compoundList)
         {
             var style = new Style(typeof(ListViewItem));

@@ -368,7 +368,7 @@ namespace ComponentAnalysisEditor
                 if (showEditSheet && editSheetWindow == null) RefreshEditSheetDock();
                 calibrationCurveRequested = showCalibrationCurve;
                 if (showReportSheet || showCalibrationCurve) RefreshReportSheetDock();
-                if (showCalibrationCurve) ShowCalibrationCurveDock(redockIfClosed: false);
+                if (showCalibrationCurve) ShowCalibrationCurveDock(activate: false);
             }), System.Windows.Threading.DispatcherPriority.Background);
         }
 
@@ -399,7 +399,7 @@ namespace ComponentAnalysisEditor
             Dispatcher.BeginInvoke(new Action(() =>
             {
                 calibrationSelectionRefreshQueued = false;
-                ShowCalibrationCurveDock(redockIfClosed: false);
+                ShowCalibrationCurveDock(activate: false);
             }), System.Windows.Threading.DispatcherPriority.Background);
         }
     }

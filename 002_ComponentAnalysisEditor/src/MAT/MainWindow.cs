@@ -769,7 +769,7 @@ namespace ComponentAnalysisEditor
 
             if (focused)
             {
-                compoundView.SelectTransitionGroup(adjacentGroup);
+                compoundView.SelectTransitionGroup(adjacentGroup, false);
             }
         }
         private void CompoundTransitionViewToggle_Click(object sender, RoutedEventArgs e)

@@ -17,7 +17,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
 using System.Xml.Linq;
-using WpfCompoundView;
 using ProgressBar = System.Windows.Controls.ProgressBar;
 using Forms = System.Windows.Forms;
 using Application = System.Windows.Application;
@@ -265,7 +264,7 @@ namespace ComponentAnalysisEditor
             {
                 RefreshReportSheetDock();
             }
-            var selected = listViewCompound.SelectedItem as CompoundViewData;
+            var selected = listViewCompound.SelectedItem as WpfCompoundView.CompoundViewData;
             var created = reportSheetWindow.TryCreateCalibrationCurveForCompound(selected?.Id, selected?.Comment, out var model, out var message);
             if (!created)
             {

@@ -363,7 +363,7 @@ namespace ComponentAnalysisEditor
         {
             try
             {
-                string[] theme = (new System.IO.StreamReader(ConfigFilePaths.GetPath("config.txt"), System.Text.Encoding.GetEncoding("ASCII"))).ReadToEnd().ToString().Split(':');
+                string[] theme = { "", System.IO.File.ReadLines(ConfigFilePaths.GetPath("config.txt"), System.Text.Encoding.ASCII).Select(line => line.Split(':')).Where(parts => parts.Length > 1).Select(parts => parts[1].Trim()).FirstOrDefault() };
                 if (theme[1] == null)
                 {
                     chartSingle.ColorTheme = Arction.Wpf.Charting.ColorTheme.Office2007Black;

@@ -20,7 +20,6 @@ using AvalonDock.Layout.Serialization;
 
 
 using System.Windows.Controls;
-using WpfCompoundView;
 
 using Reifycs.Hive.Reader;
 

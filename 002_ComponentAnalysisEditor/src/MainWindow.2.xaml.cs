@@ -1,7 +1,6 @@
 using ComponentAnalysisEditor.ClientApp;
 using ComponentAnalysisEditor.ServerApp;
 using Microsoft.Win32;
-using RDKitUtility;
 using SpreadsheetGear;
 using System;
 using System.Collections.Generic;

@@ -6,7 +6,6 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using System.Windows;
 using Arction.Wpf.Charting;
-using Reifycs.Hive.Reader;
 
 namespace ComponentAnalysisEditor
 {

@@ -1,13 +1,5 @@
 using MCAT.Automation;
 using Microsoft.Win32;
-using RDKit2DotNetStandard;
-using RDKit2DotNetStandard.Common_Aspects;
-using RDKit2DotNetStandard.Compound;
-using Reifycs.Hive.Common;
-using Reifycs.Hive.Reader;
-using Shimadzu.LabSolutions.IO.IoModule;
-using Shimadzu.LabSolutions.IO.IoModule.Exceptions;
-using Shimadzu.LabSolutions.IO.IoModule.Header;
 using SpreadsheetGear;
 using SpreadsheetGear.Windows.Controls;
 using System;

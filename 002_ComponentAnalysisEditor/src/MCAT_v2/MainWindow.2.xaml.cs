@@ -5,8 +5,6 @@ using ComponentAnalysisEditor.Commands;
 using ComponentAnalysisEditor.Commands.Cell;
 using ComponentAnalysisEditor.Services;
 using Microsoft.Win32;
-using Reifycs.Hive.Common;
-using RDKit;
 using System;
 using System.Collections.Generic;
 using System.Globalization;

@@ -1,8 +1,8 @@
 using AvalonDock;
 using AvalonDock.Controls;
 using AvalonDock.Layout;
-using AvalonDock.Serializer.Xml;
-using Microsoft.Windows.Shell;
+using AvalonDock.Layout.Serialization;
+using System.Windows.Shell;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

@@ -11,7 +11,6 @@ using MCAT.Automation;
 using MCAT_v2;
 using Microsoft.Win32;
 using NPOI.SS.Formula.Functions;
-using RDKit;
 using SpreadsheetGear;
 using System;
 using System.Collections.Generic;

@@ -51,7 +51,6 @@ using System.Text.Json;
 using System.Windows.Controls.Ribbon.Primitives;
 using Brushes = System.Windows.Media.Brushes;
 using Point = Arction.Wpf.Charting.SeriesPoint;
-using RDKit;
 
 namespace ComponentAnalysisEditor
 {

@@ -26,10 +26,6 @@ namespace ComponentAnalysisEditor
     using Microsoft.Win32;
     using Clearcore2.Data.AnalystDataProvider;
     using Clearcore2.Data;
-    using Reifycs.Hive.Common;
-    using Shimadzu.LabSolutions.IO.IoModule;
-    using Reifycs.Hive.Reader;
-    using AnalystData = Reifycs.Hive.Common.AnalystData;
     using System.Net.Http;
     using System.Web.Script.Serialization;
 	using NPOI.SS.UserModel;

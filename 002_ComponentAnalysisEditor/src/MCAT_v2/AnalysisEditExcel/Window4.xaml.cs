@@ -9,8 +9,6 @@ using Garuda.Common;
 using Microsoft.Win32;
 using MsEditor;
 using NPOI.SS.Formula.Functions;
-using RDKit;
-using Shimadzu.LabSolutions.IO.IoModule;
 using SpreadsheetGear;
 using SpreadsheetGear.Charts;
 using SpreadsheetGear.Shapes;

@@ -21,7 +21,6 @@ using AvalonDock.Layout.Serialization;
 
 using System.Windows.Controls;
 
-using Reifycs.Hive.Reader;
 
 using Color = System.Windows.Media.Color;
 using Brushes = System.Windows.Media.Brushes;

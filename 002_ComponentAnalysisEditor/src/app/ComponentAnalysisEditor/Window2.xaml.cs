@@ -20,7 +20,6 @@ using Microsoft.ML.OnnxRuntime.Tensors;
 using Microsoft.ML.OnnxRuntime;
 using NPOI.SS.UserModel;
 using NPOI.XSSF.UserModel;
-using RDKit;
 using wf = System.Windows.Forms;
 namespace ComponentAnalysisEditor
 {

@@ -12,7 +12,6 @@ using System.Windows.Automation.Provider;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using Ionorbitap;
 
 namespace ComponentAnalysisEditor
 {

@@ -6,7 +6,7 @@ namespace ComponentAnalysisEditor
 {
     public enum AiTrainingPlotKind
     {
-        Loss,
+        Losses,
         LearningRate,
         RtBox,
         Chromatogram

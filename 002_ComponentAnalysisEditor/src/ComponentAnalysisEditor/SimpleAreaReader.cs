@@ -35,8 +35,8 @@ namespace ComponentAnalysisEditor
                     samples,
                     samples.Where(s => s != null)
                         .SelectMany(s => s.Data ?? new List<CompoundData>()),
-                    includeInjectionTable: false,
-                    includeInjectionHistory: false);
+                    transitionGroupsOnly: false,
+                    captureTraces: false);
                 List<Sample> targetSamples = imported.Targets
                     .Select(d => d.OwnerSample)
                     .Distinct()
@@ -63,21 +63,27 @@ namespace ComponentAnalysisEditor
 
             if (updateUi)
             {
-                UIManager.Instance.UpdateChartSingle();
-                UIManager.Instance.UpdateCompoundListParam();
-                if (deprecatedAreaValueCount > 0)
-                {
-                    MessageBox.Show(
-                        "The imported area file contains deprecated Area value 'above_baseline'. " +
-                        "It was changed to 'above_zero'. Count: " +
-                        deprecatedAreaValueCount.ToString(CultureInfo.InvariantCulture),
-                        "Area value changed",
-                        MessageBoxButton.OK,
-                        MessageBoxImage.Warning);
-                }
+                UpdateUi(deprecatedAreaValueCount);
             }
 
             return true;
+        }
+
+        // Kept out of ReadAreaCore so that the import itself loads no WPF type.
+        private static void UpdateUi(int deprecatedAreaValueCount)
+        {
+            UIManager.Instance.UpdateChartSingle();
+            UIManager.Instance.UpdateCompoundListParam();
+            if (deprecatedAreaValueCount > 0)
+            {
+                MessageBox.Show(
+                    "The imported area file contains deprecated Area value 'above_baseline'. " +
+                    "It was changed to 'above_zero'. Count: " +
+                    deprecatedAreaValueCount.ToString(CultureInfo.InvariantCulture),
+                    "Area value changed",
+                    MessageBoxButton.OK,
+                    MessageBoxImage.Warning);
+            }
         }
 
         internal bool ReadAreaForSupport(ref List<Sample> samples, string filePath, out int matchedRows)
@@ -240,8 +246,7 @@ namespace ComponentAnalysisEditor
                                         data.Alignment = 0;
                                         if (updateUi)
                                         {
-                                            UIManager.Instance.UpdateChartSingle();
-                                            UIManager.Instance.UpdateCompoundListParam();
+                                            UpdateUi(0);
                                         }
                                     }
 
@@ -407,19 +412,8 @@ namespace ComponentAnalysisEditor
 
                     if (updateUi)
                     {
-                        UIManager.Instance.UpdateChartSingle();
-                        UIManager.Instance.UpdateCompoundListParam();
+                        UpdateUi(deprecatedAreaValueCount);
                     }
-                }
-                if (updateUi && deprecatedAreaValueCount > 0)
-                {
-                    MessageBox.Show(
-                        "The imported area file contains deprecated Area value 'above_baseline'. " +
-                        "It was changed to 'above_zero'. Count: " +
-                        deprecatedAreaValueCount.ToString(CultureInfo.InvariantCulture),
-                        "Area value changed",
-                        MessageBoxButton.OK,
-                        MessageBoxImage.Warning);
                 }
                 matchedRows = importedData.Count;
                 return true;

@@ -14,6 +14,10 @@ namespace ComponentAnalysisEditor
         List<Sample> ReadSamples(string filepath);
     }
 
+    public interface IDataWriter
+    {
+    }
+
     public interface IAreaReader
     {
         bool ReadArea(ref List<Sample> samples, string filepath);

@@ -234,6 +234,10 @@ namespace ComponentAnalysisEditor
         }
     }
 
+    class SampleMetaData
+    {
+    }
+
     class SimpleDataWriter : IDataWriter
     {
     }

@@ -1,7 +1,4 @@
-using ComponentAnalysisEditor.ClientApp;
-using ComponentAnalysisEditor.ServerApp;
 using Microsoft.Win32;
-using SpreadsheetGear;
 using System;
 using System.Collections.Generic;
 using System.Linq;

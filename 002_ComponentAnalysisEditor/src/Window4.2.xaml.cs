@@ -469,7 +469,7 @@ namespace ComponentAnalysisEditor
                 {
                     return group.Any(delegate(Window4.TransitionReportRow row)
                     {
-                        return row.Role != TransitionRole.None;
+                        return row.Role != TransitionRole.Auto;
                     });
                 })
                 .SelectMany(
@@ -684,7 +684,7 @@ namespace ComponentAnalysisEditor
             if (!group.Any(delegate(CompoundData data)
             {
                 return TransitionSettings.CommentRole(data.Comment) !=
-                    TransitionRole.None;
+                    TransitionRole.Auto;
             }))
                 return true;
             CompoundData quantifier = group.FirstOrDefault(

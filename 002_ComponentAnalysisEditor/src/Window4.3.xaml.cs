@@ -114,7 +114,7 @@ namespace ComponentAnalysisEditor
 
                 input.Template = liveReportTemplate;
                 var generatedSheets = await Task.Run(
-                    () => GenerateLiveReportOutput(input),
+                    () => CalculateLiveReport(input),
                     reportCanceller.Token);
                 reportCanceller.Token.ThrowIfCancellationRequested();
                 if (liveReportClosed || revisionForRun != liveReportRevision)

@@ -164,17 +164,17 @@ namespace Arction.Wpf.Charting
 
     public enum PanDirection
     {
-        Both, Horizontal
+        Both, Horizontal, X
     }
 
     public enum RectangleZoomMode
     {
-        Both
+        Both, X
     }
 
     public enum WheelZooming
     {
-        HorizontalAndVertical
+        HorizontalAndVertical, X
     }
 
     public enum RightToLeftZoomActionXY

@@ -2,7 +2,6 @@ using Arction.Wpf.Charting;
 using Arction.Wpf.Charting.Annotations;
 using Arction.Wpf.Charting.Axes;
 using Arction.Wpf.Charting.SeriesXY;
-using ComponentAnalysisEditor.Axes;
 using Microsoft.Win32;
 using System;
 using System.Collections.Generic;
@@ -24,7 +23,6 @@ using System.Windows.Input;
 using System.Windows.Threading;
 using WinForms = System.Windows.Forms;
 using Clipboard = System.Windows.Clipboard;
-using ComponentAnalysisEditor.Utils;
 using AD = global::AvalonDock;
 
 namespace ComponentAnalysisEditor
@@ -605,6 +603,52 @@ namespace ComponentAnalysisEditor
             scenarioCancellationSource?.Cancel();
             HideScenarioCatComment();
             SetOperationStatus("Demonstration stop requested. Finishing the current read / sample safely...");
+        }
+
+        // Help > AutoPilot: runs Autopilot.txt; Demonstration > Pause / Stop (and Esc) pause and stop it.
+        private async void MenuItemStartAutoPilot_Click(object sender, RoutedEventArgs e)
+        {
+            if (scenarioRunning || !lisencefile || !AppConfig.GetAutopilotEnabled())
+            {
+                SetOperationStatus("AutoPilot needs a licence and AutoPilot enabled in Help > Setting.");
+                return;
+            }
+
+            ScenarioAutopilotPlan plan = ScenarioAutopilotPlan.Load(AppConfig.GetAutopilotPath());
+            if (plan.HasStep("load_project") && (plan.ProjectPath = SelectAutopilotProjectFile(plan.ProjectPath)) == null ||
+                plan.HasStep("watch_folder") && (plan.WatchFolder = SelectAutopilotWatchFolder(plan.WatchFolder)) == null)
+            {
+                return;
+            }
+
+            scenarioRunning = true;
+            scenarioPaused = false;
+            scenarioCancellationSource = new CancellationTokenSource();
+            MenuItemDemonstrationPause.IsEnabled = MenuItemDemonstrationStop.IsEnabled = true;
+            try
+            {
+                await RunTestCemsScenarioAsync(plan, scenarioCancellationSource.Token);
+            }
+            catch (OperationCanceledException)
+            {
+                SetOperationStatus("AutoPilot stopped.");
+            }
+            catch (Exception ex)
+            {
+                SetOperationStatus("AutoPilot stopped: " + ex.Message);
+                MessageBox.Show(this, ex.Message, "AutoPilot", MessageBoxButton.OK, MessageBoxImage.Warning);
+            }
+            finally
+            {
+                scenarioRunning = scenarioPaused = false;
+                scenarioPauseResumeSource?.TrySetResult(true);
+                scenarioPauseResumeSource = null;
+                scenarioCancellationSource.Dispose();
+                scenarioCancellationSource = null;
+                StopAutoPilotFolderWatcher();
+                HideScenarioCatComment();
+                MenuItemDemonstrationPause.IsEnabled = MenuItemDemonstrationStop.IsEnabled = false;
+            }
         }
 
         private void MenuItemStartCopilot_Click(object sender, RoutedEventArgs e)

@@ -151,6 +151,7 @@ namespace ComponentAnalysisEditor
         public static string GetAiOnnxDirectory() { return ResolvePath(String("ai_onnx_directory", ""), GetDefaultAiOnnxDirectory()); }
         public static string GetXicSheetPath() { return ResolvePath(String("scan_xic_sheet", ""), GetDefaultXicSheetPath()); }
         public static string GetXicSheetPathForExtraction() { return string.IsNullOrWhiteSpace(sessionXicSheet) ? GetXicSheetPath() : sessionXicSheet; }
+        public static string GetAutopilotPath() { return ConfigFilePaths.ResolveAutopilotPath(ResolvePath(String("autopilot_path", ""), GetDefaultAutopilotPath())); }
         public static string GetCopilotManualPath() { return ResolvePath(String("copilot_manual_path", ""), GetDefaultCopilotManualPath()); }
         public static string GetAiTrainDevice() { return ReadAiTrainDevice(text); }
         public static string GetAiTrainBatchMode() { return ReadAiTrainBatchMode(text); }
@@ -185,6 +186,12 @@ namespace ComponentAnalysisEditor
                 SearchToleranceMinutes = ReadDouble(configText, "rt_correction_search_tolerance_min", 0.25, 1e-8, 60.0),
                 StandardAgreementToleranceMinutes = ReadDouble(configText, "rt_correction_agreement_tolerance_min", 0.15, 1e-8, 60.0)
             };
+        }
+
+        public static CalibrationDisplayOptions GetCalibrationDisplayOptions()
+        {
+            EnsureLoaded();
+            return ReadCalibrationDisplayOptions(text);
         }
 
         public static CalibrationDisplayOptions ReadCalibrationDisplayOptions(string configText)

@@ -434,6 +434,30 @@ namespace ComponentAnalysisEditor
                 RefreshSampleGroupControls();
         }
 
+        private void RefreshRawSampleGroups()
+        {
+            if (sampleGroupProvider == null) return;
+            var groups = sampleGroupProvider();
+            rawSampleGroupNames.Clear();
+            rawSampleGroupNames.AddRange(groups);
+        }
+
+        private void RefreshSampleGroupControls()
+        {
+            RefreshRawSampleGroups();
+            var combos = new[] { OplsGroup1Combo, OplsGroup2Combo, VolcanoGroup1Combo, VolcanoGroup2Combo };
+            var selected = combos.Select(combo => combo.SelectedItem as string).ToArray();
+            initializingControls = true;
+            try
+            {
+                ConfigureOplsDaControls();
+                ConfigureVolcanoControls();
+                for (int i = 0; i < combos.Length; i++)
+                    if (selected[i] != null && combos[i].Items.Contains(selected[i])) combos[i].SelectedItem = selected[i];
+            }
+            finally { initializingControls = false; }
+        }
+
         internal void ApplySavedDisplaySettings()
         {
             if (statisticsClosed) return;

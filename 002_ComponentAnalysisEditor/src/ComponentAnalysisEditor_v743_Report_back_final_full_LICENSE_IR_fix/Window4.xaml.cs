@@ -735,8 +735,8 @@ namespace ComponentAnalysisEditor
             if (!sourceIsCurrent())
                 throw new OperationCanceledException("Summary changed. Reopen Stats.", cancellation);
             var selected = selectedCompoundIndices.ToList();
-            var sampleGroups = BuildPcaScoreGroupNames(source.RawSampleNames, compoundAxis: false);
-            var compoundGroups = BuildPcaScoreGroupNames(source.RawCompoundNames, compoundAxis: true);
+            var sampleGroups = BuildPcaScoreGroupNames(source.RawSampleNames, scoreByCompound: false);
+            var compoundGroups = BuildPcaScoreGroupNames(source.RawCompoundNames, scoreByCompound: true);
             var workerResult = await Task.Run(() =>
             {
                 if (!TryBuildSelectedPcaInputCore(source, selected, sampleGroups, compoundGroups,

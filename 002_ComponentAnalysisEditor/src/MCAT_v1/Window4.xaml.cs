@@ -18,15 +18,6 @@ using System.Windows.Markup;
 using System.Windows.Media;
 using System.Windows.Threading;
 using Microsoft.Win32.SafeHandles;
-using Sciex.Data.XYData;
-using Clearcore2.Data;
-using Clearcore2.Data.AnalystDataProvider;
-using ThermoFisher.CommonCore.Data;
-using ThermoFisher.CommonCore.Data.Business;
-using ThermoFisher.CommonCore.Data.FilterEnums;
-using ThermoFisher.CommonCore.Data.Interfaces;
-using ThermoFisher.CommonCore.Data.FileIO;
-using ThermoFisher.CommonCore.Data.Extensions;
 using Color = SpreadsheetGear.Color;
 namespace ComponentAnalysisEditor
 {

@@ -1,9 +1,6 @@
 using Arction.Wpf.Charting;
 using Arction.Wpf.Charting.Annotations;
 using Arction.Wpf.Charting.SeriesXY;
-using ComponentAnalysisEditor.Commands;
-using ComponentAnalysisEditor.Commands.Cell;
-using ComponentAnalysisEditor.Services;
 using Microsoft.Win32;
 using System;
 using System.Collections.Generic;

@@ -28,8 +28,6 @@ using SaveFileDialog = Microsoft.Win32.SaveFileDialog;
 using TextBox = System.Windows.Controls.TextBox;
 using UserControl = System.Windows.Controls.UserControl;
 using System.Windows.Automation;
-using MCAT.Automation.Services;
-using MCAT_v2.Bridge;
 using System.Windows.Markup;
 
 namespace ComponentAnalysisEditor

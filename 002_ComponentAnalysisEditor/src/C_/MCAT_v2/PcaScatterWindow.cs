@@ -554,5 +554,83 @@ namespace ComponentAnalysisEditor
                     throw new InvalidOperationException("Unsupported statistical analysis.");
             }
         }
+
+        // G1 (reference) against G2 (new data): PCA distance of every sample from the G1 centre, per-compound standardized
+        // difference of the G2 mean from G1, then PCA and dendrogram over the compounds that differ most.
+        internal async Task<AutoPilotTrendReport> RunAutoPilotTrendAnalysisAsync(AutoPilotTrendOptions options, System.Threading.CancellationToken token)
+        {
+            if (!IsLoaded)
+                await Dispatcher.InvokeAsync(() => { }, System.Windows.Threading.DispatcherPriority.Loaded);
+            token.ThrowIfCancellationRequested();
+            List<Sample> samples = DataManager.Instance.Samples.ToList();
+            Func<IList<int>, List<int>> toColumns = indices => (indices ?? new List<int>()).Where(i => i >= 0 && i < samples.Count && samples[i] != null)
+                .Select(i => rawSampleNames.FindIndex(name => string.Equals(name, samples[i].GetReportSampleName(), StringComparison.OrdinalIgnoreCase))).Where(i => i >= 0).Distinct().ToList();
+            List<int> reference = toColumns(options.ReferenceSampleIndices), evaluation = toColumns(options.EvaluationSampleIndices);
+            AutoPilotTrendReport report = new AutoPilotTrendReport
+            {
+                ExecutedAt = DateTime.Now, SourcePath = options.SourcePath ?? "", QuantMode = quantMode, PreprocessDescription = preprocessDescription,
+                SampleCount = rawSampleNames.Count, CompoundCount = rawCompoundNames.Count,
+                ReferenceSampleNames = reference.Select(i => rawSampleNames[i]).ToList(), EvaluationSampleNames = evaluation.Select(i => rawSampleNames[i]).ToList(),
+                PcaDistanceThreshold = options.PcaDistanceThreshold, CompoundZThreshold = options.CompoundZThreshold, RequestedFocusedCompoundCount = options.FocusedCompoundCount
+            };
+            int minimumReference = Math.Max(2, options.MinimumReferenceSampleCount);
+            if (reference.Count < minimumReference || evaluation.Count == 0 || !HasRawMatrix() || pcaRunner == null)
+            {
+                report.StatusMessage = string.Format(CultureInfo.InvariantCulture, "AutoPilot trend analysis needs at least {0} G1 samples and 1 G2 sample in Summary (G1={1}, G2={2}).", minimumReference, reference.Count, evaluation.Count);
+                return report;
+            }
+
+            for (int c = 0; c < Math.Min(rawCompoundNames.Count, rawValuesByCompoundSample.GetLength(0)); c++)
+            {
+                List<double> g1 = GetRawValues(c, reference), g2 = GetRawValues(c, evaluation);
+                if (g1.Count < 2 || g2.Count == 0) continue;
+                double mean1 = g1.Average(), mean2 = g2.Average(), sd1 = Math.Sqrt(g1.Sum(v => (v - mean1) * (v - mean1)) / (g1.Count - 1));
+                double z = sd1 > 0 ? (mean2 - mean1) / sd1 : 0;
+                report.CompoundDifferences.Add(new AutoPilotCompoundDifference
+                {
+                    CompoundIndex = c, CompoundName = rawCompoundNames[c], ReferenceMean = mean1, EvaluationMean = mean2,
+                    FoldChange = mean1 != 0 ? mean2 / mean1 : double.NaN, StandardizedDifference = z, ExceedsThreshold = Math.Abs(z) >= options.CompoundZThreshold
+                });
+            }
+            report.CompoundDifferences = report.CompoundDifferences.OrderByDescending(d => Math.Abs(d.StandardizedDifference)).ToList();
+            foreach (AutoPilotCompoundDifference difference in report.CompoundDifferences.Take(Math.Max(0, options.FocusedCompoundCount)))
+                difference.SelectedForFocusedAnalysis = true;
+            report.FocusedCompoundCount = report.CompoundDifferences.Count(d => d.SelectedForFocusedAnalysis);
+
+            PcaExecutionResult overall = await pcaRunner(GetSelectedCompoundIndices(), token).ConfigureAwait(true);
+            token.ThrowIfCancellationRequested();
+            if (overall == null || !overall.Success)
+            {
+                report.StatusMessage = "AutoPilot PCA failed: " + (overall?.ErrorMessage ?? "No valid result was returned.");
+                return report;
+            }
+            PublishPca(overall);
+            Func<int, PcaScorePoint> scoreOf = column => overall.Scores.FirstOrDefault(p => string.Equals(p.SampleName, rawSampleNames[column], StringComparison.OrdinalIgnoreCase));
+            List<PcaScorePoint> g1Scores = reference.Select(scoreOf).Where(p => p != null).ToList();
+            double m1 = g1Scores.Average(p => p.PC1), m2 = g1Scores.Average(p => p.PC2);
+            double s1 = Math.Max(Math.Sqrt(g1Scores.Sum(p => (p.PC1 - m1) * (p.PC1 - m1)) / Math.Max(1, g1Scores.Count - 1)), 1e-12);
+            double s2 = Math.Max(Math.Sqrt(g1Scores.Sum(p => (p.PC2 - m2) * (p.PC2 - m2)) / Math.Max(1, g1Scores.Count - 1)), 1e-12);
+            foreach (int column in reference.Concat(evaluation))
+            {
+                PcaScorePoint score = scoreOf(column);
+                if (score == null) continue;
+                double distance = Math.Sqrt(Math.Pow((score.PC1 - m1) / s1, 2) + Math.Pow((score.PC2 - m2) / s2, 2));
+                report.SampleDistances.Add(new AutoPilotSampleDistance { SampleName = score.SampleName, PC1 = score.PC1, PC2 = score.PC2, StandardizedDistance = distance });
+                if (evaluation.Contains(column)) report.MaximumPcaDistance = Math.Max(report.MaximumPcaDistance, distance);
+            }
+            report.IsAnomaly = report.MaximumPcaDistance >= options.PcaDistanceThreshold;
+
+            HashSet<int> focused = new HashSet<int>(report.CompoundDifferences.Where(d => d.SelectedForFocusedAnalysis).Select(d => d.CompoundIndex));
+            foreach (BoxPlotPoint point in boxPlotPoints) point.IsSelected = focused.Contains(point.CompoundIndex);
+            BoxStatsGrid.Items.Refresh();
+            UpdateCompoundSelectionState();
+            report.FocusedPcaCompleted = await RunPcaAnalysisAsync(token).ConfigureAwait(true);
+            report.DendrogramCompleted = await RunDendrogramAnalysisAsync(token).ConfigureAwait(true);
+            report.Success = true;
+            report.StatusMessage = string.Format(CultureInfo.InvariantCulture, report.IsAnomaly
+                ? "G2 differs from G1: maximum PCA distance {0:0.00} >= threshold {1:0.00}."
+                : "G2 is within the G1 range: maximum PCA distance {0:0.00} < threshold {1:0.00}.", report.MaximumPcaDistance, options.PcaDistanceThreshold);
+            return report;
+        }
     }
 }

@@ -24,8 +24,6 @@ namespace ComponentAnalysisEditor
     using Arction.Wpf.Charting.Views.ViewXY;
     using Arction.Wpf.Charting.SeriesXY;
     using Microsoft.Win32;
-    using Clearcore2.Data.AnalystDataProvider;
-    using Clearcore2.Data;
     using System.Net.Http;
     using System.Web.Script.Serialization;
 	using NPOI.SS.UserModel;
@@ -34,10 +32,6 @@ namespace ComponentAnalysisEditor
     using CellType = NPOI.SS.UserModel.CellType;
     using Microsoft.Office.Interop.Excel;
     using System.Security.Cryptography;
-    using ThermoFisher.CommonCore.Data;
-    using ThermoFisher.CommonCore.Data.Business;
-    using ThermoFisher.CommonCore.Data.Interfaces;
-    using ThermoFisher.CommonCore.RawFileReader;
 
     /// <summary>
     /// MainWindow.xaml の相互作用ロジック

@@ -1,13 +1,5 @@
-using Analyst;
-using Analyst.Algorithm;
-using Analyst.Models;
-using Analyst.Utils;
 using Arction.Wpf.Charting.Views.ViewXY;
-using Clearcore2.Data;
-using Clearcore2.Data.AnalystDataProvider;
-using Garuda.Common;
 using Microsoft.Win32;
-using MsEditor;
 using NPOI.SS.Formula.Functions;
 using SpreadsheetGear;
 using SpreadsheetGear.Charts;
@@ -30,9 +22,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Media.Media3D;
-using ThermoFisher.CommonCore.Data;
-using ThermoFisher.CommonCore.Data.Business;
-using ThermoFisher.CommonCore.Data.Interfaces;
 using Color = SpreadsheetGear.Color;
 
 namespace ComponentAnalysisEditor

@@ -1,4 +1,4 @@
-using System; using System.IO; using System.Collections.Generic; using System.Configuration; using System.Windows; using System.Windows.Media; using System.Data; using System.Text; using System.Linq; using System.Threading; using System.Threading.Tasks; using System.Windows.Threading; using SpreadsheetGear; using SpreadsheetGear.Advanced.Cells; using System.Windows.Controls; using System.Runtime.InteropServices; using MCAT.Automation;
+using System; using System.IO; using System.Collections.Generic; using System.Configuration; using System.Windows; using System.Windows.Media; using System.Data; using System.Text; using System.Linq; using System.Threading; using System.Threading.Tasks; using System.Windows.Threading; using SpreadsheetGear; using System.Windows.Controls; using System.Runtime.InteropServices; using MCAT.Automation;
 using Color = SpreadsheetGear.Color;
 namespace ComponentAnalysisEditor
 {

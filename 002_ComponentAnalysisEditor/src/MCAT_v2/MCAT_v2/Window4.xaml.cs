@@ -1,6 +1,4 @@
 using MCAT.Automation;
-using MCAT_v2.Json;
-using MCAT_v2.Result;
 using SpreadsheetGear;
 using System;
 using System.Collections.Generic;
@@ -403,7 +401,7 @@ namespace ComponentAnalysisEditor
             liveReportTimer.Tick += async (s, e) =>
             {
                 liveReportTimer.Stop();
-                await UpdateLiveReportAsync();
+                await RunLiveReportLoopAsync();
             };
             liveReportProgressTimer = new DispatcherTimer(DispatcherPriority.Background, Dispatcher)
             {

@@ -436,6 +436,62 @@ namespace ComponentAnalysisEditor
             StatusText.Text = string.IsNullOrWhiteSpace(execution.ReportWarning) ? baseStatus : baseStatus + " " + execution.ReportWarning;
         }
 
+        private void QueuePcaChartRender()
+        {
+            if (pcaRenderQueued) return;
+            pcaRenderQueued = true;
+            Dispatcher.BeginInvoke(new Action(() =>
+            {
+                pcaRenderQueued = false;
+                if (statisticsClosed) return;
+                PcaChart.BeginUpdate();
+                try
+                {
+                    var view = ConfigureBasicChart(PcaChart, "PCA score plot (" + scoreLabelPlural + ")",
+                        "PC1 (" + FormatPercent(pc1Variance) + ")", "PC2 (" + FormatPercent(pc2Variance) + ")");
+                    xAxis = view.XAxes[0];
+                    yAxis = view.YAxes[0];
+                    xAxis.RangeChanged -= Axis_RangeChanged;
+                    yAxis.RangeChanged -= Axis_RangeChanged;
+                    xAxis.RangeChanged += Axis_RangeChanged;
+                    yAxis.RangeChanged += Axis_RangeChanged;
+                    samplePointSeries.Clear();
+                    sampleLabelAnnotations.Clear();
+                    CreateZeroAxes(view);
+                    var groups = scorePoints.GroupBy(p => string.IsNullOrWhiteSpace(p.GroupName) ? "All" : p.GroupName).ToList();
+                    for (int i = 0; i < groups.Count; i++)
+                    {
+                        var series = new PointLineSeries(view, xAxis, yAxis)
+                        {
+                            ShowInLegendBox = true,
+                            LineVisible = false,
+                            PointsVisible = true,
+                            PointsOptimization = PointsRenderOptimization.None
+                        };
+                        Color color = ApplyPointOpacity(GetGroupColor(groups[i], i));
+                        series.Title.Text = groups[i].Key;
+                        series.PointStyle.Shape = Shape.Ellipse;
+                        series.PointStyle.Width = GetConfiguredScatterPointSize();
+                        series.PointStyle.Height = GetConfiguredScatterPointSize();
+                        series.PointStyle.Color1 = color;
+                        series.PointStyle.Color2 = color;
+                        series.PointStyle.BorderColor = Colors.White;
+                        series.PointStyle.BorderWidth = 1;
+                        series.Points = groups[i].Select(p => new SeriesPoint(p.PC1, p.PC2, p)).ToArray();
+                        view.PointLineSeries.Add(series);
+                        samplePointSeries.Add(series);
+                    }
+                    CreateSampleLabels(view);
+                    CreateSelectedPointLabel(view);
+                }
+                finally
+                {
+                    PcaChart.EndUpdate();
+                }
+                FitToData();
+            }), System.Windows.Threading.DispatcherPriority.Loaded);
+        }
+
         private async void RunPcaAnalysis()
         {
             await RunPcaAnalysisAsync(CancellationToken.None);

@@ -92,6 +92,11 @@ namespace ComponentAnalysisEditor
             TextBox_update.IsTabStop = false;
             TextBox_update.Text = "Result " + DateTime.Now.ToString();
             SpreadsheetGear.IWorkbook workbook = wiz4.ActiveWorkbook;
+            string[] reportSheetNames = { "Area", "RT", "Height", "Peak_Width", "Garuda", "Summary", "Calibration" };
+            for (int i = 0; i < reportSheetNames.Length; i++)
+            {
+                (i < workbook.Worksheets.Count ? workbook.Worksheets[i] : workbook.Worksheets.Add()).Name = reportSheetNames[i];
+            }
             List<Sample> orderedSamples = DataManager.Instance.Samples.OrderBy(sample => sample.Name).ToList();
             List<ReportRowInfo> reportRows;
             try

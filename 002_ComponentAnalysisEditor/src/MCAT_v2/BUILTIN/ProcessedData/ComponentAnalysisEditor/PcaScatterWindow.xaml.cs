@@ -46,6 +46,12 @@ namespace ComponentAnalysisEditor
         }
     }
 
+    // pca_group_mode (Window1): 0 groups samples by name prefix (G1_G2), 1 puts every sample in "All".
+    internal enum PcaGroupingMode
+    {
+        None = 1
+    }
+
     public class PcaExecutionResult
     {
         public bool Success { get; set; }

@@ -99,6 +99,7 @@ namespace ComponentAnalysisEditor
         public static bool GetAnyPickEnabled() { return GetAiPickEnabled() || GetMetaPickEnabled(); }
         public static bool GetLcdPumpPressureEnabled() { return Flag("lcd_pump_pressure", 0); }
         public static bool GetLcdTicEnabled() { return Flag("lcd_tic", 0); }
+        public static int GetWiffSampleNameMode() { return Int("wiff_sample_name_mode", 0, 0, 1); }
         public static bool GetReportLabSolDbEnabled() { return Flag("report_labsol_db_enabled", 0); }
         public static bool GetScanXicEnabled() { return Flag("scan_xic_enabled", 1); }
         public static bool GetXicBasePeakEnabled() { return config_XicTraceType == "BasePeak"; }
@@ -174,7 +175,7 @@ namespace ComponentAnalysisEditor
         public static RetentionTimeCorrectionOptions GetRetentionTimeCorrectionOptions()
         {
             EnsureLoaded();
-            return ReadRetentionTimeCorrectionOptions(text);
+            return XicRetentionTimeStandards.Resolve(ReadRetentionTimeCorrectionOptions(text), GetXicSheetPathForExtraction());
         }
 
         public static RetentionTimeCorrectionOptions ReadRetentionTimeCorrectionOptions(string configText)

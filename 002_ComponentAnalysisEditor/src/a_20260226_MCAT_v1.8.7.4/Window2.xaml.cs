@@ -18,7 +18,6 @@ using NPOI.HSSF.UserModel;
 using NPOI.SS.UserModel;
 using NPOI.SS.Util;
 using ThermoFisher.CommonCore.RawFileReader;
-using Clearcore2.Data.XYDataClient;
 using System.Text;
 using Microsoft.ML.OnnxRuntime;
 using Microsoft.ML.OnnxRuntime.Tensors;

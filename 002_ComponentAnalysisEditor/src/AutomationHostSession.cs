@@ -209,7 +209,7 @@ namespace ComponentAnalysisEditor
                 case "ping":
                     payload = Encode(new
                     {
-                        copilotManualPath = AppConfig.GetCopilotManualPath()
+                        ManualPath = AppConfig.GetCopilotManualPath()
                     });
                     break;
                 case "current_samples":
@@ -383,48 +383,5 @@ namespace ComponentAnalysisEditor
                 companion = null;
             }
         }
-    }
-
-    [Serializable]
-    public sealed class AutomationSampleSnapshot
-    {
-        public List<AutomationSampleDto> Samples { get; set; }
-        public string Fingerprint { get; set; }
-        public string SummaryToken { get; set; }
-        public string PickExplanation { get; set; }
-    }
-
-    [Serializable]
-    public sealed class AutomationSampleDto
-    {
-        public string Id { get; set; }
-        public string SourceIdentity { get; set; }
-        public string Name { get; set; }
-        public string GroupName { get; set; }
-        public string CalibrationConcentrationText { get; set; }
-        public List<AutomationCompoundDataDto> Data { get; set; }
-    }
-
-    [Serializable]
-    public sealed class AutomationCompoundDto
-    {
-        public int Id { get; set; }
-        public string Name { get; set; }
-    }
-
-    [Serializable]
-    public sealed class AutomationCompoundDataDto
-    {
-        public AutomationCompoundDto Compound { get; set; }
-        public Dictionary<string, string> Scalars { get; set; }
-        public bool? PeakJudgementTouched { get; set; }
-        public List<string> AdditionalComments { get; set; }
-        public List<AutomationAreaDto> Areas { get; set; }
-    }
-
-    [Serializable]
-    public sealed class AutomationAreaDto
-    {
-        public Dictionary<string, string> Scalars { get; set; }
     }
 }

@@ -106,6 +106,21 @@ namespace MCAT.Tests
         }
 
         [Fact]
+        public void XicSheetRowsWithReferenceRtBecomeTheRtStandards()
+        {
+            string path = Path.Combine(Path.GetTempPath(), "mcat-xic-standards.csv");
+            File.WriteAllText(path, "Target Name,Polarity,Mz,ppm,Da,Start,End,MzRef,Mz2,RT\nIS-1,+,300,,,,,,200,5.0\nAnalyte,+,400,,,,,,250,\n");
+            var options = new RetentionTimeCorrectionOptions { Enabled = true };
+            RetentionTimeCorrectionOptions resolved = XicRetentionTimeStandards.Resolve(options, path);
+            RetentionTimeStandardRule standard = Assert.Single(resolved.Standards);
+            Assert.Equal("IS-1", standard.CompoundName);
+            Assert.Equal(5.0, standard.ReferenceRtMinutes);
+            resolved.Validate();
+            File.WriteAllText(path, "Target Name,Mz,Mz2,RT\nAnalyte,400,250,\n");
+            Assert.Throws<ArgumentException>(() => XicRetentionTimeStandards.Resolve(options, path).Validate());
+        }
+
+        [Fact]
         public void AppConfigReadsWindow1LinesAndFallsBackOnMalformedValues()
         {
             TestData.WriteConfig("area_unit_base: 1\r\nsmooth_sigma: 2.5\r\nmax_peak_count: abc\r\nai_train_device: CPU\r\n" +

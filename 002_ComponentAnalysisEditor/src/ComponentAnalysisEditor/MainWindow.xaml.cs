@@ -14,13 +14,10 @@ using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Controls;
 using TextBox = System.Windows.Controls.TextBox;
-using SpreadsheetGear.Wpf.Ribbon.Windows;
 using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
-using MCAT_v2.Import;
-using MCAT_v2.Export;
 namespace ComponentAnalysisEditor
 {
     /// <summary>

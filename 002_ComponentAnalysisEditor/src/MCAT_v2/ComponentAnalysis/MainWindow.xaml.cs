@@ -195,6 +195,45 @@ namespace ComponentAnalysisEditor
             return view.GetSamplesForSourcePath(path).Where(s => s != null).Distinct().ToList();
         }
 
+        /// <summary>
+        /// Runs an AI-support operation that is neither a job nor a result-condition action (pipe method execute_operation).
+        /// </summary>
+        internal async Task<string> ExecuteSupportOperationAsync(AssistantPlan plan, string registeredFolder, IProgress<string> progress, CancellationToken token)
+        {
+            token.ThrowIfCancellationRequested();
+            switch (plan.Action)
+            {
+                case "preview_rt_sheet":
+                case "quantify_rt_sheet":
+                    return await ExecuteRetentionTimeSupportAsync(plan, progress, token);
+                case "calculate_report":
+                    return await CalculateSupportReportAsync(plan, progress, token);
+                case "select_compound":
+                case "zoom_compound":
+                    return SelectSupportCompound(plan.Target, plan.Action == "zoom_compound", plan.Value);
+                case "load_path":
+                    return (await LoadSupportPathAsync(plan.Target, progress, token)).Count + " samples are loaded from " + plan.Target + ".";
+                case "pick_peaks":
+                    var samples = ResolveSupportSamples(plan.Target);
+                    var options = SupportPeakPickOptions.Parse(plan.Value);
+                    await RunSupportPeakPickTargetsAsync(samples, options.ResolveTargets(samples, UIManager.Instance.CurrentSelectedCompounds), options.Mode, progress, token);
+                    return LastSupportPickExplanation;
+                case "show_boxplot":
+                case "show_pca":
+                case "show_dendrogram":
+                case "show_opls":
+                case "show_volcano":
+                    string compound = plan.Action == "show_boxplot" ? ResolveSupportCompoundReportName(plan.Target, true) : "";
+                    ShowReportSheetDock();
+                    if (reportSheetWindow == null)
+                        throw new InvalidOperationException("Could not open Report Sheet.");
+                    await reportSheetWindow.ShowSupportStatisticsAsync(plan.Action, ResolveSupportSamples("all"), compound, plan.Value, token);
+                    return "The statistical analysis is now open in a separate window.";
+                default:
+                    throw new InvalidOperationException("This MCAT operation is not supported.");
+            }
+        }
+
         internal async Task<string> ExecuteRetentionTimeSupportAsync(AssistantPlan plan, IProgress<string> progress, CancellationToken token)
         {
             token.ThrowIfCancellationRequested();

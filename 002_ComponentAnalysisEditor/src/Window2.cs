@@ -336,8 +336,8 @@ namespace ComponentAnalysisEditor                // Defines the namespace.
 
                 if (result.ExitCode == 0)
                 {
+                    MarkAiTrainingUpdated(session, result, modelDir, names, compoundCount, recordCount, resume, externalProgress);
                     success = true;
-                    MarkAiTrainingUpdated();
                 }
                 else if (result.ExitCode == 130)
                 {
@@ -349,9 +349,9 @@ namespace ComponentAnalysisEditor                // Defines the namespace.
                 }
                 else
                 {
-                    string message = string.IsNullOrWhiteSpace(result.Message)
+                    string message = string.IsNullOrWhiteSpace(result.Detail)
                         ? "Training failed without diagnostic output."
-                        : result.Message.Trim();
+                        : result.Detail.Trim();
                     session.Job.Fail("Status: Failed" + Environment.NewLine + message);
                     ReportExternalTrainingProgress(externalProgress, "Status: Failed");
                     ReportExternalTrainingProgress(externalProgress, message);
@@ -393,6 +393,34 @@ namespace ComponentAnalysisEditor                // Defines the namespace.
                 if (trainingWindow != null && !trainingWindow.IsClosed) await trainingWindow.Dispatcher.InvokeAsync(finish);
                 else Dispatcher.Invoke(finish);
             }
+        }
+
+        private void UpdateSupportTrainingProgress(string line, IProgress<string> externalProgress)
+        {
+            if (trainingWindow != null && !trainingWindow.IsClosed) trainingWindow.AddProgress(line);
+            if (!line.StartsWith(AiTrainingTelemetry.EventPrefix, StringComparison.Ordinal))
+            {
+                trainingSession?.Job.Report(line);
+                SetAiStatus(line);
+            }
+            ReportExternalTrainingProgress(externalProgress, line);
+        }
+
+        private static void ReportExternalTrainingProgress(IProgress<string> externalProgress, string line)
+        {
+            if (externalProgress != null) externalProgress.Report(line);
+        }
+
+        // Success only when the models the trainer reports as saved are on disk; otherwise the job fails.
+        private void MarkAiTrainingUpdated(AiTrainingSession session, AiTrainingProcessResult result, string modelDir, string[] names,
+            int compoundCount, int recordCount, string resume, IProgress<string> externalProgress)
+        {
+            string message = SupportTrainingCompletionPolicy.Verify(modelDir, names, result.SavedCount, result.RejectedCount, result.SkippedCount,
+                compoundCount, recordCount, resume, session.Job.Snapshot().StartedUtc);
+            session.Job.Complete(message);
+            ReportExternalTrainingProgress(externalProgress, "Status: Completed");
+            ReportExternalTrainingProgress(externalProgress, message);
+            SetAiStatus("Model training finished." + Environment.NewLine + message + Environment.NewLine + "Log: " + result.LogPath);
         }
 
         private static AiTrainingProcessResult RunAiTrainingProcessControlled(
@@ -500,15 +528,10 @@ namespace ComponentAnalysisEditor                // Defines the namespace.
                     lock (gate)
                     {
                         AppendTrainingTail(outputTail, args.Data);
-                        System.Text.RegularExpressions.Match match = System.Text.RegularExpressions.Regex.Match(
-                            args.Data, @"^MCAT_TRAIN_SUMMARY\s+saved=(?<saved>\d+)\s+rejected=(?<rejected>\d+)\s+skipped=(?<skipped>\d+)",
-                            System.Text.RegularExpressions.RegexOptions.CultureInvariant);
                         int parsedSaved;
                         int parsedRejected;
                         int parsedSkipped;
-                        if (match.Success && int.TryParse(match.Groups["saved"].Value, out parsedSaved)
-                            && int.TryParse(match.Groups["rejected"].Value, out parsedRejected)
-                            && int.TryParse(match.Groups["skipped"].Value, out parsedSkipped))
+                        if (AiTrainingSummary.TryParse(args.Data, out parsedSaved, out parsedRejected, out parsedSkipped))
                         {
                             saved = parsedSaved; rejected = parsedRejected; skipped = parsedSkipped;
                         }

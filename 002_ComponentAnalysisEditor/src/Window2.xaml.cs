@@ -94,6 +94,14 @@ namespace ComponentAnalysisEditor
             internal readonly double MinSnr = AppConfig.config_AiMinSnr;
             internal readonly bool UseStepLr = AppConfig.config_AiUseStepLr != 0;
             internal readonly bool UseTrainedPeakWidth = AppConfig.config_AiUseTrainedPeakWidth != 0;
+            // Read only by RunSupportTrainingAsync (the older trainer interface, no caller).
+            internal int EpochInput { get { return Epochs; } }
+            internal int BatchInput { get { return BatchSize; } }
+            internal string BackendMode { get { return Device; } }
+            internal string ModeInput, DataSplitMode, ValidationSetName;
+            internal int Dimension, Layers, Heads, FeedForward, Seed, EarlyStoppingPatience;
+            internal double Dropout;
+            internal bool DisableEpochSnapshots, UseEarlyStopping;
         }
 
         private sealed class DemonstrationRangeOptions
@@ -104,6 +112,14 @@ namespace ComponentAnalysisEditor
             internal double RtCorrectionOffset;
             internal bool ExistingRange;
             internal DemonstrationCompoundRule Rule;
+            internal double TargetMz;
+            internal DemonstrationTransitionKey TransitionKey;
+        }
+
+        private sealed class DemonstrationTransitionKey
+        {
+            internal string DeclaredQ1;
+            internal string DeclaredQ3;
         }
 
         private sealed class DemonstrationRtProgress : IProgress<string>

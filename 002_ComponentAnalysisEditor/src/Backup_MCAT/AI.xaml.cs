@@ -23,6 +23,21 @@ namespace ComponentAnalysisEditor
             Columns
         }
 
+        private sealed class AiTrainingArgs
+        {
+            internal string InputPath, ModelDir, ResumeModelZip, Mode, Backend, DataSplitMode, ValidationSetName;
+            internal int Epochs, Batch, Dim, Layers, Heads, Ffn, Seed, EarlyStoppingPatience;
+            internal double Lr, Dropout, ValidationRatio;
+            internal bool NoEpoch, EarlyStoppingRequested;
+        }
+
+        // The trainer takes its settings from Config as captured now; PAUSE/RESUME/CANCEL reach it through the running session.
+        private static AiTrainingProcessResult RunAiTraining(AiTrainingArgs args, CancellationToken token, IProgress<string> progress)
+        {
+            return RunAiTrainingProcessControlled(args.InputPath, args.ModelDir, progress, args.ResumeModelZip ?? "auto",
+                new CapturedSupportTrainingSettings(), trainingSession);
+        }
+
         private async Task RunSupportTrainingAsync(IProgress<string> externalProgress, string inputPath, string modelDir, string resume, CapturedSupportTrainingSettings settings, AiTrainingSession session, string[] names, int compoundCount, int recordCount)
         {
             string completionMessage = null;

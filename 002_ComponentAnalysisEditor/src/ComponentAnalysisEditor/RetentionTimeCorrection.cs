@@ -127,6 +127,9 @@ namespace ComponentAnalysisEditor
             if (data.XicTimeAxisAligned) return true;
             return data.OwnerSample != null && sampleShifts.TryGetValue(data.OwnerSample, out shiftMinutes);
         }
+
+        // Build reports on every chromatogram it is given while correction is enabled: a shift, or why raw RT is kept.
+        public bool HasReport(CompoundData data) { return Enabled && data != null; }
     }
 
     public static class RetentionTimeCorrection

@@ -1,5 +1,4 @@
 using SpreadsheetGear;
-using SpreadsheetGear.Charting;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -455,6 +454,13 @@ namespace ComponentAnalysisEditor
             }
             token.ThrowIfCancellationRequested();
             return working.Count;
+        }
+
+        private static string NormalizeMsMode(string value)
+        {
+            string text = (value ?? "").Trim().ToLowerInvariant();
+            if (text == "+" || text == "pos" || text == "positive" || text == "p") return TransitionSettings.MsModeValuePositive;
+            return text;
         }
 
         private static double[] CalculateAutoPickRange(

@@ -159,6 +159,12 @@ namespace ComponentAnalysisEditor
             }
         }
 
+        // A reference chromatogram can give a retention time only when it has a target m/z (not a TIC/UV trace).
+        private static bool AutoPickRetentionTimeTarget(double targetMz)
+        {
+            return IsFinite(targetMz) && targetMz > 0;
+        }
+
         private static bool DemonstrationMassMatches(double? expected, string value)
         {
             if (!expected.HasValue) return true;

@@ -8,8 +8,6 @@ using System.Windows.Media;
 using System.IO;
 using System.Linq;
 using Microsoft.Win32;
-using Clearcore2.Data.AnalystDataProvider;
-using Clearcore2.Data;
 using System.Xml.Linq;
 using System.Web.Script.Serialization;
 using System.Windows.Controls.Primitives;
@@ -17,7 +15,6 @@ using System.Security.RightsManagement;
 using NPOI.HSSF.UserModel;
 using NPOI.SS.UserModel;
 using NPOI.SS.Util;
-using ThermoFisher.CommonCore.RawFileReader;
 using System.Text;
 using Microsoft.ML.OnnxRuntime;
 using Microsoft.ML.OnnxRuntime.Tensors;
@@ -31,7 +28,6 @@ using System.Reflection.Emit;
 using System.Diagnostics.Eventing.Reader;
 using System.Diagnostics.Contracts;
 using System.Windows.Forms;
-using Syncfusion.XlsIO;
 using System.Windows.Controls.Ribbon;
 using System.Windows.Documents;
 using System.Data.OleDb;
@@ -46,7 +42,6 @@ using System.Net.Http;
 using System.Windows.Threading;
 using System.Security.Cryptography;
 using System.Globalization;
-using System.Text.Json;
 using System.Windows.Controls.Ribbon.Primitives;
 using Brushes = System.Windows.Media.Brushes;
 using Point = Arction.Wpf.Charting.SeriesPoint;
@@ -518,7 +513,9 @@ namespace ComponentAnalysisEditor
                 From = flow.SearchFromMinutes + correctionOffset,
                 To = flow.SearchToMinutes + correctionOffset,
                 Width = flow.IntegrationWidthMinutes,
-                RtCorrectionOffset = correctionOffset
+                RtCorrectionOffset = correctionOffset,
+                TargetMz = TryParseDoubleFlexible(string.IsNullOrWhiteSpace(data.Q3) ? data.Q1 : data.Q3, out double mz) ? mz : double.NaN,
+                TransitionKey = new DemonstrationTransitionKey { DeclaredQ1 = data.Q1, DeclaredQ3 = data.Q3 }
             };
             DemonstrationCompoundRule rule = FindDemonstrationRule(data, flow);
             if (rule != null)

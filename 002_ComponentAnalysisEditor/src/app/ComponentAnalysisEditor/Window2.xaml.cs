@@ -13,7 +13,6 @@ using System.Windows.Input;
 using System.Windows.Interop;
 using Arction.Wpf.Charting;
 using Arction.Wpf.Charting.SeriesXY;
-using ComponentAnalysisEditor.Data;
 using ICSharpCode.SharpZipLib.Core;
 using ICSharpCode.SharpZipLib.Zip;
 using Microsoft.ML.OnnxRuntime.Tensors;

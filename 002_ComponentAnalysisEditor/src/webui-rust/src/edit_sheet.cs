@@ -71,6 +71,9 @@ namespace ComponentAnalysisEditor
             {
                 var book = wiz2.ActiveWorkbook;
                 var selectedSheetName = wiz2.ActiveWorksheet == null ? null : wiz2.ActiveWorksheet.Name;
+                foreach (string name in new[] { "Compound name", "comment", "comment2", "Status", "Alignment", "Range Start - End", "ISTD", "Calibration", "Area_value", "Intensity_threshold", "IsChecked" })
+                    if (book.Worksheets[name] == null)
+                        book.Worksheets.Add().Name = name;
                 EnsureCommentWorksheets(book);
                 HideSystemStatusWorksheet(book);
                 if (IsSystemStatusWorksheet(selectedSheetName))
@@ -90,33 +93,33 @@ namespace ComponentAnalysisEditor
                 IRange range = book.Worksheets["Compound name"].Cells;
                 IWorksheet comment = book.Worksheets["comment"];
                 IRange range2 = comment.Cells;
-                IWindowInfo windowInfo = comment.WindowInfo;
+                IWorksheetWindowInfo windowInfo = comment.WindowInfo;
                 IWorksheet comment2Worksheet = book.Worksheets["comment2"];
                 IRange range4 = comment2Worksheet.Cells;
-                IWindowInfo windowInfo2 = comment2Worksheet.WindowInfo;
+                IWorksheetWindowInfo windowInfo2 = comment2Worksheet.WindowInfo;
                 IRange range3 = book.Worksheets["Status"].Cells;
                 IWorksheet worksheet = book.Worksheets["Alignment"];
                 IRange range5 = worksheet.Cells;
-                IWindowInfo windowInfo3 = worksheet.WindowInfo;
+                IWorksheetWindowInfo windowInfo3 = worksheet.WindowInfo;
                 IWorksheet worksheet2 = book.Worksheets["Range Start - End"];
                 IRange range6 = worksheet2.Cells;
-                IWindowInfo windowInfo4 = worksheet2.WindowInfo;
+                IWorksheetWindowInfo windowInfo4 = worksheet2.WindowInfo;
                 IWorksheet worksheet3 = book.Worksheets["ISTD"];
                 IRange range7 = worksheet3.Cells;
-                IWindowInfo windowInfo5 = worksheet3.WindowInfo;
+                IWorksheetWindowInfo windowInfo5 = worksheet3.WindowInfo;
                 IWorksheet worksheet4 = book.Worksheets["Calibration"];
                 IRange range8 = worksheet4.Cells;
-                IWindowInfo windowInfo6 = worksheet4.WindowInfo;
+                IWorksheetWindowInfo windowInfo6 = worksheet4.WindowInfo;
                 IWorksheet worksheet5 = book.Worksheets["Area_value"];
                 IRange range9 = worksheet5.Cells;
-                IWindowInfo windowInfo7 = worksheet5.WindowInfo;
+                IWorksheetWindowInfo windowInfo7 = worksheet5.WindowInfo;
 
                 IRange range10 = book.Worksheets["Intensity_threshold"].Cells;
 
-                IWindowInfo windowInfo8 = worksheet5.WindowInfo;
+                IWorksheetWindowInfo windowInfo8 = worksheet5.WindowInfo;
                 IRange range12 = book.Worksheets["IsChecked"].Cells;
 
-                IWindowInfo windowInfo9 = worksheet5.WindowInfo;
+                IWorksheetWindowInfo windowInfo9 = worksheet5.WindowInfo;
 
                 int num = Convert.ToInt32("3");
                 range[0, 0].Value = "ID";

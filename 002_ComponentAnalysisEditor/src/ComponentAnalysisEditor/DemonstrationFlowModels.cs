@@ -50,6 +50,12 @@ namespace ComponentAnalysisEditor
             }
         }
 
+        public bool MatchesSampleName(string sampleName)
+        {
+            return SampleNames == null || SampleNames.Count == 0 ||
+                SampleNames.Any(name => string.Equals(name.Trim(), (sampleName ?? "").Trim(), StringComparison.OrdinalIgnoreCase));
+        }
+
         public List<string> ReferenceSampleNames { get; set; } = new List<string>();
         [XmlIgnore]
         public string ReferenceSampleNamesText

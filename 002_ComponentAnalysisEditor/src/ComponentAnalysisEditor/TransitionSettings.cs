@@ -12,6 +12,13 @@ namespace ComponentAnalysisEditor
     /// </summary>
     public static class TransitionSettings
     {
+        public const string MsModeValuePositive = "+";
+
+        public static bool HasUsableStoredIntensityData(CompoundData data)
+        {
+            return data?.SeriesPoints != null && data.SeriesPoints.Any(p => !double.IsNaN(p.Y) && !double.IsInfinity(p.Y) && p.Y != 0);
+        }
+
         // One comparable machine-readable ratio range encoding.
         private const string PercentNumber = @"(?:\d+(?:\.\d+)?|\.\d+)";
         private static readonly Regex RatioRange = new Regex(

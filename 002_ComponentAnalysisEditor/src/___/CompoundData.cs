@@ -14,6 +14,9 @@ namespace ComponentAnalysisEditor
 
         // 化合物ID
         public int Id { get; private set; }
+
+        // MS mode ("+" positive), when the reader knows it
+        public string Mass_type { get; set; }
     }
 
     public class AreaData

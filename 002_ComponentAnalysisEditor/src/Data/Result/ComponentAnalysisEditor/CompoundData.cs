@@ -225,6 +225,10 @@ namespace ComponentAnalysisEditor
         public string Ja { get; set; }
 
         public string Q1 { get; set; }
+
+        // The transition m/z the data carries, or null so callers fall back to the declared one.
+        internal string TransitionMzQ1 => string.IsNullOrWhiteSpace(Q1) ? null : Q1;
+        internal string TransitionMzQ3 => string.IsNullOrWhiteSpace(Q3) ? null : Q3;
         public string Q2 { get; set; }
         public string Q3 { get; set; }
         public bool XicTimeAxisAligned { get; set; }

@@ -5,6 +5,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 
@@ -138,6 +139,8 @@ namespace ComponentAnalysisEditor
         internal AiTrainingSession(SupportOperationJob job) { Job = job; }
         internal bool IsRunning { get { return Job.Snapshot().Status == "running"; } }
         internal bool IsCancellationRequested { get { lock (gate) return requested == "CANCEL"; } }
+        private readonly CancellationTokenSource cancellation = new CancellationTokenSource();
+        internal CancellationToken CancellationToken { get { return cancellation.Token; } }
 
         internal void Attach(Process worker, Action<string> writeLog)
         {
@@ -158,6 +161,7 @@ namespace ComponentAnalysisEditor
             {
                 if (!IsRunning || requested == "CANCEL") return;
                 requested = command;
+                if (command == "CANCEL") cancellation.Cancel();
                 if (process != null) SendCore(command);
             }
         }

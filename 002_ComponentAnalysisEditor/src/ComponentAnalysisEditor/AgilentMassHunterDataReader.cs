@@ -35,7 +35,7 @@ namespace ComponentAnalysisEditor
                         data.Add(VendorChromatogram.Create(VendorChromatogram.Transition("MRM", mrm.MZOfInterest[0].Start, mrm.MeasuredMassRange.Start), data.Count, mrm.XArray, mrm.YArray));
                     }
                 }
-                foreach (VendorChromatogram.XicTarget target in VendorChromatogram.ReadXicTargets())
+                foreach (XicSheetUtility.XicTarget target in XicSheetUtility.ReadXicTargets())
                 {
                     BDAChromFilter filter = new BDAChromFilter
                     {

@@ -51,7 +51,7 @@ namespace ComponentAnalysisEditor
             double[] scanIndex = file.Read("scan_index"), pointCount = file.Read("point_count");
             double[] masses = file.Read("mass_values"), intensities = file.Read("intensity_values");
             bool basePeak = AppConfig.GetXicBasePeakEnabled();
-            foreach (XicTarget target in ReadXicTargets(sheet))
+            foreach (XicSheetUtility.XicTarget target in XicSheetUtility.ReadXicTargets())
             {
                 double halfWidth = target.ToleranceDa > 0 ? target.ToleranceDa : target.ExtractionMz * target.Ppm / 1000000.0;
                 var points = new List<SeriesPoint>();
@@ -86,75 +86,6 @@ namespace ComponentAnalysisEditor
                     Q3 = target.HasProductMz ? mass : ""
                 });
             }
-        }
-
-        private static List<XicTarget> ReadXicTargets(string path)
-        {
-            string[] lines;
-            try { lines = File.ReadAllLines(path, new UTF8Encoding(false, true)); }
-            catch (DecoderFallbackException) { lines = File.ReadAllLines(path, Encoding.GetEncoding(932)); }
-            var targets = new List<XicTarget>();
-            if (lines.Length == 0) return targets;
-            var columns = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
-            List<string> header = XicSheetUtility.ParseCsvLine(lines[0]);
-            for (int i = 0; i < header.Count; i++)
-                if (!columns.ContainsKey(XicSheetUtility.NormalizeHeader(header[i]))) columns.Add(XicSheetUtility.NormalizeHeader(header[i]), i);
-            for (int row = 1; row < lines.Length; row++)
-            {
-                if (string.IsNullOrWhiteSpace(lines[row])) continue;
-                List<string> fields = XicSheetUtility.ParseCsvLine(lines[row]);
-                Func<string[], string> value = names => Field(fields, columns, names);
-                double mz = Number(value(new[] { "mz", "mass", "q1", "q1mz", "ms1mz", "precursormz", "precursor", "exactmass" }), double.NaN);
-                string polarity = value(new[] { "polarity", "ionpolarity" });
-                XicSheetUtility.TryResolveMzAndPolarity(value(new[] { "molecularformula", "formula" }), value(new[] { "precursorion", "adduct", "ion" }), ref mz, ref polarity);
-                if (!(mz > 0)) mz = Number(value(new[] { "mzref", "reference", "referencemz" }), double.NaN);
-                double mz2 = Number(value(new[] { "mz2", "q3", "q3mz", "ms2mz", "productmz", "product", "fragmentmz", "fragment" }), double.NaN);
-                var target = new XicTarget
-                {
-                    Name = value(new[] { "targetname", "name", "compound" }),
-                    Mz = mz,
-                    Mz2 = mz2 > 0 ? mz2 : double.NaN,
-                    Ppm = Number(value(new[] { "ppm", "toleranceppm" }), DefaultPpmTolerance),
-                    ToleranceDa = Number(value(new[] { "da", "toleranceda", "masswindowda", "masswindow" }), double.NaN),
-                    Start = Number(value(new[] { "start", "starttime", "timefrom", "from" }), double.NegativeInfinity),
-                    End = Number(value(new[] { "end", "endtime", "timeto", "to" }), double.PositiveInfinity)
-                };
-                if (!(target.ExtractionMz > 0)) continue;
-                if (!(target.Ppm > 0)) target.Ppm = DefaultPpmTolerance;
-                if (target.Start > target.End) { double swap = target.Start; target.Start = target.End; target.End = swap; }
-                if (string.IsNullOrWhiteSpace(target.Name)) target.Name = "XIC " + target.ExtractionMz.ToString("G", CultureInfo.InvariantCulture);
-                targets.Add(target);
-            }
-            return targets;
-        }
-
-        private static string Field(List<string> fields, Dictionary<string, int> columns, string[] names)
-        {
-            foreach (string name in names)
-            {
-                int i;
-                if (columns.TryGetValue(XicSheetUtility.NormalizeHeader(name), out i) && i < fields.Count) return (fields[i] ?? "").Trim();
-            }
-            return "";
-        }
-
-        private static double Number(string text, double fallback)
-        {
-            double value;
-            return double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out value) ? value : fallback;
-        }
-
-        private sealed class XicTarget
-        {
-            public string Name { get; set; }
-            public double Mz { get; set; }
-            public double Mz2 { get; set; }
-            public double Ppm { get; set; }
-            public double ToleranceDa { get; set; }
-            public double Start { get; set; }
-            public double End { get; set; }
-            public bool HasProductMz { get { return Mz2 > 0; } }
-            public double ExtractionMz { get { return HasProductMz ? Mz2 : Mz; } }
         }
 
         // The netCDF-3 header (magic "CDF" 1 or 2, numrecs, dimensions, global attributes, variables) and big-endian 1-D data.

@@ -21,7 +21,7 @@ namespace ComponentAnalysisEditor
             string[] names = batch.GetSampleNames();
             string fileName = Path.GetFileNameWithoutExtension(filepath);
             bool wiffNames = AppConfig.GetWiffSampleNameMode() == 1;
-            List<VendorChromatogram.XicTarget> targets = VendorChromatogram.ReadXicTargets();
+            List<XicSheetUtility.XicTarget> targets = XicSheetUtility.ReadXicTargets();
             List<Sample> samples = new List<Sample>();
             for (int s = 0; s < names.Length; s++)
             {
@@ -34,7 +34,7 @@ namespace ComponentAnalysisEditor
                     double[] minutes = tic.GetActualXValues();
                     data.Add(VendorChromatogram.Create(ms.ExperimentCount > 1 ? "TIC##Experiment " + (e + 1) : "TIC", data.Count, minutes, tic.GetActualYValues()));
                     string polarity = experiment.Details.Polarity == MSExperimentInfo.PolarityEnum.Negative ? "-" : "+";
-                    foreach (VendorChromatogram.XicTarget target in targets)
+                    foreach (XicSheetUtility.XicTarget target in targets)
                     {
                         if (minutes.Length == 0 || (target.Polarity.Length > 0 && target.Polarity != polarity) ||
                             experiment.Details.ExperimentType != (target.HasProductMz ? ExperimentType.Product : ExperimentType.MS))

@@ -14,7 +14,7 @@ namespace ComponentAnalysisEditor
         public Sample ReadSample(string filepath)
         {
             List<CompoundData> data = new List<CompoundData>();
-            List<VendorChromatogram.XicTarget> targets = VendorChromatogram.ReadXicTargets();
+            List<XicSheetUtility.XicTarget> targets = XicSheetUtility.ReadXicTargets();
             using (IRawDataPlus raw = RawFileReaderAdapter.FileFactory(filepath))
             {
                 raw.SelectMsData();
@@ -28,7 +28,7 @@ namespace ComponentAnalysisEditor
                         settings.Add(new ChromatogramTraceSettings(TraceType.TIC) { Filter = filter.ToString() });
                     }
                 }
-                foreach (VendorChromatogram.XicTarget target in targets)
+                foreach (XicSheetUtility.XicTarget target in targets)
                 {
                     settings.Add(new ChromatogramTraceSettings((target.Polarity + " " + (target.HasProductMz ? "ms2" : "ms")).Trim(), new[] { new Range(target.Low, target.High) }));
                 }

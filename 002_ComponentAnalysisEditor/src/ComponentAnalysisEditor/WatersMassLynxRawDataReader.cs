@@ -15,7 +15,6 @@ namespace ComponentAnalysisEditor
     /// </summary>
     internal sealed class WatersMassLynxRawDataReader : IMultiSampleDataReader
     {
-        private const double DefaultPpmTolerance = 50.0;
 
         internal static bool IsWatersRawFolder(string path)
         {
@@ -43,7 +42,7 @@ namespace ComponentAnalysisEditor
             {
                 var data = new List<CompoundData>();
                 Dictionary<int, WatersQtofFunctionMetadata> functions = WatersQtofFunctionMetadata.ReadExternFunctions(filepath);
-                List<XicTarget> targets = ReadXicTargets();
+                List<XicSheetUtility.XicTarget> targets = XicSheetUtility.ReadXicTargets();
                 using (var info = new MassLynxRawInfoReader(filepath))
                 using (var chromatograms = new MassLynxRawChromatogramReader(filepath))
                 {
@@ -72,7 +71,7 @@ namespace ComponentAnalysisEditor
                         string tic = "TIC##Waters FUNC" + (function + 1) + " " + type + " " + polarity;
                         data.Add(new CompoundData(new Compound(tic, data.Count)) { SeriesPoints = Points(times, intensities), Name = "TIC", Comment = "TIC", Comment2 = "", Q1 = "", Q2 = "", Q3 = "" });
                         double start = times.Length == 0 ? double.NaN : times[0], end = times.Length == 0 ? double.NaN : times[times.Length - 1];
-                        foreach (XicTarget target in targets.Where(t => t.Polarity.Length == 0 || t.Polarity == polarity))
+                        foreach (XicSheetUtility.XicTarget target in targets.Where(t => t.Polarity.Length == 0 || t.Polarity == polarity))
                         {
                             float[] xicTimes = null, xicIntensities = null;
                             double window = 2 * (target.ToleranceDa > 0 ? target.ToleranceDa : target.ExtractionMz * target.Ppm / 1000000.0);
@@ -117,78 +116,5 @@ namespace ComponentAnalysisEditor
             return value > 0 ? value.ToString("0.####", CultureInfo.InvariantCulture) : "";
         }
 
-        private static List<XicTarget> ReadXicTargets()
-        {
-            var targets = new List<XicTarget>();
-            string path = AppConfig.GetScanXicEnabled() ? AppConfig.GetXicSheetPathForExtraction() : null;
-            if (string.IsNullOrWhiteSpace(path) || !File.Exists(path)) return targets;
-            string[] lines;
-            try { lines = File.ReadAllLines(path, new UTF8Encoding(false, true)); }
-            catch (DecoderFallbackException) { lines = File.ReadAllLines(path, Encoding.GetEncoding(932)); }
-            if (lines.Length == 0) return targets;
-            var columns = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
-            List<string> header = XicSheetUtility.ParseCsvLine(lines[0]);
-            for (int i = 0; i < header.Count; i++)
-                if (!columns.ContainsKey(XicSheetUtility.NormalizeHeader(header[i]))) columns.Add(XicSheetUtility.NormalizeHeader(header[i]), i);
-            for (int row = 1; row < lines.Length; row++)
-            {
-                if (string.IsNullOrWhiteSpace(lines[row])) continue;
-                List<string> fields = XicSheetUtility.ParseCsvLine(lines[row]);
-                Func<string[], string> value = names => Field(fields, columns, names);
-                double mz = Number(value(new[] { "mz", "mass", "q1", "q1mz", "ms1mz", "precursormz", "precursor", "exactmass" }), double.NaN);
-                string polarity = value(new[] { "polarity", "ionpolarity" });
-                XicSheetUtility.TryResolveMzAndPolarity(value(new[] { "molecularformula", "formula" }), value(new[] { "precursorion", "adduct", "ion" }), ref mz, ref polarity);
-                if (!(mz > 0)) mz = Number(value(new[] { "mzref", "reference", "referencemz" }), double.NaN);
-                double mz2 = Number(value(new[] { "mz2", "q3", "q3mz", "ms2mz", "productmz", "product", "fragmentmz", "fragment" }), double.NaN);
-                string sign = polarity.Trim().ToLowerInvariant();
-                var target = new XicTarget
-                {
-                    Name = value(new[] { "targetname", "name", "compound" }),
-                    Polarity = sign == "+" || sign.StartsWith("pos", StringComparison.Ordinal) ? "+" : sign == "-" || sign.StartsWith("neg", StringComparison.Ordinal) ? "-" : "",
-                    Mz = mz,
-                    Mz2 = mz2 > 0 ? mz2 : double.NaN,
-                    Ppm = Number(value(new[] { "ppm", "toleranceppm" }), DefaultPpmTolerance),
-                    ToleranceDa = Number(value(new[] { "da", "toleranceda", "masswindowda", "masswindow" }), double.NaN),
-                    Start = Number(value(new[] { "start", "starttime", "timefrom", "from" }), double.NegativeInfinity),
-                    End = Number(value(new[] { "end", "endtime", "timeto", "to" }), double.PositiveInfinity)
-                };
-                if (!(target.ExtractionMz > 0)) continue;
-                if (!(target.Ppm > 0)) target.Ppm = DefaultPpmTolerance;
-                if (target.Start > target.End) { double swap = target.Start; target.Start = target.End; target.End = swap; }
-                if (string.IsNullOrWhiteSpace(target.Name)) target.Name = "XIC " + Format(target.ExtractionMz);
-                targets.Add(target);
-            }
-            return targets;
-        }
-
-        private static string Field(List<string> fields, Dictionary<string, int> columns, string[] names)
-        {
-            foreach (string name in names)
-            {
-                int i;
-                if (columns.TryGetValue(XicSheetUtility.NormalizeHeader(name), out i) && i < fields.Count) return (fields[i] ?? "").Trim();
-            }
-            return "";
-        }
-
-        private static double Number(string text, double fallback)
-        {
-            double value;
-            return double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out value) ? value : fallback;
-        }
-
-        private sealed class XicTarget
-        {
-            public string Name { get; set; }
-            public string Polarity { get; set; }
-            public double Mz { get; set; }
-            public double Mz2 { get; set; }
-            public double Ppm { get; set; }
-            public double ToleranceDa { get; set; }
-            public double Start { get; set; }
-            public double End { get; set; }
-            public bool HasProductMz { get { return Mz2 > 0; } }
-            public double ExtractionMz { get { return HasProductMz ? Mz2 : Mz; } }
-        }
     }
 }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 using Arction.Wpf.Charting;
@@ -11,6 +12,84 @@ namespace ComponentAnalysisEditor
     // The Scan-XIC target sheet (CSV): headers, fields, and m/z and polarity from a molecular formula and a precursor ion.
     internal static class XicSheetUtility
     {
+        // The Scan-XIC targets of the configured XIC sheet, for the readers that extract them.
+        internal static List<XicTarget> ReadXicTargets()
+        {
+            var targets = new List<XicTarget>();
+            string path = AppConfig.GetScanXicEnabled() ? AppConfig.GetXicSheetPathForExtraction() : null;
+            if (string.IsNullOrWhiteSpace(path) || !File.Exists(path)) return targets;
+            string[] lines;
+            try { lines = File.ReadAllLines(path, new UTF8Encoding(false, true)); }
+            catch (DecoderFallbackException) { lines = File.ReadAllLines(path, Encoding.GetEncoding(932)); }
+            if (lines.Length == 0) return targets;
+            var columns = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
+            List<string> header = XicSheetUtility.ParseCsvLine(lines[0]);
+            for (int i = 0; i < header.Count; i++)
+                if (!columns.ContainsKey(XicSheetUtility.NormalizeHeader(header[i]))) columns.Add(XicSheetUtility.NormalizeHeader(header[i]), i);
+            for (int row = 1; row < lines.Length; row++)
+            {
+                if (string.IsNullOrWhiteSpace(lines[row])) continue;
+                List<string> fields = XicSheetUtility.ParseCsvLine(lines[row]);
+                Func<string[], string> value = names => TargetField(fields, columns, names);
+                double mz = TargetNumber(value(new[] { "mz", "mass", "q1", "q1mz", "ms1mz", "precursormz", "precursor", "exactmass" }), double.NaN);
+                string polarity = value(new[] { "polarity", "ionpolarity" });
+                XicSheetUtility.TryResolveMzAndPolarity(value(new[] { "molecularformula", "formula" }), value(new[] { "precursorion", "adduct", "ion" }), ref mz, ref polarity);
+                if (!(mz > 0)) mz = TargetNumber(value(new[] { "mzref", "reference", "referencemz" }), double.NaN);
+                double mz2 = TargetNumber(value(new[] { "mz2", "q3", "q3mz", "ms2mz", "productmz", "product", "fragmentmz", "fragment" }), double.NaN);
+                string sign = polarity.Trim().ToLowerInvariant();
+                var target = new XicTarget
+                {
+                    Name = value(new[] { "targetname", "name", "compound" }),
+                    Polarity = sign == "+" || sign.StartsWith("pos", StringComparison.Ordinal) ? "+" : sign == "-" || sign.StartsWith("neg", StringComparison.Ordinal) ? "-" : "",
+                    Mz = mz,
+                    Mz2 = mz2 > 0 ? mz2 : double.NaN,
+                    Ppm = TargetNumber(value(new[] { "ppm", "toleranceppm" }), 50.0),
+                    ToleranceDa = TargetNumber(value(new[] { "da", "toleranceda", "masswindowda", "masswindow" }), double.NaN),
+                    Start = TargetNumber(value(new[] { "start", "starttime", "timefrom", "from" }), double.NegativeInfinity),
+                    End = TargetNumber(value(new[] { "end", "endtime", "timeto", "to" }), double.PositiveInfinity)
+                };
+                if (!(target.ExtractionMz > 0)) continue;
+                if (!(target.Ppm > 0)) target.Ppm = 50.0;
+                if (target.Start > target.End) { double swap = target.Start; target.Start = target.End; target.End = swap; }
+                if (string.IsNullOrWhiteSpace(target.Name)) target.Name = "XIC " + target.ExtractionMz.ToString("0.####", CultureInfo.InvariantCulture);
+                targets.Add(target);
+            }
+            return targets;
+        }
+
+        private static string TargetField(List<string> fields, Dictionary<string, int> columns, string[] names)
+        {
+            foreach (string name in names)
+            {
+                int i;
+                if (columns.TryGetValue(XicSheetUtility.NormalizeHeader(name), out i) && i < fields.Count) return (fields[i] ?? "").Trim();
+            }
+            return "";
+        }
+
+        private static double TargetNumber(string text, double fallback)
+        {
+            double value;
+            return double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out value) ? value : fallback;
+        }
+
+        internal sealed class XicTarget
+        {
+            public string Name { get; set; }
+            public string Polarity { get; set; }
+            public double Mz { get; set; }
+            public double Mz2 { get; set; }
+            public double Ppm { get; set; }
+            public double ToleranceDa { get; set; }
+            public double Start { get; set; }
+            public double End { get; set; }
+            public bool HasProductMz { get { return Mz2 > 0; } }
+            public double ExtractionMz { get { return HasProductMz ? Mz2 : Mz; } }
+            public double Low { get { return ExtractionMz - HalfWidth; } }
+            public double High { get { return ExtractionMz + HalfWidth; } }
+            private double HalfWidth { get { return ToleranceDa > 0 ? ToleranceDa : ExtractionMz * Ppm * 1e-6; } }
+        }
+
         internal static readonly string[] PrecursorIonOptions = { "[M+H]+", "[M+Na]+", "[M+K]+", "[M+NH4]+", "[M+H-H2O]+", "[M+2H]2+", "[M]+", "[M-H]-", "[M+Cl]-", "[M+HCOO]-", "[M+CH3COO]-", "[M-2H]2-", "[M]-" };
         private const double ElectronMass = 0.000548579909;
         private static readonly Dictionary<string, double> Monoisotopic = new Dictionary<string, double>

@@ -10,7 +10,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
 using Microsoft.Win32;
-using MCAT.Lipid;
 using System.Web.Script.Serialization;
 
 namespace ComponentAnalysisEditor
@@ -370,6 +369,7 @@ namespace ComponentAnalysisEditor
             var token = cancellation; cancellation = null; if (token != null) token.Dispose();
             activeApiKey = null; activeModel = null; activeFolder = null; activeResponseLanguage = null; forceFreshOperation = false; vaultBusy = false; SetBusy(false);
             if (closeAfterCancel && !hostClosing) Close();
+            else ContinuePendingInstructions();
         }
         private async Task VaultOperationAsync(string operation)
         {

@@ -3,12 +3,29 @@ using System.Collections.Generic;
 using System.Media;
 using System.Net.Http;
 using System.Speech.Synthesis;
+using System.Text.RegularExpressions;
 using System.Web.Script.Serialization;
 using System.Windows;
 using System.Windows.Threading;
 
 namespace ComponentAnalysisEditor
 {
+    internal static class AssistantSpeech
+    {
+        // Text as it should be spoken: no markup symbols, control characters or runs of white space.
+        internal static string PrepareText(string text)
+        {
+            string plain = Regex.Replace(text ?? "", @"```|[`*_#>|~]+|\[|\]|\p{Cc}", " ");
+            return Regex.Replace(plain, @"\s+", " ").Trim();
+        }
+    }
+
+    internal sealed class AssistantSpeechVoice
+    {
+        internal string Name { get; set; }
+        internal string Culture { get; set; }
+    }
+
     internal interface IAssistantSpeechActivity
     {
         bool IsSpeaking { get; }
@@ -27,6 +44,7 @@ namespace ComponentAnalysisEditor
         void SetOutputToDefaultAudioDevice();
         void SpeakAsync(string text);
         void CancelAll();
+        bool IsSpeaking { get; }
         event Action<Exception> Error;
     }
 

@@ -4,7 +4,6 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
-using System.Text;
 
 namespace ComponentAnalysisEditor
 {
@@ -24,10 +23,8 @@ namespace ComponentAnalysisEditor
             if (string.IsNullOrWhiteSpace(xicSheetPath) || !File.Exists(xicSheetPath)) return resolved;
             byte[] bytes = File.ReadAllBytes(xicSheetPath);
             using (var sha = SHA256.Create()) resolved.ReferenceSourceFingerprint = BitConverter.ToString(sha.ComputeHash(bytes)).Replace("-", "");
-            string text;
-            try { text = new UTF8Encoding(false, true).GetString(bytes); }
-            catch (DecoderFallbackException) { text = Encoding.GetEncoding(932).GetString(bytes); }
-            string[] lines = text.Split(new[] { "\r\n", "\n" }, StringSplitOptions.None);
+            string[] lines = XicSheetUtility.SheetLines(bytes);
+            if (lines.Length == 0) return resolved;
             List<string> header = XicSheetUtility.ParseCsvLine(lines[0]).Select(XicSheetUtility.NormalizeHeader).ToList();
             Func<List<string>, string, string> field = (row, name) => header.IndexOf(name) is int i && i >= 0 && i < row.Count ? row[i].Trim() : "";
             foreach (string line in lines.Skip(1).Where(l => !string.IsNullOrWhiteSpace(l)))

@@ -18,9 +18,7 @@ namespace ComponentAnalysisEditor
             var targets = new List<XicTarget>();
             string path = AppConfig.GetScanXicEnabled() ? AppConfig.GetXicSheetPathForExtraction() : null;
             if (string.IsNullOrWhiteSpace(path) || !File.Exists(path)) return targets;
-            string[] lines;
-            try { lines = File.ReadAllLines(path, new UTF8Encoding(false, true)); }
-            catch (DecoderFallbackException) { lines = File.ReadAllLines(path, Encoding.GetEncoding(932)); }
+            string[] lines = SheetLines(File.ReadAllBytes(path));
             if (lines.Length == 0) return targets;
             var columns = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
             List<string> header = XicSheetUtility.ParseCsvLine(lines[0]);
@@ -220,11 +218,24 @@ namespace ComponentAnalysisEditor
             return result;
         }
 
+        // The lines of an XIC sheet: strict UTF-8 (byte-order marks honoured), else code page 932.
+        internal static string[] SheetLines(byte[] bytes)
+        {
+            try { return Lines(bytes, new UTF8Encoding(false, true)); }
+            catch (DecoderFallbackException) { return Lines(bytes, Encoding.GetEncoding(932)); }
+        }
+
+        private static string[] Lines(byte[] bytes, Encoding encoding)
+        {
+            var lines = new List<string>();
+            using (var reader = new StreamReader(new MemoryStream(bytes), encoding))
+                for (string line = reader.ReadLine(); line != null; line = reader.ReadLine()) lines.Add(line);
+            return lines.ToArray();
+        }
+
         internal static List<StructureTarget> ReadStructureTargets(string csvPath)
         {
-            string[] lines;
-            try { lines = File.ReadAllLines(csvPath, new UTF8Encoding(false, true)); }
-            catch (DecoderFallbackException) { lines = File.ReadAllLines(csvPath, Encoding.GetEncoding(932)); }
+            string[] lines = SheetLines(File.ReadAllBytes(csvPath));
             List<StructureTarget> targets = new List<StructureTarget>();
             if (lines.Length == 0) return targets;
             List<string> header = ParseCsvLine(lines[0]);

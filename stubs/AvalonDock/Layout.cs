@@ -4,6 +4,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.Collections.Specialized;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
@@ -107,6 +108,12 @@ namespace AvalonDock.Layout
                 base.RemoveItem(index);
             }
 
+            protected override void OnCollectionChanged(NotifyCollectionChangedEventArgs e)
+            {
+                base.OnCollectionChanged(e);
+                owner.Root?.OnUpdated(owner);
+            }
+
             protected override void ClearItems()
             {
                 foreach (T item in this)
@@ -121,6 +128,14 @@ namespace AvalonDock.Layout
     [ContentProperty(nameof(RootPanel))]
     public class LayoutRoot : LayoutGroup<LayoutElement>
     {
+        // Raised for the element that changed: a group whose children changed, or an anchorable (DockingManager listens).
+        internal event EventHandler<LayoutElement> Updated;
+
+        internal void OnUpdated(LayoutElement element)
+        {
+            Updated?.Invoke(this, element);
+        }
+
         public LayoutPanel RootPanel
         {
             get { return Children.OfType<LayoutPanel>().FirstOrDefault(); }
@@ -172,9 +187,24 @@ namespace AvalonDock.Layout
     [ContentProperty(nameof(Content))]
     public class LayoutAnchorable : LayoutElement
     {
+        private string title;
+        private object content;
+        private bool isActive;
+
         public string ContentId { get; set; }
-        public string Title { get; set; }
-        public object Content { get; set; }
+
+        public string Title
+        {
+            get { return title; }
+            set { title = value; Root?.OnUpdated(this); }
+        }
+
+        public object Content
+        {
+            get { return content; }
+            set { content = value; Root?.OnUpdated(this); }
+        }
+
         public bool CanClose { get; set; } = true;
         public bool CanHide { get; set; } = true;
         public bool CanAutoHide { get; set; } = true;
@@ -182,7 +212,13 @@ namespace AvalonDock.Layout
         public double FloatingHeight { get; set; }
         public double FloatingLeft { get; set; } = double.NaN;
         public double FloatingTop { get; set; } = double.NaN;
-        public bool IsActive { get; set; }
+
+        public bool IsActive
+        {
+            get { return isActive; }
+            set { isActive = value; Root?.OnUpdated(this); }
+        }
+
         public bool IsAutoHidden { get; private set; }
         public bool IsHidden => Parent is LayoutRoot;
         public bool IsFloating => Parent is LayoutAnchorablePane && Parent.Parent is LayoutRoot;
@@ -230,6 +266,7 @@ namespace AvalonDock.Layout
         public void ToggleAutoHide()
         {
             IsAutoHidden = !IsAutoHidden;
+            Root?.OnUpdated(this);
         }
 
         private void Leave(LayoutRoot root, LayoutGroup target)

@@ -21,7 +21,7 @@ namespace MCAT.Tests
             string y = string.Join(",", Enumerable.Range(0, 12).Select(i => i >= 4 && i <= 6 ? "1000" : "10"));
             // Two checked chromatograms of two compounds, in the form Edit Sheet exports them.
             File.WriteAllText(Path.Combine(folder, "selected_train.json"), "{\"records\":[" + string.Join(",", new[] { "Caffeine", "Theophylline" }.Select(name =>
-                "{\"compound_name\":\"" + name + "\",\"sample_name\":\"S1\",\"metadata\":{\"Start\":\"0.35\",\"End\":\"0.65\"},\"x\":[" + x + "],\"y\":[" + y + "]}")) + "]}");
+                "{\"compound_name\":\"" + name + "\",\"sample_name\":\"S1\",\"metadata\":{\"Start\":\"0.35\",\"End\":\"0.65\"},\"x\":[" + x + "],\"y\":[" + y + "],\"ranges\":[[0.35,0.65]]}")) + "]}");
         }
 
         public void Dispose() { Directory.Delete(folder, true); }
@@ -66,23 +66,28 @@ namespace MCAT.Tests
                 Assert.Equal(130, process.ExitCode);
                 Assert.True(session.IsCancellationRequested);
             }
+            Assert.Empty(Directory.GetFiles(folder, "unet1d_*"));
         }
 
         [Fact]
-        public void FinishedRunWithoutSavedModelsDoesNotCompleteTheJob()
+        public void FinishedRunSavesTheModelsThatCompleteTheJob()
         {
-            using (Process process = StartTrainer(1, false))
+            DateTime started = DateTime.UtcNow;
+            using (Process process = StartTrainer(3, false))
             {
                 Assert.True(process.WaitForExit(20000));
                 process.WaitForExit();
                 Assert.Equal(0, process.ExitCode);
             }
+            AiTrainingTelemetry telemetry = new AiTrainingTelemetry();
+            string type;
+            foreach (string line in lines) telemetry.ReadLine(line, out type);
+            Assert.Equal(new[] { 3, 3 }, telemetry.Compounds.Values.Select(compound => compound.Epochs.Count));
+            Assert.Equal(new[] { "saved", "saved" }, telemetry.Compounds.Values.Select(compound => compound.Result));
             int saved, rejected, skipped;
             Assert.True(AiTrainingSummary.TryParse(lines.Last(), out saved, out rejected, out skipped));
-            InvalidOperationException error = Assert.Throws<InvalidOperationException>(() => SupportTrainingCompletionPolicy.Verify(
-                folder, new[] { "Caffeine", "Theophylline" }, saved, rejected, skipped, 2, 2, "auto", DateTime.UtcNow));
-            Assert.Contains("Skipped: 2", error.Message);
-            Assert.Contains("No model was saved", error.Message);
+            Assert.StartsWith("Training finished. Saved models: 2, Rejected: 0, Skipped: 0", SupportTrainingCompletionPolicy.Verify(
+                folder, new[] { "Caffeine", "Theophylline" }, saved, rejected, skipped, 2, 2, "auto", started));
         }
     }
 }

@@ -79,6 +79,32 @@ namespace MCAT.Tests
         }
 
         [Fact]
+        public async Task ThePlanningGuideGivesTheValueFormsMcatsParsersAccept()
+        {
+            var api = new ResponsesApi(body => "{\"steps\":[{\"action\":\"help\",\"message\":\"Hello\"}]}");
+            using (var client = new ChatGptApi(Key, api))
+                await client.PlanSequenceAsync("x", "gpt-test", new string[0], null, "", CancellationToken.None);
+            string guide = (string)api.Requests[0]["instructions"];
+            Func<string, string> form = text => { Assert.Contains(text, guide); return text; };
+            TestData.WriteConfig("");
+            CompoundData pc = TestData.Chromatogram("PC 34:1", 1, TestData.Peak(300, baseline: 0, noise: 0));
+            var samples = new List<Sample> { new Sample("S1", new List<CompoundData> { pc }) };
+            pc.AddArea(4.7, 5.3, "0", "above_zero");
+
+            RetentionTimeSupportOptions.Parse(form("{\"rt_tolerance_min\":0.3}"), 0.2);
+            string classTarget = form("class:ClassName").Replace("ClassName", "PC");
+            var series = SupportTimeSeries.Build(samples, null, null, classTarget, form("{\"axis\":\"time\",\"unit\":\"h\",\"times\":[{\"sample\":\"1: S1\",\"time\":0}]}"), CancellationToken.None);
+            Assert.Equal(new[] { "1: S1" }, series.Samples);
+            Assert.Equal(new[] { "1: S1" }, SupportTimeSeries.ParseAxis(samples, form("{\"axis\":\"sample_order\"}")).Samples);
+            form("value: raw or row_zscore");
+            foreach (string mode in new[] { "raw", "row_zscore" })
+                Assert.Equal(mode == "row_zscore", SupportHtmlReport.Build(samples, null, null, classTarget, mode, CancellationToken.None).RowZScore);
+            string condition = form("{\"compounds\":\"all\",\"condition\":{\"metric\":\"snr\",\"operator\":\"lt\",\"value\":3}}");
+            Assert.Null(SupportResultConditionOptions.Parse(condition, false).Mode);
+            Assert.Equal("auto", SupportResultConditionOptions.Parse(condition.TrimEnd('}') + "}," + form("\"mode\":\"auto\"") + "}", true).Mode);
+        }
+
+        [Fact]
         public async Task ClassificationIsCachedForTheSecondRequest()
         {
             var api = new ResponsesApi(body => "{\"classifications\":[{\"id\":\"1\",\"class_name\":\"PC\",\"status\":\"candidate\",\"confidence\":0.9,\"reason\":\"PC prefix\"},{\"id\":\"2\",\"class_name\":\"TG\",\"status\":\"inferred\",\"confidence\":0.6,\"reason\":\"TG prefix\"}]}");

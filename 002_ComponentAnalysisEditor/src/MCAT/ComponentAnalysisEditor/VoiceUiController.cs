@@ -30,7 +30,7 @@ namespace ComponentAnalysisEditor {
         internal VoiceUiController(Window support) { this.support = support; }
 
         private static bool OwnerEnabled(FrameworkElement control) {
-            var owner = Window.GetWindow(control);
+            var owner = Window.GetWindow(Shown(control));
             if (owner == null || !owner.IsEnabled) return false;
             var handle = new WindowInteropHelper(owner).Handle;
             return handle == IntPtr.Zero || global::NativeVoiceUi.Native.IsWindowEnabled(handle);
@@ -40,11 +40,11 @@ namespace ComponentAnalysisEditor {
             if (Application.Current == null) return "";
             if (!Application.Current.Dispatcher.CheckAccess())
                 return Application.Current.Dispatcher.Invoke(() => CaptureDescription(filter));
-            foreach (var stale in controls.Where(p => !(p.Value.Target is FrameworkElement) || Window.GetWindow((FrameworkElement)p.Value.Target)?.IsVisible != true).Select(p => p.Key).ToArray()) controls.Remove(stale);
+            foreach (var stale in controls.Where(p => !(p.Value.Target is FrameworkElement) || Window.GetWindow(Shown((FrameworkElement)p.Value.Target))?.IsVisible != true).Select(p => p.Key).ToArray()) controls.Remove(stale);
             var builder = new StringBuilder();
             foreach (var root in Application.Current.Windows.OfType<Window>().Where(w => w.IsVisible && w != support).ToArray()) {
                 foreach (var element in Walk(root).OfType<FrameworkElement>().Where(IsControl)) {
-                    if (!element.IsVisible) continue;
+                    if (!Shown(element).IsVisible) continue;
                     var line = " | window=" + Label(root.Title) + " | " + Kind(element) + "=" + Label(Name(element)) + " | enabled=" + (element.IsEnabled && OwnerEnabled(element) ? "true" : "false") + State(element) + " | actions=" + Actions(element);
                     if (!string.IsNullOrWhiteSpace(filter) && line.IndexOf(filter, StringComparison.CurrentCultureIgnoreCase) < 0) continue;
                     builder.Append(Register(element)).Append(line).AppendLine();
@@ -131,14 +131,19 @@ namespace ComponentAnalysisEditor {
         private FrameworkElement Resolve(string target) {
             WeakReference reference;
             var control = controls.TryGetValue(target ?? "", out reference) ? reference.Target as FrameworkElement : null;
-            if (control == null || !control.IsVisible || Window.GetWindow(control)?.IsVisible != true) throw new InvalidOperationException("The specified control is not shown now. Open it and refresh the screen list.");
+            if (control == null || !Shown(control).IsVisible || Window.GetWindow(Shown(control))?.IsVisible != true) throw new InvalidOperationException("The specified control is not shown now. Open it and refresh the screen list.");
             return control;
         }
 
         private static bool IsControl(FrameworkElement element) { return (element is ButtonBase || element is MenuItem || element is TabItem || element is TextBox || element is Slider || element is Selector && !(element is TabControl)) && !IsTable(element); }
         private static bool IsTable(FrameworkElement element) { return element is WorkbookView || element is DataGrid || element is ListView; }
+        // A menu's sub-items stand for their top-level menu while every menu above them is visible, though their popup is closed.
+        private static FrameworkElement Shown(FrameworkElement control) {
+            return control is MenuItem item && item.Visibility == Visibility.Visible && ItemsControl.ItemsControlFromItemContainer(item) is MenuItem menu ? Shown(menu) : control;
+        }
         private static IEnumerable<DependencyObject> Walk(DependencyObject root) {
             yield return root;
+            if (root is MenuItem menu) foreach (var item in menu.Items.OfType<MenuItem>()) foreach (var child in Walk(item)) yield return child;
             if (root is FrameworkElement element && (IsControl(element) || IsTable(element) || element is PasswordBox || element is ScrollBar)) yield break;
             for (var i = 0; i < VisualTreeHelper.GetChildrenCount(root); i++) foreach (var child in Walk(VisualTreeHelper.GetChild(root, i))) yield return child;
         }
@@ -160,7 +165,8 @@ namespace ComponentAnalysisEditor {
             var name = AutomationProperties.GetName(control);
             if (string.IsNullOrWhiteSpace(name)) name = control is HeaderedItemsControl items ? Header(items.Header) : control is HeaderedContentControl headered ? Header(headered.Header) : control is ContentControl content ? Header(content.Content) : "";
             if (string.IsNullOrWhiteSpace(name)) name = control.ToolTip as string;
-            return string.IsNullOrWhiteSpace(name) ? control.Name : name;
+            name = string.IsNullOrWhiteSpace(name) ? control.Name : name;
+            return control is MenuItem item && ItemsControl.ItemsControlFromItemContainer(item) is MenuItem menu ? Name(menu) + " > " + name : name;
         }
         private static string Header(object header) {
             return header is DependencyObject node ? string.Join(" ", DescendantsAndSelf(node).OfType<TextBlock>().Select(t => t.Text).Concat(DescendantsAndSelf(node).OfType<AccessText>().Select(t => t.Text))) : Convert.ToString(header, CultureInfo.CurrentCulture) ?? "";

@@ -66,6 +66,7 @@ namespace Arction.Wpf.Charting.Axes
             minimum = min;
             maximum = max;
             RangeChanged?.Invoke(this, new RangeChangedEventArgs());
+            Owner.Chart?.InvalidateVisual();
         }
 
         double Extent

@@ -72,6 +72,7 @@ namespace Arction.Wpf.Charting.SeriesXY
 
         public void InvalidateData()
         {
+            AxisX.Owner.Chart?.InvalidateVisual();
         }
 
         public void Clear()

@@ -317,11 +317,11 @@ namespace ComponentAnalysisEditor
                         double Y_Align = 0;
                         foreach (var item in UIManager.Instance.CurrentSelectedCompounds)
                         {
-                            if (Y_Align == 0)
-                                Y_Align = 10000 * i;
+                            Y_Align = 10000 * i;
                             item.Y_Alignment = Y_Align;
                             i++;
                         }
+                        stack_graph = true;
                     }
                     break;
                 case Key.W:
@@ -785,6 +785,13 @@ namespace ComponentAnalysisEditor
             SetOperationStatus(isShowingAllTransitions
                 ? "Compound display: all transitions."
                 : "Compound display: grouped by compound.");
+        }
+
+        private void CompoundGroupHeaderPanel_Loaded(object sender, RoutedEventArgs e)
+        {
+            var strip = ((Panel)sender).Children.OfType<CompoundSampleJudgementStrip>().First();
+            strip.SampleInvoked -= CompoundSampleJudgement_SampleInvoked;
+            strip.SampleInvoked += CompoundSampleJudgement_SampleInvoked;
         }
 
         private void CompoundSampleJudgement_SampleInvoked(object sender, CompoundSampleInvokedEventArgs e)

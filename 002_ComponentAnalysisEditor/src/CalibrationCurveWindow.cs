@@ -21,6 +21,7 @@ namespace ComponentAnalysisEditor
         private readonly LightningChart chart = new LightningChart();
         private readonly TextBlock equationText = new TextBlock { Margin = new Thickness(4) };
         private readonly TextBlock statusText = new TextBlock { Margin = new Thickness(4), TextWrapping = TextWrapping.Wrap };
+        private readonly StackPanel pointList = new StackPanel { Margin = new Thickness(4) };
         private CalibrationDisplayOptions options = new CalibrationDisplayOptions();
 
         public CalibrationCurveWindow(CalibrationCurveModel model)
@@ -29,14 +30,14 @@ namespace ComponentAnalysisEditor
             Title = "Calibration Curve: " + (string.IsNullOrWhiteSpace(model.Comment) ? model.CompoundName : model.Comment);
             Width = 900;
             Height = 600;
-            var pointList = new StackPanel { Margin = new Thickness(4) };
-            pointList.Children.Add(new TextBlock { Text = "Use  Sample  (Conc., Response)", FontWeight = FontWeights.Bold });
+            pointList.Children.Add(new TextBlock { Text = "Use  Sample  (Conc., Response)  Back-calc. conc.  Error %", FontWeight = FontWeights.Bold });
             foreach (CalibrationCurvePoint point in model.Points)
             {
                 var check = new CheckBox
                 {
                     IsChecked = !point.IsExcluded,
-                    Content = string.Format(CultureInfo.InvariantCulture, "{0}  ({1:G6}, {2:G6})", point.SampleName, point.Concentration, point.Response)
+                    Content = PointText(point),
+                    Tag = point
                 };
                 check.Click += (sender, args) =>
                 {
@@ -80,6 +81,9 @@ namespace ComponentAnalysisEditor
             model.AdjustedSlope = slope;
             model.AdjustedIntercept = intercept;
             model.AdjustedRSquared = rSquared;
+            BackCalculate(model.Points, slope, intercept);
+            foreach (CheckBox check in pointList.Children.OfType<CheckBox>())
+                check.Content = PointText((CalibrationCurvePoint)check.Tag);
             statusText.Text = double.IsNaN(slope) ? "At least two used points are needed for a new curve." : "";
             Redraw();
         }
@@ -111,6 +115,30 @@ namespace ComponentAnalysisEditor
             lines.Add(FormatCurve("Original", options.ShowOriginalCurve, options.ShowOriginalRSquared, model.Slope, model.Intercept, model.RSquared));
             lines.Add(FormatCurve("New", options.ShowNewCurve, options.ShowNewRSquared, model.AdjustedSlope, model.AdjustedIntercept, model.AdjustedRSquared));
             equationText.Text = string.Join(Environment.NewLine, lines.Where(line => line.Length > 0));
+        }
+
+        private static string PointText(CalibrationCurvePoint point)
+        {
+            return string.Format(CultureInfo.InvariantCulture, "{0}  ({1:G6}, {2:G6})  {3:G6}  {4:0.0}%", point.SampleName, point.Concentration, point.Response, point.BackCalculatedConcentration, point.ErrorPercent);
+        }
+
+        // Each point's concentration read back off the curve and its error against the standard's concentration.
+        internal static void BackCalculate(IEnumerable<CalibrationCurvePoint> points, double slope, double intercept)
+        {
+            foreach (CalibrationCurvePoint point in points)
+            {
+                point.CalculatedResponse = slope * point.Concentration + intercept;
+                if (Math.Abs(slope) > 1e-20)
+                {
+                    point.BackCalculatedConcentration = (point.Response - intercept) / slope;
+                    point.ErrorPercent = (point.BackCalculatedConcentration - point.Concentration) / point.Concentration * 100d;
+                }
+                else
+                {
+                    point.BackCalculatedConcentration = double.NaN;
+                    point.ErrorPercent = double.NaN;
+                }
+            }
         }
 
         private static string FormatCurve(string name, bool showCurve, bool showRSquared, double slope, double intercept, double rSquared)

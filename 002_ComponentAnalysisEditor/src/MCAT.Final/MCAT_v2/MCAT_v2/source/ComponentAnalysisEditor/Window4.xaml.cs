@@ -871,20 +871,7 @@ namespace ComponentAnalysisEditor
                 return false;
             }
 
-            foreach (CalibrationCurvePoint point in points)
-            {
-                point.CalculatedResponse = slope * point.Concentration + intercept;
-                if (Math.Abs(slope) > 1e-20)
-                {
-                    point.BackCalculatedConcentration = (point.Response - intercept) / slope;
-                    point.ErrorPercent = (point.BackCalculatedConcentration - point.Concentration) / point.Concentration * 100d;
-                }
-                else
-                {
-                    point.BackCalculatedConcentration = double.NaN;
-                    point.ErrorPercent = double.NaN;
-                }
-            }
+            CalibrationCurveWindow.BackCalculate(points, slope, intercept);
 
             model = new CalibrationCurveModel
             {

@@ -561,7 +561,7 @@ namespace ComponentAnalysisEditor
                 }
                 wiz4.ActiveWorksheet = summary;
                 AtomicFile.Write(filePath, stream =>
-                    workbook.SaveToStream(stream, SpreadsheetGear.FileFormat.Excel8));
+                    workbook.SaveToStream(stream, SpreadsheetGear.FileFormat.OpenXMLWorkbook));
                 TextBox_update.Text = "Demonstration Summary saved: " + filePath;
             }
             finally

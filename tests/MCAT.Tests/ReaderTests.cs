@@ -74,22 +74,23 @@ namespace MCAT.Tests
             Assert.Equal(new[] { 10.0, 20.0 }, srm.SeriesPoints.Select(p => p.Y));
         }
 
-        // A netCDF-3 classic ANDI-MS file: 3 scans (0, 60, 120 s), two peaks per scan at m/z 100 and 150.
+        // A netCDF-3 classic ANDI-MS file with global and variable attributes: 3 scans (0, 60, 120 s), two peaks per scan at m/z 100 and 150.
         private static byte[] AndiMs()
         {
             var s = new MemoryStream();
             Action<int> i32 = v => s.Write(Enumerable.Reverse(BitConverter.GetBytes(v)).ToArray(), 0, 4);
             Action<string> name = n => { i32(n.Length); s.Write(Encoding.ASCII.GetBytes(n), 0, n.Length); s.Write(new byte[(4 - n.Length % 4) % 4], 0, (4 - n.Length % 4) % 4); };
+            Action attribute = () => { i32(12); i32(1); name("units"); i32(2); name("seconds"); }; // one NC_CHAR attribute: its values are laid out as a name
             var vars = new[] { ("scan_acquisition_time", 0, 6), ("total_intensity", 0, 6), ("scan_index", 0, 4), ("point_count", 0, 4), ("mass_values", 1, 6), ("intensity_values", 1, 5) };
             var data = new List<double[]> { new double[] { 0, 60, 120 }, new double[] { 11, 25, 12 }, new double[] { 0, 2, 4 }, new double[] { 2, 2, 2 },
                 new double[] { 100, 150, 100.2, 150, 99.9, 150 }, new double[] { 1, 10, 5, 20, 2, 10 } };
             s.Write(new byte[] { (byte)'C', (byte)'D', (byte)'F', 1 }, 0, 4); i32(0);
             i32(10); i32(2); name("scan_number"); i32(3); name("point_number"); i32(6);
-            i32(0); i32(0);
+            attribute();
             i32(11); i32(vars.Length);
             long[] sizes = vars.Select((v, k) => (long)data[k].Length * (v.Item3 == 6 ? 8 : 4)).ToArray();
             var beginPositions = new List<long>();
-            for (int k = 0; k < vars.Length; k++) { name(vars[k].Item1); i32(1); i32(vars[k].Item2); i32(0); i32(0); i32(vars[k].Item3); i32((int)sizes[k]); beginPositions.Add(s.Position); i32(0); }
+            for (int k = 0; k < vars.Length; k++) { name(vars[k].Item1); i32(1); i32(vars[k].Item2); attribute(); i32(vars[k].Item3); i32((int)sizes[k]); beginPositions.Add(s.Position); i32(0); }
             for (int k = 0; k < vars.Length; k++)
             {
                 long here = s.Position;

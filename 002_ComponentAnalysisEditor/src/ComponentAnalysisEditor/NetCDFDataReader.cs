@@ -207,8 +207,8 @@ namespace ComponentAnalysisEditor
                 for (int i = Int(); i > 0; i--)
                 {
                     Name();
-                    int type = Int();
-                    position += (Int() * TypeSize(type) + 3) / 4 * 4;
+                    int type = Int(), count = Int();
+                    position += (count * TypeSize(type) + 3) / 4 * 4;
                 }
             }
 

@@ -74,6 +74,33 @@ namespace MCAT.Tests
             Assert.Equal(new[] { 10.0, 20.0 }, srm.SeriesPoints.Select(p => p.Y));
         }
 
+        private static string Spectrum(double seconds, int level, string polarity, double precursor, double[] mz, double[] intensity)
+        {
+            return "<spectrum id=\"s\"><cvParam accession=\"MS:1000511\" value=\"" + level + "\"/><cvParam accession=\"" + (polarity == "+" ? "MS:1000130" : "MS:1000129") +
+                "\"/><scanList><scan><cvParam accession=\"MS:1000016\" value=\"" + seconds + "\" unitAccession=\"UO:0000010\"/></scan></scanList>" +
+                (precursor > 0 ? "<precursorList><precursor><selectedIonList><selectedIon><cvParam accession=\"MS:1000744\" value=\"" + precursor + "\"/></selectedIon></selectedIonList></precursor></precursorList>" : "") +
+                "<binaryDataArrayList>" + BinaryArray(mz, false, null, false, true).Replace("MS:1000515", "MS:1000514") + BinaryArray(intensity, false, null, true, false) + "</binaryDataArrayList></spectrum>";
+        }
+
+        [Fact]
+        public void MzMlReaderBuildsScanXicsFromSpectra()
+        {
+            string path = Write("dda.mzML", "<mzML><run><spectrumList>" + Spectrum(60, 1, "+", 0, new[] { 100, 100.2, 200 }, new[] { 1.0, 2, 50 }) +
+                Spectrum(90, 1, "-", 0, new[] { 100.0 }, new[] { 40.0 }) + Spectrum(120, 1, "+", 0, new[] { 99.8, 300 }, new[] { 5.0, 7 }) +
+                Spectrum(150, 2, "+", 300, new[] { 100.0, 150 }, new[] { 30.0, 8 }) + Spectrum(160, 2, "+", 400, new[] { 150.0 }, new[] { 70.0 }) + "</spectrumList></run></mzML>");
+            string sheet = Write("xic.csv", "Target Name,Polarity,Mz,Da,Mz2\nA,+,100,0.5,\nB,,300,0.5,150\n");
+            TestData.WriteConfig("scan_xic_enabled: 1\r\nscan_xic_sheet: " + sheet + "\r\n");
+            Sample sample = new MzMlDataReader().ReadSample(path);
+            CompoundData ms1 = sample.Data.Single(d => d.Name == "A"), ms2 = sample.Data.Single(d => d.Name == "B");
+            Assert.Equal(new[] { 1.0, 2 }, ms1.SeriesPoints.Select(p => p.X));
+            Assert.Equal(new[] { 3.0, 5 }, ms1.SeriesPoints.Select(p => p.Y));
+            Assert.Equal("mzML XIC +", ms1.Comment);
+            Assert.Equal("+", ms1.Compound.Mass_type);
+            Assert.Equal(new[] { 2.5 }, ms2.SeriesPoints.Select(p => p.X));
+            Assert.Equal(new[] { 8.0 }, ms2.SeriesPoints.Select(p => p.Y));
+            Assert.Equal("mzML MS2 XIC", ms2.Comment);
+        }
+
         // A netCDF-3 classic ANDI-MS file with global and variable attributes: 3 scans (0, 60, 120 s), two peaks per scan at m/z 100 and 150.
         private static byte[] AndiMs()
         {

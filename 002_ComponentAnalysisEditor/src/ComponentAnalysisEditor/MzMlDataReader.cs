@@ -11,6 +11,7 @@ namespace ComponentAnalysisEditor
     /// <summary>
     /// Reads the native chromatograms of an mzML file (the &lt;chromatogram&gt; elements): one CompoundData per
     /// chromatogram, base64 time/intensity arrays (32/64-bit float or integer, zlib when flagged), times in minutes.
+    /// With Scan-XIC targets it also reads each &lt;spectrum&gt; and adds one XIC per target.
     /// </summary>
     internal sealed class MzMlDataReader : IDataReader
     {
@@ -20,19 +21,28 @@ namespace ComponentAnalysisEditor
             try
             {
                 var data = new List<CompoundData>();
+                List<XicSheetUtility.XicTarget> targets = XicSheetUtility.ReadXicTargets();
+                var scans = new List<NetCDFDataReader.XicScan>();
                 var settings = new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null, IgnoreWhitespace = true };
                 using (XmlReader reader = XmlReader.Create(filePath, settings))
                 {
                     while (reader.Read())
                     {
-                        if (reader.NodeType != XmlNodeType.Element || reader.LocalName != "chromatogram") continue;
-                        using (XmlReader chromatogram = reader.ReadSubtree())
+                        if (reader.NodeType != XmlNodeType.Element || (reader.LocalName != "chromatogram" && (reader.LocalName != "spectrum" || targets.Count == 0))) continue;
+                        bool spectrum = reader.LocalName == "spectrum";
+                        using (XmlReader subtree = reader.ReadSubtree())
                         {
-                            CompoundData item = ReadChromatogram(chromatogram, data.Count);
-                            if (item != null) data.Add(item);
+                            Element element = Read(subtree);
+                            if (spectrum) scans.Add(Scan(element));
+                            else
+                            {
+                                CompoundData item = Chromatogram(element, data.Count);
+                                if (item != null) data.Add(item);
+                            }
                         }
                     }
                 }
+                AddXics(targets, scans, data);
                 if (data.Count == 0) return null;
                 var sample = new Sample(Path.GetFileNameWithoutExtension(filePath), data);
                 sample.UpdateMap();
@@ -45,13 +55,28 @@ namespace ComponentAnalysisEditor
             }
         }
 
-        private static CompoundData ReadChromatogram(XmlReader reader, int id)
+        // The id, the cvParams outside the binary arrays (those under <precursor>/<product> keyed "precursor MS:…"/"product MS:…")
+        // and the decoded arrays of one <chromatogram> or <spectrum>.
+        private sealed class Element
+        {
+            internal string Id;
+            internal readonly Dictionary<string, string> Values = new Dictionary<string, string>(StringComparer.Ordinal);
+            internal double TimeFactor = 1.0;   // minutes per unit of the scan start time
+            internal double[] Times, Masses, Intensities;
+
+            internal double Number(string key)
+            {
+                string text;
+                double value;
+                return Values.TryGetValue(key, out text) && double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out value) ? value : double.NaN;
+            }
+        }
+
+        private static Element Read(XmlReader reader)
         {
             reader.Read();
-            string name = reader.GetAttribute("id") ?? ("chromatogram " + id.ToString(CultureInfo.InvariantCulture));
-            string q1 = "", q3 = "", section = "";
-            bool tic = false;
-            double[] times = null, intensities = null;
+            var element = new Element { Id = reader.GetAttribute("id") };
+            string section = "";
             ArrayInfo array = null;
             bool advanced = false;
             while (advanced || reader.Read())
@@ -59,8 +84,9 @@ namespace ComponentAnalysisEditor
                 advanced = false;
                 if (reader.NodeType == XmlNodeType.EndElement && reader.LocalName == "binaryDataArray" && array != null)
                 {
-                    if (array.IsTime) times = array.Values;
-                    else if (array.IsIntensity) intensities = array.Values;
+                    if (array.IsTime) element.Times = array.Values;
+                    else if (array.IsMz) element.Masses = array.Values;
+                    else if (array.IsIntensity) element.Intensities = array.Values;
                     array = null;
                 }
                 if (reader.NodeType != XmlNodeType.Element) continue;
@@ -68,7 +94,7 @@ namespace ComponentAnalysisEditor
                 {
                     case "precursor":
                     case "product":
-                        section = reader.LocalName;
+                        section = reader.LocalName + " ";
                         break;
                     case "binaryDataArray":
                         array = new ArrayInfo();
@@ -79,30 +105,69 @@ namespace ComponentAnalysisEditor
                         advanced = true;
                         break;
                     case "cvParam":
-                        string accession = reader.GetAttribute("accession") ?? "";
-                        if (array != null) array.Apply(accession, reader.GetAttribute("unitAccession") ?? "");
-                        else if (accession == "MS:1000235") tic = true;
-                        else if (accession == "MS:1000827" && section == "precursor") q1 = reader.GetAttribute("value") ?? "";
-                        else if (accession == "MS:1000827" && section == "product") q3 = reader.GetAttribute("value") ?? "";
+                        string accession = reader.GetAttribute("accession") ?? "", unit = reader.GetAttribute("unitAccession") ?? "";
+                        if (array != null) array.Apply(accession, unit);
+                        else element.Values[section + accession] = reader.GetAttribute("value") ?? "";
+                        if (accession == "MS:1000016") element.TimeFactor = ArrayInfo.Minutes(unit);    // scan start time
                         break;
                 }
             }
-            if (times == null || intensities == null) return null;
-            int count = Math.Min(times.Length, intensities.Length);
+            return element;
+        }
+
+        private static CompoundData Chromatogram(Element element, int id)
+        {
+            if (element.Times == null || element.Intensities == null) return null;
+            int count = Math.Min(element.Times.Length, element.Intensities.Length);
             var points = new SeriesPoint[count];
             for (int i = 0; i < count; i++)
             {
-                points[i].X = times[i];
-                points[i].Y = intensities[i];
+                points[i].X = element.Times[i];
+                points[i].Y = element.Intensities[i];
             }
-            return new CompoundData(new Compound(name, id))
+            string q1, q3;
+            element.Values.TryGetValue("precursor MS:1000827", out q1);
+            element.Values.TryGetValue("product MS:1000827", out q3);
+            return new CompoundData(new Compound(element.Id ?? ("chromatogram " + id.ToString(CultureInfo.InvariantCulture)), id))
             {
                 SeriesPoints = points,
-                Comment = tic ? "TIC" : "",
-                Q1 = q1,
+                Comment = element.Values.ContainsKey("MS:1000235") ? "TIC" : "",
+                Q1 = q1 ?? "",
                 Q2 = "",
-                Q3 = q3
+                Q3 = q3 ?? ""
             };
+        }
+
+        // Scan start time in minutes, MS level, polarity, precursor m/z (selected ion, else isolation window target) and the arrays.
+        private static NetCDFDataReader.XicScan Scan(Element element)
+        {
+            double precursor = element.Number("precursor MS:1000744");
+            double[] masses = element.Masses ?? new double[0], intensities = element.Intensities ?? new double[0];
+            return new NetCDFDataReader.XicScan
+            {
+                Time = element.Number("MS:1000016") * element.TimeFactor,
+                Level = element.Number("MS:1000511"),
+                Polarity = element.Values.ContainsKey("MS:1000130") ? "+" : element.Values.ContainsKey("MS:1000129") ? "-" : "",
+                Precursor = double.IsNaN(precursor) ? element.Number("precursor MS:1000827") : precursor,
+                Masses = masses,
+                Intensities = intensities,
+                Count = masses.Length
+            };
+        }
+
+        // One XIC per target from the spectra of its MS level (MS2: precursor within the target's window around Mz) and polarity.
+        private static void AddXics(List<XicSheetUtility.XicTarget> targets, List<NetCDFDataReader.XicScan> scans, List<CompoundData> data)
+        {
+            if (scans.Count == 0) return;
+            foreach (XicSheetUtility.XicTarget target in targets)
+            {
+                double tolerance = target.ToleranceDa > 0 ? target.ToleranceDa : target.Mz * target.Ppm / 1000000.0;
+                List<NetCDFDataReader.XicScan> selected = scans.FindAll(s => s.Level == (target.HasProductMz ? 2 : 1) && (target.Polarity.Length == 0 || s.Polarity == target.Polarity)
+                    && (!target.HasProductMz || !(target.Mz > 0) || double.IsNaN(s.Precursor) || Math.Abs(s.Precursor - target.Mz) <= tolerance));
+                string kind = "mzML" + (target.HasProductMz ? " MS2" : "") + " XIC" + (target.Polarity.Length == 0 ? "" : " " + target.Polarity);
+                CompoundData xic = NetCDFDataReader.Xic(target, kind, kind, data.Count, selected, scans[0].Time, scans[scans.Count - 1].Time);
+                if (xic != null) data.Add(xic);
+            }
         }
 
         private static double[] Decode(string text, ArrayInfo array)
@@ -133,8 +198,8 @@ namespace ComponentAnalysisEditor
 
         private sealed class ArrayInfo
         {
-            internal bool Is32Bit, IsInteger, Zlib, IsTime, IsIntensity;
-            internal double TimeFactor = 1.0;
+            internal bool Is32Bit, IsInteger, Zlib, IsTime, IsMz, IsIntensity;
+            internal double TimeFactor = 1.0;   // minutes per unit of the scan start time
             internal double[] Values;
 
             internal void Apply(string accession, string unit)
@@ -146,14 +211,21 @@ namespace ComponentAnalysisEditor
                     case "MS:1000519": Is32Bit = true; IsInteger = true; break;     // 32-bit integer
                     case "MS:1000522": IsInteger = true; break;                     // 64-bit integer
                     case "MS:1000574": Zlib = true; break;                          // zlib compression
+                    case "MS:1000514": IsMz = true; break;                          // m/z array
                     case "MS:1000515": IsIntensity = true; break;                   // intensity array
                     case "MS:1000595":                                              // time array: seconds, minutes or hours
                         IsTime = true;
-                        TimeFactor = unit == "UO:0000010" ? 1.0 / 60.0 : unit == "UO:0000032" ? 60.0 : 1.0;
+                        TimeFactor = Minutes(unit);
                         break;
                     case "MS:1002312": case "MS:1002313": case "MS:1002314": case "MS:1002746": case "MS:1002747": case "MS:1002748":
                         throw new NotSupportedException("Numpress-compressed mzML arrays are not supported.");
                 }
+            }
+
+            // Minutes per unit: seconds, minutes or hours
+            internal static double Minutes(string unit)
+            {
+                return unit == "UO:0000010" ? 1.0 / 60.0 : unit == "UO:0000032" ? 60.0 : 1.0;
             }
         }
     }

@@ -50,42 +50,61 @@ namespace ComponentAnalysisEditor
             if (string.IsNullOrWhiteSpace(sheet) || !File.Exists(sheet) || tic.Length == 0) return;
             double[] scanIndex = file.Read("scan_index"), pointCount = file.Read("point_count");
             double[] masses = file.Read("mass_values"), intensities = file.Read("intensity_values");
-            bool basePeak = AppConfig.GetXicBasePeakEnabled();
+            var scans = new List<XicScan>();
+            for (int scan = 0; scan < tic.Length && scan < scanIndex.Length && scan < pointCount.Length; scan++)
+                scans.Add(new XicScan { Time = tic[scan].X, Masses = masses, Intensities = intensities, Offset = (int)scanIndex[scan], Count = (int)pointCount[scan] });
             foreach (XicSheetUtility.XicTarget target in XicSheetUtility.ReadXicTargets())
             {
-                double halfWidth = target.ToleranceDa > 0 ? target.ToleranceDa : target.ExtractionMz * target.Ppm / 1000000.0;
-                var points = new List<SeriesPoint>();
-                bool found = false;
-                for (int scan = 0; scan < tic.Length && scan < scanIndex.Length && scan < pointCount.Length; scan++)
-                {
-                    double time = tic[scan].X;
-                    if (time < target.Start || time > target.End) continue;
-                    double value = 0;
-                    int end = (int)Math.Min(masses.Length, Math.Min(intensities.Length, scanIndex[scan] + pointCount[scan]));
-                    for (int i = (int)scanIndex[scan]; i < end; i++)
-                    {
-                        if (Math.Abs(masses[i] - target.ExtractionMz) > halfWidth) continue;
-                        value = basePeak ? Math.Max(value, intensities[i]) : value + intensities[i];
-                        found = true;
-                    }
-                    points.Add(new SeriesPoint { X = time, Y = value });
-                }
-                if (!found) points.Clear();
-                bool filled = XicMissingMz2Data.FillIfMissing(target.HasProductMz, points, tic[0].X, tic[tic.Length - 1].X, target.Start, target.End);
-                if (points.Count == 0) continue;
-                string mass = target.ExtractionMz.ToString("G", CultureInfo.InvariantCulture);
-                string comment = "NetCDF XIC m/z=" + mass + (target.ToleranceDa > 0 ? " Da=" + target.ToleranceDa.ToString("G", CultureInfo.InvariantCulture) : " ppm=" + target.Ppm.ToString("G", CultureInfo.InvariantCulture));
-                data.Add(new CompoundData(new Compound(target.Name + "##" + comment, data.Count))
-                {
-                    SeriesPoints = points.ToArray(),
-                    Name = target.Name,
-                    Comment = target.Name,
-                    Comment2 = XicMissingMz2Data.MarkComment("", filled),
-                    Q1 = target.Mz > 0 ? target.Mz.ToString("G", CultureInfo.InvariantCulture) : "",
-                    Q2 = "",
-                    Q3 = target.HasProductMz ? mass : ""
-                });
+                CompoundData xic = Xic(target, "NetCDF XIC", target.Name, data.Count, scans, tic[0].X, tic[tic.Length - 1].X);
+                if (xic != null) data.Add(xic);
             }
+        }
+
+        // One Scan-XIC target's trace (also mzML's): per scan within Start/End the summed (base peak when configured) intensity
+        // within the ppm or Da window around ExtractionMz; a missing MS2 target zero-filled as configured; null when empty.
+        internal static CompoundData Xic(XicSheetUtility.XicTarget target, string kind, string comment, int index, List<XicScan> scans, double acquisitionStart, double acquisitionEnd)
+        {
+            double halfWidth = target.ToleranceDa > 0 ? target.ToleranceDa : target.ExtractionMz * target.Ppm / 1000000.0;
+            bool basePeak = AppConfig.GetXicBasePeakEnabled();
+            var points = new List<SeriesPoint>();
+            bool found = false;
+            foreach (XicScan scan in scans)
+            {
+                if (scan.Time < target.Start || scan.Time > target.End) continue;
+                double value = 0;
+                int end = Math.Min(scan.Masses.Length, Math.Min(scan.Intensities.Length, scan.Offset + scan.Count));
+                for (int i = scan.Offset; i < end; i++)
+                {
+                    if (Math.Abs(scan.Masses[i] - target.ExtractionMz) > halfWidth) continue;
+                    value = basePeak ? Math.Max(value, scan.Intensities[i]) : value + scan.Intensities[i];
+                    found = true;
+                }
+                points.Add(new SeriesPoint { X = scan.Time, Y = value });
+            }
+            if (!found) points.Clear();
+            bool filled = XicMissingMz2Data.FillIfMissing(target.HasProductMz, points, acquisitionStart, acquisitionEnd, target.Start, target.End);
+            if (points.Count == 0) return null;
+            string mass = target.ExtractionMz.ToString("G", CultureInfo.InvariantCulture);
+            string name = kind + " m/z=" + mass + (target.ToleranceDa > 0 ? " Da=" + target.ToleranceDa.ToString("G", CultureInfo.InvariantCulture) : " ppm=" + target.Ppm.ToString("G", CultureInfo.InvariantCulture));
+            return new CompoundData(new Compound(target.Name + "##" + name, index) { Mass_type = target.Polarity })
+            {
+                SeriesPoints = points.ToArray(),
+                Name = target.Name,
+                Comment = comment,
+                Comment2 = XicMissingMz2Data.MarkComment("", filled),
+                Q1 = target.Mz > 0 ? target.Mz.ToString("G", CultureInfo.InvariantCulture) : "",
+                Q2 = "",
+                Q3 = target.HasProductMz ? mass : ""
+            };
+        }
+
+        // One scan's points: Masses/Intensities[Offset .. Offset+Count); MS level, polarity and precursor m/z where the file gives them (mzML).
+        internal sealed class XicScan
+        {
+            internal double Time, Level, Precursor;
+            internal string Polarity;
+            internal double[] Masses, Intensities;
+            internal int Offset, Count;
         }
 
         // The netCDF-3 header (magic "CDF" 1 or 2, numrecs, dimensions, global attributes, variables) and big-endian 1-D data.

@@ -29,7 +29,7 @@ namespace ComponentAnalysisEditor
             {
                 return null;
             }
-            return new CompoundData(new Compound(target.Name + "##" + source + " XIC m/z=" + Format(target.ExtractionMz) + " " + target.Polarity, index))
+            return new CompoundData(new Compound(target.Name + "##" + source + " XIC m/z=" + Format(target.ExtractionMz) + " " + target.Polarity, index) { Mass_type = target.Polarity })
             {
                 SeriesPoints = points.ToArray(), Name = target.Name, Comment = target.Name, Comment2 = XicMissingMz2Data.MarkComment("", filled),
                 Q1 = Format(target.Mz), Q2 = "", Q3 = target.HasProductMz ? Format(target.Mz2) : ""

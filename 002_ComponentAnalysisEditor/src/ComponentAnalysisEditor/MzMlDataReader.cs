@@ -199,7 +199,7 @@ namespace ComponentAnalysisEditor
         private sealed class ArrayInfo
         {
             internal bool Is32Bit, IsInteger, Zlib, IsTime, IsMz, IsIntensity;
-            internal double TimeFactor = 1.0;   // minutes per unit of the scan start time
+            internal double TimeFactor = 1.0;
             internal double[] Values;
 
             internal void Apply(string accession, string unit)

@@ -80,7 +80,7 @@ namespace ComponentAnalysisEditor
                             bool filled = XicMissingMz2Data.FillIfMissing(target.HasProductMz, points, start, end, target.Start, target.End);
                             if (points.Count == 0) continue;
                             string name = target.Name + "##Waters FUNC" + (function + 1) + " XIC m/z=" + Format(target.ExtractionMz) + " " + polarity;
-                            data.Add(new CompoundData(new Compound(name, data.Count))
+                            data.Add(new CompoundData(new Compound(name, data.Count) { Mass_type = polarity })
                             {
                                 SeriesPoints = points.ToArray(), Name = target.Name, Comment = target.Name, Comment2 = XicMissingMz2Data.MarkComment("", filled),
                                 Q1 = Format(target.Mz), Q2 = "", Q3 = target.HasProductMz ? Format(target.Mz2) : ""

@@ -3,7 +3,8 @@
 // chromatogram, resampled to --target-len and normalised as AI Pick feeds it (robust P10/P99), at each point and its
 // neighbours to the teacher's peak mask ("ranges"), fitted by Adam over --epochs at --lr (StepLR with --use-steplr),
 // holding out --validation-ratio of the records. It writes unet1d_<compound>.onnx (Conv + Sigmoid, input and output
-// [1,1,target_len], the metadata AI Pick and the AI Inspector read) and speaks the trainer's protocol (--help, the
+// [1,1,target_len], the metadata AI Pick and the AI Inspector read, with postprocess_version 2 as current models carry
+// it, so AI Pick uses the current selection and not the legacy one) and speaks the trainer's protocol (--help, the
 // training arguments, PAUSE/RESUME/CANCEL on stdin between epochs, MCAT_TRAIN_EVENT/MCAT_TRAIN_SUMMARY on stdout,
 // exit 130 when cancelled). Batch, augmentation, loss-rejection and resume options are accepted and not used.
 using System;
@@ -99,7 +100,7 @@ namespace MCAT.TorchSharp.Trainer
                 Dictionary<string, string> metadata = new Dictionary<string, string>
                 {
                     { "compound_name", compound.Key }, { "version", "mcat_standin_logistic_v1" }, { "output_kind", "probabilities" },
-                    { "input_normalization", "robust_p10_p99_v1" }, { "target_len", Text(length) }, { "final_loss", Text(loss) },
+                    { "input_normalization", "robust_p10_p99_v1" }, { "postprocess_version", "2" }, { "target_len", Text(length) }, { "final_loss", Text(loss) },
                     { "train_records", Text(training.Count) }, { "positive_records", Text(positives.Count) },
                     { "negative_records", Text(training.Count - positives.Count) }, { "validation_records", Text(held.Count) },
                     { "peak_count", Text(positives.GroupBy(t => t.Peaks.Length).OrderByDescending(g => g.Count()).First().Key) },

@@ -1,4 +1,4 @@
-// Stand-in for Arction LightningChart annotations: hold the text, placement and styles the code sets.
+// Stand-in for Arction LightningChart annotations: hold the text, placement, styles and axes the code sets; the chart draws them.
 using Arction.Wpf.Charting.Axes;
 using Arction.Wpf.Charting.Views.ViewXY;
 
@@ -47,7 +47,12 @@ namespace Arction.Wpf.Charting.Annotations
     {
         public AnnotationXY(ViewXY owner, AxisX axisX, AxisY axisY)
         {
+            AxisX = axisX;
+            AxisY = axisY;
         }
+
+        internal AxisX AxisX { get; }
+        internal AxisY AxisY { get; }
 
         public string Text { get; set; } = "";
         public AnnotationStyle Style { get; set; }

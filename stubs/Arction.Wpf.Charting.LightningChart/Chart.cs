@@ -1,11 +1,15 @@
 // Stand-in for Arction LightningChart: a plain WPF Control holding the chart object model the code sets; draws the
-// background, a frame, visible bands, polygons and lines through the axes' ranges, and copies that drawing as a bitmap.
+// background, a frame, visible bands with their edges, polygons, lines (a non-finite point is a gap), point markers and
+// annotations through the axes' ranges; fits the Y axes on EndUpdate where auto Y fit is on; copies that drawing as a bitmap.
 using System;
+using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
+using Arction.Wpf.Charting.Annotations;
 using Arction.Wpf.Charting.Titles;
 using Arction.Wpf.Charting.Views.ViewXY;
 
@@ -34,6 +38,10 @@ namespace Arction.Wpf.Charting
 
         public void EndUpdate()
         {
+            if (ViewXY.ZoomPanOptions.AutoYFit.Enabled)
+            {
+                ViewXY.FitY(true);
+            }
             InvalidateVisual();
         }
 
@@ -76,18 +84,38 @@ namespace Arction.Wpf.Charting
             foreach (var band in ViewXY.Bands.Where(b => b.Visible))
             {
                 var axis = ViewXY.XAxes[band.AssignXAxisIndex];
-                dc.DrawRectangle(new SolidColorBrush(band.Fill.Color), null,
-                    new Rect(new Point(axis.ValueToCoord(band.ValueBegin), 0), new Point(axis.ValueToCoord(band.ValueEnd), area.Height)));
+                double begin = axis.ValueToCoord(band.ValueBegin), end = axis.ValueToCoord(band.ValueEnd);
+                var edge = new Pen(new SolidColorBrush(band.BorderColor.A == 0 ? Colors.Gray : band.BorderColor), 1);
+                dc.DrawRectangle(new SolidColorBrush(band.Fill.Color), null, new Rect(new Point(begin, 0), new Point(end, area.Height)));
+                dc.DrawLine(edge, new Point(begin, 0), new Point(begin, area.Height));
+                dc.DrawLine(edge, new Point(end, 0), new Point(end, area.Height));
             }
             foreach (var polygon in ViewXY.PolygonSeries.Where(s => s.Visible && s.Points != null && s.Points.Length > 0))
             {
                 dc.DrawGeometry(new SolidColorBrush(polygon.Fill.Color), null,
                     Path(polygon.Points.Select(p => Coord(polygon, p.X, p.Y)).ToArray(), true));
             }
-            foreach (var line in ViewXY.PointLineSeries.Where(s => s.Visible && s.LineVisible && s.Points != null && s.Points.Length > 0))
+            foreach (var series in ViewXY.PointLineSeries.Where(s => s.Visible && s.Points != null && s.Points.Length > 0))
             {
-                dc.DrawGeometry(null, new Pen(new SolidColorBrush(line.LineStyle.Color), line.LineStyle.Width),
-                    Path(line.Points.Select(p => Coord(line, p.X, p.Y)).ToArray(), false));
+                Point[] points = series.Points.Select(p => Coord(series, p.X, p.Y)).ToArray();
+                if (series.LineVisible)
+                {
+                    dc.DrawGeometry(null, new Pen(new SolidColorBrush(series.LineStyle.Color), series.LineStyle.Width), Path(points, false));
+                }
+                if (series.PointsVisible)
+                {
+                    PointShapeStyle style = series.PointStyle;
+                    var fill = new SolidColorBrush(style.Color1);
+                    var border = style.BorderWidth > 0 ? new Pen(new SolidColorBrush(style.BorderColor), style.BorderWidth) : null;
+                    foreach (Point point in points.Where(Finite))
+                    {
+                        dc.DrawEllipse(fill, border, point, style.Width / 2, style.Height / 2);
+                    }
+                }
+            }
+            foreach (var annotation in ViewXY.Annotations.Where(a => a.Visible && !string.IsNullOrEmpty(a.Text)))
+            {
+                DrawAnnotation(dc, annotation);
             }
             dc.DrawRectangle(null, new Pen(Brushes.Gray, 1), new Rect(0.5, 0.5, Math.Max(0, area.Width - 1), Math.Max(0, area.Height - 1)));
             dc.Pop();
@@ -98,13 +126,54 @@ namespace Arction.Wpf.Charting
             return new Point(series.AxisX.ValueToCoord(x), series.AxisY.ValueToCoord(y));
         }
 
+        // The text at its axis location, moved by the relative offset (pixels) and placed by its anchor (0..1 of its box).
+        void DrawAnnotation(DrawingContext dc, AnnotationXY annotation)
+        {
+            var location = new Point(annotation.AxisX.ValueToCoord(annotation.LocationAxisValues.X) + annotation.LocationRelativeOffset.X,
+                annotation.AxisY.ValueToCoord(annotation.LocationAxisValues.Y) + annotation.LocationRelativeOffset.Y);
+            if (!Finite(location))
+            {
+                return;
+            }
+            var text = new FormattedText(annotation.Text, CultureInfo.CurrentCulture, FlowDirection.LeftToRight,
+                new Typeface(annotation.TextStyle.Font.Family), annotation.TextStyle.Font.Size,
+                new SolidColorBrush(annotation.TextStyle.Color), VisualTreeHelper.GetDpi(this).PixelsPerDip);
+            double padding = annotation.Style == AnnotationStyle.TextOnly ? 0 : 3;
+            var box = new Rect(0, 0, text.Width + 2 * padding, text.Height + 2 * padding);
+            box.Offset(location.X - annotation.Anchor.X * box.Width, location.Y - annotation.Anchor.Y * box.Height);
+            if (annotation.Style != AnnotationStyle.TextOnly)
+            {
+                dc.DrawRectangle(new SolidColorBrush(annotation.Fill.Color), annotation.BorderVisible ? new Pen(Brushes.Gray, 1) : null, box);
+            }
+            dc.DrawText(text, new Point(box.X + padding, box.Y + padding));
+        }
+
+        static bool Finite(Point point)
+        {
+            return !double.IsNaN(point.X) && !double.IsInfinity(point.X) && !double.IsNaN(point.Y) && !double.IsInfinity(point.Y);
+        }
+
+        // A non-finite point is a gap, as LightningChart draws it: it ends the figure and the next point starts another.
         static StreamGeometry Path(Point[] points, bool filled)
         {
             var geometry = new StreamGeometry();
             using (StreamGeometryContext context = geometry.Open())
             {
-                context.BeginFigure(points[0], filled, filled);
-                context.PolyLineTo(points.Skip(1).ToList(), true, false);
+                var figure = new List<Point>();
+                foreach (Point point in points.Concat(new[] { new Point(double.NaN, double.NaN) }))
+                {
+                    if (Finite(point))
+                    {
+                        figure.Add(point);
+                        continue;
+                    }
+                    if (figure.Count > 1)
+                    {
+                        context.BeginFigure(figure[0], filled, filled);
+                        context.PolyLineTo(figure.Skip(1).ToList(), true, false);
+                    }
+                    figure.Clear();
+                }
             }
             geometry.Freeze();
             return geometry;

@@ -1,4 +1,5 @@
-// Stand-in for Arction LightningChart's XY view: real lists of axes, series, bands, cursors and legend boxes; ZoomToFit fits the axes to the series data.
+// Stand-in for Arction LightningChart's XY view: real lists of axes, series, bands, cursors and legend boxes; ZoomToFit fits the axes to the series data;
+// FitY also serves auto Y fit (on the chart's EndUpdate).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -42,11 +43,25 @@ namespace Arction.Wpf.Charting.Views.ViewXY
                 Fit(axis, lines.Where(s => s.AxisX == axis).SelectMany(s => s.Points.Select(p => p.X))
                     .Concat(polygons.Where(s => s.AxisX == axis).SelectMany(s => s.Points.Select(p => p.X))));
             }
-            foreach (var axis in YAxes)
+            FitY(false);
+        }
+
+        // Fits each Y axis to the points of its visible series; for auto Y fit only the axes that allow it, and only the
+        // points within their X axis's range.
+        internal void FitY(bool autoFit)
+        {
+            foreach (var axis in YAxes.Where(a => !autoFit || a.AllowAutoYFit))
             {
-                Fit(axis, lines.Where(s => s.AxisY == axis).SelectMany(s => s.Points.Select(p => p.Y))
-                    .Concat(polygons.Where(s => s.AxisY == axis).SelectMany(s => s.Points.Select(p => p.Y))));
+                Fit(axis, PointLineSeries.Where(s => s.Visible && s.Points != null && s.AxisY == axis)
+                    .SelectMany(s => s.Points.Where(p => !autoFit || InRange(s.AxisX, p.X)).Select(p => p.Y))
+                    .Concat(PolygonSeries.Where(s => s.Visible && s.Points != null && s.AxisY == axis)
+                        .SelectMany(s => s.Points.Where(p => !autoFit || InRange(s.AxisX, p.X)).Select(p => p.Y))));
             }
+        }
+
+        static bool InRange(AxisX axis, double x)
+        {
+            return x >= Math.Min(axis.Minimum, axis.Maximum) && x <= Math.Max(axis.Minimum, axis.Maximum);
         }
 
         static void Fit(AxisBase axis, IEnumerable<double> values)

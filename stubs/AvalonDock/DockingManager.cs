@@ -1,6 +1,7 @@
 // Stand-in for AvalonDock's DockingManager, pane controls and themes: shows the layout as Grids split by orientation
-// with GridSplitters, each pane as a LayoutAnchorablePaneControl with a tab per anchorable, floating anchorables in
-// owned windows; no auto-hide side bars, no drag-docking. Theme is only stored.
+// with GridSplitters, each pane as a LayoutAnchorablePaneControl with a tab per anchorable (the dock context menu on
+// the tab's header only), floating anchorables in owned windows; no auto-hide side bars, no drag-docking. Theme is
+// only stored.
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -259,14 +260,7 @@ namespace AvalonDock
             }
             foreach (LayoutAnchorable anchorable in anchorables)
             {
-                var tab = new TabItem { ContextMenu = AnchorableContextMenu };
-                tab.ContextMenuOpening += (sender, args) =>
-                {
-                    if (tab.ContextMenu != null)
-                    {
-                        tab.ContextMenu.DataContext = new AnchorableCommands(this, anchorable);
-                    }
-                };
+                var tab = new TabItem();
                 hosts[anchorable] = tab;
                 Present(anchorable, tab);
                 tabs.Items.Add(tab);
@@ -342,9 +336,22 @@ namespace AvalonDock
             if (host is TabItem tab)
             {
                 // The tab also stands for the pane's title bar, so the title template (with its buttons) comes first.
-                tab.HeaderTemplate = AnchorableTitleTemplate ?? AnchorableHeaderTemplate;
-                tab.Header = null;
-                tab.Header = tab.HeaderTemplate != null ? (object)anchorable : anchorable.Title;
+                // The dock menu sits on the header only: WPF routes a right-click in the tab's content to the TabItem.
+                DataTemplate template = AnchorableTitleTemplate ?? AnchorableHeaderTemplate;
+                var header = new Border
+                {
+                    Background = Brushes.Transparent,
+                    ContextMenu = AnchorableContextMenu,
+                    Child = new ContentPresenter { Content = template != null ? (object)anchorable : anchorable.Title, ContentTemplate = template }
+                };
+                header.ContextMenuOpening += (sender, args) =>
+                {
+                    if (header.ContextMenu != null)
+                    {
+                        header.ContextMenu.DataContext = new AnchorableCommands(this, anchorable);
+                    }
+                };
+                tab.Header = header;
             }
             else
             {

@@ -207,8 +207,7 @@ namespace SpreadsheetGear
                 object value = Value;
                 if (value is double)
                 {
-                    string format = NumberFormat;
-                    return format == "General" ? ((double)value).ToString("G10", Culture) : Ws.Workbook.Formatter.FormatRawCellContents((double)value, N.BuiltinFormats.GetBuiltinFormat(format), format);
+                    return Ws.Workbook.Format((double)value, NumberFormat);
                 }
                 if (value is bool)
                 {

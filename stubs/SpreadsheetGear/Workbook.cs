@@ -176,6 +176,12 @@ namespace SpreadsheetGear
             return Engine;
         }
 
+        // A number as a cell with the given number format shows it.
+        internal string Format(double value, string format)
+        {
+            return format == "General" ? value.ToString("G10", WorkbookSet.Culture) : Formatter.FormatRawCellContents(value, N.BuiltinFormats.GetBuiltinFormat(format), format);
+        }
+
         internal void OnSelectionChanged(IWorksheet sheet)
         {
             SelectionChanged?.Invoke(sheet);
@@ -222,6 +228,17 @@ namespace SpreadsheetGear
             }
             (Book as XSSFWorkbook)?.SetForceFormulaRecalculation(true);
             N.IWorkbook book = Book;
+            if (format == FileFormat.OpenXMLWorkbook && Book is XSSFWorkbook && Worksheets.Any(s => s.Shapes.Count > 0))
+            {
+                // The charts go into a copy of the book, so that saving again does not add them twice.
+                MemoryStream copy = new MemoryStream();
+                Book.Write(copy, true);
+                book = new XSSFWorkbook(new MemoryStream(copy.ToArray()));
+                foreach (IWorksheet sheet in Worksheets)
+                {
+                    sheet.Shapes.Save(sheet, (XSSFWorkbook)book);
+                }
+            }
             if (format == FileFormat.Excel8 && !(Book is HSSFWorkbook))
             {
                 book = new HSSFWorkbook();
@@ -400,6 +417,13 @@ namespace SpreadsheetGear
         {
             int target = ((IWorksheet)sheet).Index;
             Workbook.Book.SetSheetOrder(Name, Index < target ? target - 1 : target);
+        }
+
+        // Column widths are kept in characters, row heights in points; hidden lines take no room (pixels at 96 dpi).
+        internal double Pixels(int index, bool column)
+        {
+            IRange line = column ? Cells[0, index].EntireColumn : Cells[index, 0];
+            return line.Hidden ? 0 : column ? Math.Round(line.ColumnWidth * 7 + 5) : Math.Round(line.RowHeight * 96 / 72);
         }
 
         internal void StoreColumns()

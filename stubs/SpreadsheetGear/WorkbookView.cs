@@ -2,7 +2,8 @@
 // cells in view (column letters, row numbers, each cell's text and fill colour) within scroll bars, the visible sheets as
 // tabs below, lets the user select cells with the mouse and edit the active cell in a text box over it (typing, F2 or a
 // double-click; Enter, Tab or leaving the cell commits the typed text as the cell's Formula, Esc discards). It raises
-// RangeSelectionChanged on selection changes, RangeChanged after commands and edits, Calculate after calculation.
+// RangeSelectionChanged on selection changes, RangeChanged after commands and edits, Calculate after calculation. The
+// charts of the sheet are drawn over the cells (see DrawChart), their values read from the workbook's ranges on each draw.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -14,6 +15,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
 using NPOI.SS.Formula;
+using SpreadsheetGear.Charts;
 using CommandManager = SpreadsheetGear.Commands.CommandManager;
 
 namespace SpreadsheetGear.Windows.Controls
@@ -69,6 +71,8 @@ namespace SpreadsheetGear.Windows.Controls
         private const double HeaderWidth = 46, HeaderHeight = 20;
         private static readonly Brush SelectionFill = Freeze(new SolidColorBrush(System.Windows.Media.Color.FromArgb(48, 0, 120, 215)));
         private static readonly Pen GridPen = Freeze(new Pen(Brushes.Gainsboro, 1)), SelectionPen = Freeze(new Pen(Brushes.SteelBlue, 1)), ActivePen = Freeze(new Pen(Brushes.SteelBlue, 2));
+        private static readonly Pen ChartPen = Freeze(new Pen(Brushes.Gray, 1)), SlicePen = Freeze(new Pen(Brushes.White, 1));
+        private static readonly Brush[] Palette = new[] { "#4472C4", "#ED7D31", "#A5A5A5", "#FFC000", "#5B9BD5", "#70AD47", "#264478", "#9E480E", "#636363", "#997300" }.Select(c => Freeze((Brush)new BrushConverter().ConvertFromString(c))).ToArray();
         private readonly Stack<IWorkbookSet> locks = new Stack<IWorkbookSet>();
         private readonly Grid root = new Grid();
         private readonly CellArea cells;
@@ -341,8 +345,8 @@ namespace SpreadsheetGear.Windows.Controls
             IWorksheet sheet = editCell.Worksheet;
             Canvas.SetLeft(editor, Start(sheet, editCell.Column, true));
             Canvas.SetTop(editor, Start(sheet, editCell.Row, false));
-            editor.Width = Math.Max(40, Pixels(sheet, editCell.Column, true));
-            editor.Height = Math.Max(18, Pixels(sheet, editCell.Row, false));
+            editor.Width = Math.Max(40, sheet.Pixels(editCell.Column, true));
+            editor.Height = Math.Max(18, sheet.Pixels(editCell.Row, false));
         }
 
         // A click on a cell selects it (a drag extends the selection), on a row number or column letter the whole line;
@@ -494,6 +498,15 @@ namespace SpreadsheetGear.Windows.Controls
             {
                 dc.DrawRectangle(null, ActivePen, activeCell.Value);
             }
+            for (int i = 0; i < sheet.Shapes.Count; i++)
+            {
+                Shapes.IShape shape = sheet.Shapes[i];
+                Rect box = new Rect(HeaderWidth + Start(sheet, 0, true) + shape.Left * 96 / 72, HeaderHeight + Start(sheet, 0, false) + shape.Top * 96 / 72, shape.Width * 96 / 72, shape.Height * 96 / 72);
+                dc.DrawRectangle(Brushes.White, ChartPen, box);
+                dc.PushClip(new RectangleGeometry(box));
+                DrawChart(dc, shape.Chart, box, typeface, dip);
+                dc.Pop();
+            }
             dc.DrawRectangle(Brushes.WhiteSmoke, GridPen, new Rect(0, 0, size.Width, HeaderHeight));
             dc.DrawRectangle(Brushes.WhiteSmoke, GridPen, new Rect(0, 0, HeaderWidth, size.Height));
             foreach (Tuple<int, double, double> column in columns)
@@ -508,6 +521,170 @@ namespace SpreadsheetGear.Windows.Controls
                 dc.DrawRectangle(null, GridPen, rect);
                 DrawText(dc, (row.Item1 + 1).ToString(CultureInfo.InvariantCulture), rect, TextAlignment.Center, typeface, dip);
             }
+        }
+
+        // A chart in its box (points from the sheet's top-left, moved with the scroll position): the title, the series'
+        // values read from their ranges now, as the type says (Line: a line per series over the categories;
+        // ColumnClustered: columns side by side; ColumnStacked100: each category's values stacked to 100 %; Pie: the
+        // first series' slices by share), blanks left out, a value axis from MinimumScale/MaximumScale where set, the
+        // axis titles, the data labels, and the series names (a pie's slice names) as a legend along the bottom.
+        private void DrawChart(DrawingContext dc, IChart chart, Rect box, Typeface typeface, double dip)
+        {
+            double line = FontSize + 6, left = box.Left + 8, top = box.Top + 6, right = box.Right - 8, bottom = box.Bottom - 6 - line;
+            if (chart.HasTitle)
+            {
+                DrawText(dc, chart.ChartTitle.Text ?? "", new Rect(box.Left, top, box.Width, line), TextAlignment.Center, new Typeface(FontFamily, FontStyle, FontWeights.Bold, FontStretch), dip);
+                top += line;
+            }
+            List<ISeries> series = chart.SeriesCollection;
+            if (series.Count == 0)
+            {
+                return;
+            }
+            IWorkbook book = chart.SourceData.Worksheet.Workbook;
+            List<double?[]> values = series.Select(s => chart.Range(s.Values).Select(c => c.Value as double?).ToArray()).ToList();
+            string[] categories = chart.Range(series[0].XValues).Select(c => c.Text).ToArray();
+            bool pie = chart.ChartType == ChartType.Pie, stacked = chart.ChartType == ChartType.ColumnStacked100;
+            string[] names = pie ? categories : series.Select(s => s.Name).ToArray();
+            for (int i = 0; i < names.Length; i++)
+            {
+                double width = (right - left) / names.Length, x = left + i * width;
+                dc.DrawRectangle(Palette[i % Palette.Length], null, new Rect(x + 2, bottom + (line - 8) / 2, 8, 8));
+                DrawText(dc, names[i], new Rect(x + 10, bottom, Math.Max(0, width - 10), line), TextAlignment.Left, typeface, dip);
+            }
+            if (pie)
+            {
+                Point centre = new Point((left + right) / 2, (top + bottom) / 2);
+                double radius = Math.Max(0, Math.Min(right - left, bottom - top) / 2), total = values[0].Sum(v => v > 0 ? v.Value : 0), angle = -Math.PI / 2;
+                for (int i = 0; i < values[0].Length && total > 0; i++)
+                {
+                    double sweep = values[0][i] > 0 ? values[0][i].Value / total * 2 * Math.PI : 0;
+                    if (sweep >= 2 * Math.PI - 1e-9)
+                    {
+                        dc.DrawEllipse(Palette[i % Palette.Length], SlicePen, centre, radius, radius);
+                    }
+                    else if (sweep > 0)
+                    {
+                        StreamGeometry slice = new StreamGeometry();
+                        using (StreamGeometryContext g = slice.Open())
+                        {
+                            g.BeginFigure(centre, true, true);
+                            g.LineTo(new Point(centre.X + radius * Math.Cos(angle), centre.Y + radius * Math.Sin(angle)), true, false);
+                            g.ArcTo(new Point(centre.X + radius * Math.Cos(angle + sweep), centre.Y + radius * Math.Sin(angle + sweep)), new Size(radius, radius), 0, sweep > Math.PI, SweepDirection.Clockwise, true, false);
+                        }
+                        dc.DrawGeometry(Palette[i % Palette.Length], SlicePen, Freeze(slice));
+                    }
+                    if (sweep > 0 && series[0].HasDataLabels)
+                    {
+                        Point at = new Point(centre.X + radius * 0.65 * Math.Cos(angle + sweep / 2), centre.Y + radius * 0.65 * Math.Sin(angle + sweep / 2));
+                        DrawText(dc, Label(book, series[0].DataLabels, values[0][i].Value, values[0][i].Value / total), new Rect(at.X - 40, at.Y - line / 2, 80, line), TextAlignment.Center, typeface, dip);
+                    }
+                    angle += sweep;
+                }
+                return;
+            }
+            IAxis axis = chart.Axes[AxisType.Value], categoryAxis = chart.Axes[AxisType.Category];
+            double[] totals = categories.Select((c, i) => values.Sum(v => i < v.Length && v[i] > 0 ? v[i].Value : 0)).ToArray();
+            double[] plotted = stacked ? new[] { 0.0, 1.0 } : values.SelectMany(v => v).Where(v => v.HasValue).Select(v => v.Value).Concat(new[] { 0.0 }).ToArray();
+            double min = axis.Minimum ?? plotted.Min(), max = axis.Maximum ?? plotted.Max(), step = (max > min ? max - min : 1) / 5;
+            if (axis.Minimum == null || axis.Maximum == null)
+            {
+                double magnitude = Math.Pow(10, Math.Floor(Math.Log10(step)));
+                step = new[] { 1, 2, 5, 10 }.Select(f => f * magnitude).First(s => s >= step);
+                min = axis.Minimum ?? Math.Floor(min / step) * step;
+                max = axis.Maximum ?? Math.Max(min + step, Math.Ceiling(max / step) * step);
+            }
+            left += 56 + (axis.HasTitle ? line : 0);
+            bottom -= line + (categoryAxis.HasTitle ? line : 0);
+            if (right <= left || bottom <= top)
+            {
+                return;
+            }
+            Rect plot = new Rect(new Point(left, top), new Point(right, bottom));
+            Func<double, double> y = v => plot.Bottom - (v - min) / (max - min) * plot.Height;
+            for (double tick = min; tick <= max + step / 1000; tick += step)
+            {
+                dc.DrawLine(GridPen, new Point(plot.Left, y(tick)), new Point(plot.Right, y(tick)));
+                DrawText(dc, book.Format(tick, axis.TickLabels.NumberFormat ?? "General"), new Rect(plot.Left - 56, y(tick) - line / 2, 54, line), TextAlignment.Right, typeface, dip);
+            }
+            dc.DrawRectangle(null, ChartPen, plot);
+            double group = plot.Width / Math.Max(1, categories.Length);
+            for (int i = 0; i < categories.Length; i++)
+            {
+                DrawText(dc, categories[i], new Rect(plot.Left + i * group, plot.Bottom, group, line), TextAlignment.Center, typeface, dip);
+            }
+            if (categoryAxis.HasTitle)
+            {
+                DrawText(dc, categoryAxis.AxisTitle.Text ?? "", new Rect(plot.Left, plot.Bottom + line, plot.Width, line), TextAlignment.Center, typeface, dip);
+            }
+            if (axis.HasTitle)
+            {
+                Point middle = new Point(box.Left + 8 + line / 2, (plot.Top + plot.Bottom) / 2);
+                dc.PushTransform(new RotateTransform(-90, middle.X, middle.Y));
+                DrawText(dc, axis.AxisTitle.Text ?? "", new Rect(middle.X - plot.Height / 2, middle.Y - line / 2, plot.Height, line), TextAlignment.Center, typeface, dip);
+                dc.Pop();
+            }
+            dc.PushClip(new RectangleGeometry(plot));
+            double[] stack = new double[categories.Length];
+            for (int j = 0; j < series.Count; j++)
+            {
+                Brush brush = Palette[j % Palette.Length];
+                Pen pen = Freeze(new Pen(brush, 2));
+                Point? previous = null;
+                for (int i = 0; i < categories.Length; i++)
+                {
+                    double? value = i < values[j].Length ? values[j][i] : null;
+                    if (value == null || (stacked && (value <= 0 || totals[i] <= 0)))
+                    {
+                        previous = null;
+                        continue;
+                    }
+                    double share = stacked ? value.Value / totals[i] : value.Value, x = plot.Left + (i + 0.5) * group;
+                    Point label = new Point(x, y(value.Value) - line / 2);
+                    if (chart.ChartType == ChartType.Line)
+                    {
+                        Point point = new Point(x, y(value.Value));
+                        if (previous.HasValue)
+                        {
+                            dc.DrawLine(pen, previous.Value, point);
+                        }
+                        dc.DrawEllipse(brush, null, point, 3, 3);
+                        previous = point;
+                    }
+                    else if (stacked)
+                    {
+                        dc.DrawRectangle(brush, SlicePen, new Rect(new Point(x - group * 0.3, y(stack[i])), new Point(x + group * 0.3, y(stack[i] + share))));
+                        label = new Point(x, y(stack[i] + share / 2));
+                        stack[i] += share;
+                    }
+                    else
+                    {
+                        double width = group * 0.7 / series.Count, start = plot.Left + i * group + group * 0.15 + j * width;
+                        dc.DrawRectangle(brush, null, new Rect(new Point(start, y(value.Value)), new Point(start + width, y(Math.Max(min, Math.Min(max, 0))))));
+                        label = new Point(start + width / 2, y(value.Value) - line / 2);
+                    }
+                    if (series[j].HasDataLabels)
+                    {
+                        DrawText(dc, Label(book, series[j].DataLabels, value.Value, share), new Rect(label.X - group / 2, label.Y - line / 2, group, line), TextAlignment.Center, typeface, dip);
+                    }
+                }
+            }
+            dc.Pop();
+        }
+
+        // A data label: the value and/or the share of the whole, in the labels' number format.
+        private static string Label(IWorkbook book, IDataLabels labels, double value, double share)
+        {
+            List<string> parts = new List<string>();
+            if (labels.ShowValue)
+            {
+                parts.Add(book.Format(value, labels.NumberFormat ?? "General"));
+            }
+            if (labels.ShowPercentage)
+            {
+                parts.Add(book.Format(share, labels.NumberFormat ?? "0%"));
+            }
+            return string.Join("; ", parts);
         }
 
         private void DrawText(DrawingContext dc, string text, Rect rect, TextAlignment alignment, Typeface typeface, double dip)
@@ -552,7 +729,7 @@ namespace SpreadsheetGear.Windows.Controls
             List<Tuple<int, double, double>> spans = new List<Tuple<int, double, double>>();
             for (int index = column ? sheet.WindowInfo.ScrollColumn : sheet.WindowInfo.ScrollRow; start < end && index <= (column ? IRange.MaxColumn : IRange.MaxRow); index++)
             {
-                double size = Pixels(sheet, index, column);
+                double size = sheet.Pixels(index, column);
                 if (size > 0)
                 {
                     spans.Add(Tuple.Create(index, start, size));
@@ -570,7 +747,7 @@ namespace SpreadsheetGear.Windows.Controls
                 return -1;
             }
             int index = column ? sheet.WindowInfo.ScrollColumn : sheet.WindowInfo.ScrollRow;
-            for (double size; index < (column ? IRange.MaxColumn : IRange.MaxRow) && offset >= (size = Pixels(sheet, index, column)); index++)
+            for (double size; index < (column ? IRange.MaxColumn : IRange.MaxRow) && offset >= (size = sheet.Pixels(index, column)); index++)
             {
                 offset -= size;
             }
@@ -584,16 +761,9 @@ namespace SpreadsheetGear.Windows.Controls
             double distance = 0;
             for (int i = Math.Min(first, index); i < Math.Max(first, index); i++)
             {
-                distance += Pixels(sheet, i, column);
+                distance += sheet.Pixels(i, column);
             }
             return index < first ? -distance : distance;
-        }
-
-        // Column widths are kept in characters, row heights in points; hidden lines take no room.
-        private static double Pixels(IWorksheet sheet, int index, bool column)
-        {
-            IRange line = column ? sheet.Cells[0, index].EntireColumn : sheet.Cells[index, 0];
-            return line.Hidden ? 0 : column ? Math.Round(line.ColumnWidth * 7 + 5) : Math.Round(line.RowHeight * 96 / 72);
         }
 
         private static T Freeze<T>(T item) where T : Freezable

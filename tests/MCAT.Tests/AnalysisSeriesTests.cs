@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Threading;
 using ComponentAnalysisEditor;
+using NPOI.XSSF.UserModel;
 using Xunit;
 
 namespace MCAT.Tests
@@ -23,6 +25,21 @@ namespace MCAT.Tests
             Assert.Equal(new double?[] { samples[1].Data[0].Areas[0].Integral, samples[0].Data[0].Areas[0].Integral }, series.Series["PC"]);   // the ISTD stays excluded
             Assert.Throws<InvalidOperationException>(() => SupportTimeSeries.Build(samples, null, null, "all", "{\"axis\":\"time\",\"unit\":\"h\",\"times\":[{\"sample\":\"S1\",\"time\":8}]}", CancellationToken.None));
             Assert.Throws<InvalidOperationException>(() => SupportTimeSeries.Build(samples, null, null, "class:TG", "{\"axis\":\"sample_order\"}", CancellationToken.None));
+        }
+
+        [Fact]
+        public void TimeSeriesWorkbookSavesALineChartWithOneSeriesPerCompoundOverTheTimeColumn()
+        {
+            var samples = LipidSamples();
+            var series = SupportTimeSeries.Build(samples, samples[0].Data.Take(2).ToList(), null, "selected",
+                "{\"axis\":\"time\",\"unit\":\"h\",\"times\":[{\"sample\":\"S1\",\"time\":0},{\"sample\":\"S2\",\"time\":2}]}", CancellationToken.None);
+            var stream = new MemoryStream();
+            SupportTimeSeries.CreateWorkbook(series).SaveToStream(stream, SpreadsheetGear.FileFormat.OpenXMLWorkbook);
+            var drawing = ((XSSFSheet)new XSSFWorkbook(new MemoryStream(stream.ToArray())).GetSheet("Charts")).GetDrawingPatriarch();
+            var lines = Assert.Single(drawing.GetCharts()).GetCTChart().plotArea.lineChart[0].ser;
+            Assert.Equal(new[] { "PC 34:1", "PE 36:2" }, lines.Select(s => s.tx.v));
+            Assert.Equal(new[] { "'Measurements and X-axis'!$C$2:$C$3", "'Measurements and X-axis'!$D$2:$D$3" }, lines.Select(s => s.val.numRef.f));
+            Assert.All(lines, s => Assert.Equal("'Measurements and X-axis'!$B$2:$B$3", s.cat.numRef.f));   // the time column gives the categories
         }
 
         [Fact]

@@ -342,6 +342,7 @@ namespace ComponentAnalysisEditor
                 }
                 if (0 < chartSingle.ViewXY.PointLineSeries.Count)
                 {
+                    bool updateBegun = false;
                     try
                     {
                         double xValue;
@@ -350,6 +351,7 @@ namespace ComponentAnalysisEditor
                         var v = chartSingle.ViewXY.PointLineSeries[0].SolveYValueAtXValue(xValue);
 
                         chartSingle.BeginUpdate();
+                        updateBegun = true;
                         var nextAreaBand = GetNextAreaBand();
                         if (nextAreaBand != null)
                         {
@@ -380,10 +382,15 @@ namespace ComponentAnalysisEditor
                             }
                         }
                         chartSingle.EndUpdate();
+                        updateBegun = false;
                         RefreshPeakRangeSelection();
                     }
                     catch
                     {
+                        if (updateBegun)
+                        {
+                            chartSingle.EndUpdate();
+                        }
                         var nextAreaBand = GetNextAreaBand();
                         if (nextAreaBand != null)
                         {

@@ -135,6 +135,7 @@ namespace ComponentAnalysisEditor
                             for (int j = 0; j < targetSample.Data.Count; j++)
                             {
                                 IRow row = sheet.GetRow(j + 1);
+                                if (row == null) continue;
                                 int id = (int)row.GetCell(0).NumericCellValue;
                                 CompoundData data = targetSample.GetCompoundData(id);
                                 if (data != null)
@@ -194,7 +195,7 @@ namespace ComponentAnalysisEditor
                                         data.Intensity_threshold = "0";
                                     }
 
-                                    string memo = AreaTitle.StringCellValue;
+                                    string memo = ReadStringCell(AreaTitle, "");
                                     if (Memo != null)
                                     {
                                         data.Comment = Memo.StringCellValue;
@@ -224,7 +225,7 @@ namespace ComponentAnalysisEditor
                                         data.Chromato_color = "Yellow";
                                     }
 
-                                    string[] parts = cell_name.StringCellValue.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+                                    string[] parts = ReadStringCell(cell_name, "").Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
                                     foreach (var part in parts)
                                     {
                                         if (part.Contains("Q1="))
@@ -250,7 +251,7 @@ namespace ComponentAnalysisEditor
                                         }
                                     }
 
-                                    switch (cell_Alignment.CellType)
+                                    switch (cell_Alignment?.CellType)
                                     {
                                         case CellType.Numeric:
                                             data.Alignment = cell_Alignment.NumericCellValue;
@@ -262,12 +263,12 @@ namespace ComponentAnalysisEditor
                                             }
                                             else
                                             {
-                                                data.Alignment = cell_Alignment.NumericCellValue;
+                                                data.Alignment = TryReadDoubleCell(cell_Alignment, out double alignmentValue) ? alignmentValue : 0;
                                             }
                                             break;
                                     }
 
-                                    switch (StartTime.CellType)
+                                    switch (StartTime?.CellType)
                                     {
                                         case CellType.Numeric:
                                             data.TimeFrom = StartTime.NumericCellValue;
@@ -279,12 +280,12 @@ namespace ComponentAnalysisEditor
                                             }
                                             else
                                             {
-                                                data.TimeFrom = StartTime.NumericCellValue;
+                                                data.TimeFrom = TryReadDoubleCell(StartTime, out double timeFromValue) ? timeFromValue : 0;
                                             }
                                             break;
                                     }
 
-                                    switch (EndTime.CellType)
+                                    switch (EndTime?.CellType)
                                     {
                                         case CellType.Numeric:
                                             data.TimeTo = EndTime.NumericCellValue;
@@ -296,7 +297,7 @@ namespace ComponentAnalysisEditor
                                             }
                                             else
                                             {
-                                                data.TimeTo = EndTime.NumericCellValue;
+                                                data.TimeTo = TryReadDoubleCell(EndTime, out double timeToValue) ? timeToValue : 0;
                                             }
                                             break;
                                     }

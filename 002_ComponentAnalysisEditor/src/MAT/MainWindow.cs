@@ -183,18 +183,21 @@ namespace ComponentAnalysisEditor
                 var lineSeries = chartSingle.ViewXY.PointLineSeries[0];
                 var solve = lineSeries.SolveYValueAtXValue(pValue);
 
+                chartSingle.BeginUpdate();
                 try
                 {
-                    chartSingle.BeginUpdate();
                     LineSeriesCursor lineSeriesCursor = this.chartSingle.ViewXY.LineSeriesCursors[1];
                     lineSeriesCursor.Visible = true;
                     lineSeriesCursor.SnapToPoints = true;
                     lineSeriesCursor.ValueAtXAxis = solve.NearestX;
-                    chartSingle.EndUpdate();
                 }
                 catch
                 {
                     chartSingle.ViewXY.LineSeriesCursors[1].Visible = false;
+                }
+                finally
+                {
+                    chartSingle.EndUpdate();
                 }
 
 

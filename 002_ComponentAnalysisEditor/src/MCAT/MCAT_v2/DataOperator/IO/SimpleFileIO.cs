@@ -1,6 +1,7 @@
 using Arction.Wpf.Charting;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 
 namespace ComponentAnalysisEditor
@@ -175,7 +176,7 @@ namespace ComponentAnalysisEditor
 
                             for (int i = 1; i < readData.Length; ++i)
                             {
-                                points[i - 1].X = double.Parse(readData[i]) / multiply;
+                                points[i - 1].X = double.Parse(readData[i], CultureInfo.InvariantCulture) / multiply;
                             }
 
                             timeRead = true;
@@ -207,7 +208,7 @@ namespace ComponentAnalysisEditor
 
                         for (int i = 1; i < readData.Length; ++i)
                         {
-                            points[i - 1].Y = double.Parse(readData[i]);
+                            points[i - 1].Y = double.Parse(readData[i], CultureInfo.InvariantCulture);
                         }
 
                         intensityRead = true;

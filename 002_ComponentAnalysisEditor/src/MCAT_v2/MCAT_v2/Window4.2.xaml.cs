@@ -186,7 +186,7 @@ namespace ComponentAnalysisEditor
                         addedLabSolDbSheet = GetOrCreateWorksheet(publicationBook, LabSolDbSheetName);
                         InitializeLabSolDbLayout(addedLabSolDbSheet);
                     }
-                    var target = wiz4.ActiveWorkbook.Worksheets[sheet.Name];
+                    var target = publicationBook.Worksheets[sheet.Name];
                     Tuple<int,int> previous; liveOutputSizes.TryGetValue(sheet.Name, out previous);
                     int rows = Math.Max(sheet.Rows, previous?.Item1 ?? 0);
                     int columns = Math.Max(sheet.Columns, previous?.Item2 ?? 0);
@@ -253,7 +253,7 @@ namespace ComponentAnalysisEditor
                             if (cell.FontColor.HasValue) cell.Cell.Font.Color = cell.FontColor.Value;
                             if (slice.ElapsedMilliseconds >= 12) { wiz4.ReleaseLock(); locked = false; await Dispatcher.Yield(DispatcherPriority.Background); if (liveReportClosed) break; wiz4.GetLock(); locked = true; slice.Restart(); }
                         }
-                        if (locked) wiz4.ActiveWorkbookSet.Calculate();
+                        if (locked) publicationBook.WorkbookSet.Calculate();
                     }
                 }
                 finally

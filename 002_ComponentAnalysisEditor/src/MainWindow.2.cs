@@ -454,13 +454,19 @@ namespace ComponentAnalysisEditor
 
                 if (HasScenarioPeakRange(aiPickState))
                 {
-                    ClearScenarioPeakRanges(targets);
-                    UIManager.Instance.UpdateCompoundListParam();
-                    UIManager.Instance.UpdateChartSingle();
-                    ShowScenarioCatComment(targets, "AutoPilot: peak zoom");
+                    try
+                    {
+                        ClearScenarioPeakRanges(targets);
+                        UIManager.Instance.UpdateCompoundListParam();
+                        UIManager.Instance.UpdateChartSingle();
+                        ShowScenarioCatComment(targets, "AutoPilot: peak zoom");
 
-                    await AnimateScenarioPeakZoomAsync(targets, aiPickState, plan, cancellationToken);
-                    RestoreScenarioCompoundSnapshots(aiPickState);
+                        await AnimateScenarioPeakZoomAsync(targets, aiPickState, plan, cancellationToken);
+                    }
+                    finally
+                    {
+                        RestoreScenarioCompoundSnapshots(aiPickState);
+                    }
                     UIManager.Instance.UpdateCompoundListParam();
                     UIManager.Instance.UpdateChartSingle();
                     await ScenarioDelayAsync(plan.ScaleAnimationDelay(550), cancellationToken);

@@ -525,6 +525,7 @@ namespace SpreadsheetGear.Windows.Controls
 
         // A chart in its box (points from the sheet's top-left, moved with the scroll position): the title, the series'
         // values read from their ranges now, as the type says (Line: a line per series over the categories;
+        // XYScatterLines: a line per series through its points placed at their X values;
         // ColumnClustered: columns side by side; ColumnStacked100: each category's values stacked to 100 %; Pie: the
         // first series' slices by share), blanks left out, a value axis from MinimumScale/MaximumScale where set, the
         // axis titles, the data labels, and the series names (a pie's slice names) as a legend along the bottom.
@@ -609,9 +610,20 @@ namespace SpreadsheetGear.Windows.Controls
             }
             dc.DrawRectangle(null, ChartPen, plot);
             double group = plot.Width / Math.Max(1, categories.Length);
+            bool scatter = chart.ChartType == ChartType.XYScatterLines;
+            List<double?[]> xValues = series.Select(s => chart.Range(s.XValues).Select(c => c.Value as double?).ToArray()).ToList();
+            double[] xs = xValues.SelectMany(v => v).Where(v => v.HasValue).Select(v => v.Value).DefaultIfEmpty(0).ToArray();
+            double xMin = xs.Min(), xSpan = xs.Max() - xMin;
+            // The middle of category i, or on a scatter chart the place of series j's X value i (none where it is blank).
+            Func<int, int, double?> xAt = (j, i) => !scatter ? plot.Left + (i + 0.5) * group
+                : i < xValues[j].Length && xValues[j][i].HasValue ? plot.Left + group / 2 + (xSpan > 0 ? (xValues[j][i].Value - xMin) / xSpan : 0.5) * (plot.Width - group) : (double?)null;
             for (int i = 0; i < categories.Length; i++)
             {
-                DrawText(dc, categories[i], new Rect(plot.Left + i * group, plot.Bottom, group, line), TextAlignment.Center, typeface, dip);
+                double? at = xAt(0, i);
+                if (at.HasValue)
+                {
+                    DrawText(dc, categories[i], new Rect(at.Value - group / 2, plot.Bottom, group, line), TextAlignment.Center, typeface, dip);
+                }
             }
             if (categoryAxis.HasTitle)
             {
@@ -633,15 +645,15 @@ namespace SpreadsheetGear.Windows.Controls
                 Point? previous = null;
                 for (int i = 0; i < categories.Length; i++)
                 {
-                    double? value = i < values[j].Length ? values[j][i] : null;
-                    if (value == null || (stacked && (value <= 0 || totals[i] <= 0)))
+                    double? value = i < values[j].Length ? values[j][i] : null, at = xAt(j, i);
+                    if (value == null || at == null || (stacked && (value <= 0 || totals[i] <= 0)))
                     {
                         previous = null;
                         continue;
                     }
-                    double share = stacked ? value.Value / totals[i] : value.Value, x = plot.Left + (i + 0.5) * group;
+                    double share = stacked ? value.Value / totals[i] : value.Value, x = at.Value;
                     Point label = new Point(x, y(value.Value) - line / 2);
-                    if (chart.ChartType == ChartType.Line)
+                    if (chart.ChartType == ChartType.Line || scatter)
                     {
                         Point point = new Point(x, y(value.Value));
                         if (previous.HasValue)

@@ -28,7 +28,7 @@ namespace MCAT.Tests
         }
 
         [Fact]
-        public void TimeSeriesWorkbookSavesALineChartWithOneSeriesPerCompoundOverTheTimeColumn()
+        public void TimeSeriesWorkbookSavesAScatterChartWithOneSeriesPerCompoundAlongTheTimeColumn()
         {
             var samples = LipidSamples();
             var series = SupportTimeSeries.Build(samples, samples[0].Data.Take(2).ToList(), null, "selected",
@@ -36,10 +36,10 @@ namespace MCAT.Tests
             var stream = new MemoryStream();
             SupportTimeSeries.CreateWorkbook(series).SaveToStream(stream, SpreadsheetGear.FileFormat.OpenXMLWorkbook);
             var drawing = ((XSSFSheet)new XSSFWorkbook(new MemoryStream(stream.ToArray())).GetSheet("Charts")).GetDrawingPatriarch();
-            var lines = Assert.Single(drawing.GetCharts()).GetCTChart().plotArea.lineChart[0].ser;
-            Assert.Equal(new[] { "PC 34:1", "PE 36:2" }, lines.Select(s => s.tx.v));
-            Assert.Equal(new[] { "'Measurements and X-axis'!$C$2:$C$3", "'Measurements and X-axis'!$D$2:$D$3" }, lines.Select(s => s.val.numRef.f));
-            Assert.All(lines, s => Assert.Equal("'Measurements and X-axis'!$B$2:$B$3", s.cat.numRef.f));   // the time column gives the categories
+            var points = Assert.Single(drawing.GetCharts()).GetCTChart().plotArea.scatterChart[0].ser;
+            Assert.Equal(new[] { "PC 34:1", "PE 36:2" }, points.Select(s => s.tx.v));
+            Assert.Equal(new[] { "'Measurements and X-axis'!$C$2:$C$3", "'Measurements and X-axis'!$D$2:$D$3" }, points.Select(s => s.yVal.numRef.f));
+            Assert.All(points, s => Assert.Equal("'Measurements and X-axis'!$B$2:$B$3", s.xVal.numRef.f));   // the times are the X values, not a series
         }
 
         [Fact]

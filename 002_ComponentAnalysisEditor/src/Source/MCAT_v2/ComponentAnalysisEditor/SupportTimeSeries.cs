@@ -146,18 +146,18 @@ namespace ComponentAnalysisEditor
             data.Cells[0, 0, result.Samples.Count, seriesNames.Count + 1].Columns.AutoFit();
 
             IChart native = chart.Shapes.AddChart(12d, 50d, 800d, 390d).Chart;
-            native.ChartType = result.IsTime ? ChartType.Line : ChartType.ColumnClustered;
+            native.ChartType = result.IsTime ? ChartType.XYScatterLines : ChartType.ColumnClustered;
             native.DisplayBlanksAs = DisplayBlanksAs.NotPlotted;
-            native.SetSourceData(data.Cells[0, 1, result.Samples.Count, seriesNames.Count + 1], RowCol.Columns);
+            native.SetSourceData(data.Cells[0, 2, result.Samples.Count, seriesNames.Count + 1], RowCol.Columns);
             native.HasTitle = true;
             native.ChartTitle.Text = chartTitle;
             native.Axes[AxisType.Category].HasTitle = true;
             native.Axes[AxisType.Category].AxisTitle.Text = result.AxisLabel;
             native.Axes[AxisType.Value].HasTitle = true;
             native.Axes[AxisType.Value].AxisTitle.Text = "Peak area";
-            if (!result.IsTime)
-                for (int series = 0; series < native.SeriesCollection.Count; series++)
-                    native.SeriesCollection[series].XValues = "='Measurements and X-axis'!$A$2:$A$" + (result.Samples.Count + 1).ToString(System.Globalization.CultureInfo.InvariantCulture);
+            string xColumn = result.IsTime ? "B" : "A";
+            for (int series = 0; series < native.SeriesCollection.Count; series++)
+                native.SeriesCollection[series].XValues = "='Measurements and X-axis'!$" + xColumn + "$2:$" + xColumn + "$" + (result.Samples.Count + 1).ToString(System.Globalization.CultureInfo.InvariantCulture);
 
             IWorksheet map = workbook.Worksheets.Add();
             map.Name = "Classification and Inclusion";

@@ -1177,7 +1177,7 @@ namespace ComponentAnalysisEditor {
                     transition.Event = eventInfo.Event;
                     transition.StartMass = eventInfo.StartMz;
                     transition.StartMassRaw = startRaw;
-                    transition.EndMass = -eventInfo.EndMz;
+                    transition.EndMass = eventInfo.EndMz;
                     transition.EndMassRaw = endRaw;
                     transition.Channel = eventInfo.Channel;
 

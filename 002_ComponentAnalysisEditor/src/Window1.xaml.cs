@@ -1973,7 +1973,7 @@ namespace ComponentAnalysisEditor
         private static string UpsertAreaUnitBaseLine(string original, int aub, string newline)
         {
             // マッチは先に変化しないように、先にマッチ情報を取得してから文字列を組み立てる
-            var re = new Regex(@"(?im)^\s*(area[\s_]*unit[\s_]*base)\s*:\s*.*?$");
+            var re = new Regex(@"(?im)^[ \t]*(area[\s_]*unit[\s_]*base)[ \t]*:[ \t]*[^\r\n]*");
             if (re.IsMatch(original))
             {
                 bool replaced = false;
@@ -2001,7 +2001,7 @@ namespace ComponentAnalysisEditor
 
         private static string UpsertLegendModeLine(string original, int legendMode, string newline)
         {
-            var re = new Regex(@"(?im)^\s*legend[\s_]*(mode)?\s*:\s*.*?$");
+            var re = new Regex(@"(?im)^[ \t]*legend[\s_]*(mode)?[ \t]*:[ \t]*[^\r\n]*");
             if (re.IsMatch(original))
             {
                 bool replaced = false;
@@ -2023,7 +2023,7 @@ namespace ComponentAnalysisEditor
 
         private static string UpsertDataCursorModeLine(string original, int dataCursorMode, string newline)
         {
-            var re = new Regex(@"(?im)^\s*data[\s_]*cursor[\s_]*(mode)?\s*:\s*.*?$");
+            var re = new Regex(@"(?im)^[ \t]*data[\s_]*cursor[\s_]*(mode)?[ \t]*:[ \t]*[^\r\n]*");
             if (re.IsMatch(original))
             {
                 bool replaced = false;
@@ -2085,7 +2085,7 @@ namespace ComponentAnalysisEditor
 
         private static string UpsertSimpleConfigLine(string original, string key, string value, string newline)
         {
-            var re = new Regex(@"(?im)^\s*" + Regex.Escape(key).Replace("_", @"[\s_]*") + @"\s*:\s*.*?$");
+            var re = new Regex(@"(?im)^[ \t]*" + Regex.Escape(key).Replace("_", @"[\s_]*") + @"[ \t]*:[ \t]*[^\r\n]*");
             if (re.IsMatch(original))
             {
                 bool replaced = false;
@@ -2107,7 +2107,7 @@ namespace ComponentAnalysisEditor
         private static string UpsertCacheMaxMbLine(string original, int value, string newline)
         {
             string pattern = @"(?:sample[\s_]*cache[\s_]*max[\s_]*mb|cache[\s_]*max[\s_]*mb|sample[\s_]*cache[\s_]*size[\s_]*mb)";
-            var re = new Regex(@"(?im)^\s*" + pattern + @"\s*:\s*.*?$");
+            var re = new Regex(@"(?im)^[ \t]*" + pattern + @"[ \t]*:[ \t]*[^\r\n]*");
             string textValue = value.ToString(CultureInfo.InvariantCulture);
             if (re.IsMatch(original))
             {
@@ -2219,7 +2219,7 @@ namespace ComponentAnalysisEditor
 
         private static string ReadConfigString(string text, string keyPattern, string defaultValue)
         {
-            Match match = Regex.Match(text, @"(?im)^\s*" + keyPattern + @"\s*:\s*(?<value>.*?)\s*$");
+            Match match = Regex.Match(text, @"(?im)^\s*" + keyPattern + @"[ \t]*:[ \t]*(?<value>[^\r\n]*?)[ \t\r]*$");
             if (!match.Success) return defaultValue;
             return StripConfigQuotes(match.Groups["value"].Value.Trim());
         }

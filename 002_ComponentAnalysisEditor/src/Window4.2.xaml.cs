@@ -218,7 +218,7 @@ namespace ComponentAnalysisEditor
                 foreach (int row in dirtyRt)
                 {
                     IRange range = workbook.Worksheets[DefaultWorksheetName]
-                        .Cells[row, 4];
+                        .Cells[map.Groups[row].SummaryRow, 4];
                     string value = NamedRtFormula(
                         workbook, input, map.Groups[row]);
                     dependenciesChanged |= publication.Set(

@@ -301,7 +301,7 @@ namespace ComponentAnalysisEditor
                 int firstAppendedRow = Math.Min(changedEndRow, reportRows.Count + 1);
                 for (int row = Math.Max(1, changedFirstRow); row < firstAppendedRow; row++)
                 {
-                    string status = reportRows[row - 1].Metadata.Status ?? "";
+                    string status = FindReportRowForCells(reportRows, cells, row).Metadata.Status ?? "";
                     SetReportSourceCellValue(cells[row, 6], status);
                 }
 
@@ -320,6 +320,26 @@ namespace ComponentAnalysisEditor
             {
                 restoringSystemStatus = false;
             }
+        }
+
+        private static ReportRowInfo FindReportRowForCells(List<ReportRowInfo> reportRows, SpreadsheetGear.IRange cells, int row)
+        {
+            string name = cells[row, 0].Formula;
+            string comment = cells[row, 1].Formula;
+            string transition = cells[row, 3].Formula;
+            foreach (ReportRowInfo reportRow in reportRows)
+            {
+                CompoundData metadata = reportRow.Metadata;
+                if (metadata?.Compound != null
+                    && name == metadata.Compound.Name
+                    && comment == FormatReportComment(metadata, reportRow, null)
+                    && transition == metadata.Q1 + ">" + metadata.Q3)
+                {
+                    return reportRow;
+                }
+            }
+
+            return reportRows[row - 1];
         }
 
         private static void SetReportSourceCellValue(SpreadsheetGear.IRange cell, object value)

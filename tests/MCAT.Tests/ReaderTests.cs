@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -35,6 +36,18 @@ namespace MCAT.Tests
             Assert.Equal(new[] { 1.0, 2.0 }, sample.Data[1].SeriesPoints.Select(p => p.X));
             Assert.Equal(new[] { 7.0, 8.0 }, sample.Data[1].SeriesPoints.Select(p => p.Y));
             Assert.Null(new SimpleDataReader().ReadSample(Write("bad.txt", "chromatogramList:\n cvParam: x\n binaryDataArray:\n cvParam: time array\n binary: [3] 1 2\n")));
+
+            // msconvert writes decimal points whatever the culture of the machine that reads them.
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                sample = new SimpleDataReader().ReadSample(Write("points.txt", "chromatogramList:\n cvParam: x\n  index: 0\n  id: TIC\n" +
+                    "  binaryDataArray:\n   cvParam: time array, minute\n   binary: [2] 0.5 1.5\n  binaryDataArray:\n   cvParam: intensity array\n   binary: [2] 2.5 3.5\n"));
+            }
+            finally { CultureInfo.CurrentCulture = culture; }
+            Assert.Equal(new[] { 0.5, 1.5 }, sample.Data[0].SeriesPoints.Select(p => p.X));
+            Assert.Equal(new[] { 2.5, 3.5 }, sample.Data[0].SeriesPoints.Select(p => p.Y));
         }
 
         private static string BinaryArray(double[] values, bool time, string unit, bool floats, bool zlib)
@@ -177,6 +190,17 @@ namespace MCAT.Tests
             }
             Assert.Equal("300", samples[0].Data[0].Q1);
             Assert.Equal(0, samples[1].Data[0].Integral);
+
+            // A start time typed as text and a compound's row deleted by hand: the rest of the file still imports.
+            XSSFWorkbook book;
+            using (var stream = File.OpenRead(path)) book = new XSSFWorkbook(stream);
+            book.GetSheetAt(0).GetRow(1).GetCell(1).SetCellValue("4.7");
+            book.GetSheetAt(0).RemoveRow(book.GetSheetAt(0).GetRow(2));
+            using (var stream = File.Create(path)) book.Write(stream);
+            samples = new List<Sample> { Measured("S1") };
+            Assert.True(new SimpleAreaReader().ReadAreaForSupport(ref samples, path, out matched));
+            Assert.Equal(1, matched);
+            Assert.Equal(exported.Data[0].Integral, samples[0].Data[0].Integral, 6);
         }
 
         [Fact]

@@ -129,7 +129,7 @@ namespace ComponentAnalysisEditor
                     .Select(data => new AiInspectorCompoundItem(data))
                     .ToList();
             CompoundCombo.ItemsSource = items;
-            CompoundCombo.SelectedItem = items.FirstOrDefault(item => (object)item.Data == (object)preferred) ??
+            CompoundCombo.SelectedItem = items.FirstOrDefault(item => item.Data == preferred) ??
                                          items.FirstOrDefault(item => item.Data.IsChecked) ??
                                          items.FirstOrDefault();
         }

@@ -294,7 +294,7 @@ namespace ComponentAnalysisEditor
         }
         private static int GetInt(Dictionary<string, object> item, string key) { double value = GetDouble(item, key); if (value != Math.Truncate(value) || value < 0 || value > int.MaxValue) throw new FormatException("Invalid integer metric: " + key); return (int)value; }
         private static double GetDouble(Dictionary<string, object> item, string key) { object value; if (!item.TryGetValue(key, out value) || value == null) throw new FormatException("Missing training metric: " + key); double number = Convert.ToDouble(value, CultureInfo.InvariantCulture); if (double.IsNaN(number) || double.IsInfinity(number)) throw new FormatException("Non-finite training metric: " + key); return number; }
-        private static double? GetNullableDouble(Dictionary<string, object> item, string key) { object value; return item.TryGetValue(key, out value) && value != null ? GetDouble(item, key) : (double?)null; }
+        private static double? GetNullableDouble(Dictionary<string, object> item, string key) { object value; return item.TryGetValue(key, out value) && value != null ? GetDouble(item, key) : null; }
         private static double[] GetArray(Dictionary<string, object> item, string key)
         {
             object value; if (!item.TryGetValue(key, out value) || value == null) return new double[0];

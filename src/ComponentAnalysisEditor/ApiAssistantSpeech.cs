@@ -19,7 +19,7 @@ namespace ComponentAnalysisEditor {
         readonly object gate = new object(); Task pending = Task.FromResult(0);
         internal ApiAssistantSpeech(string key, string personality, HttpMessageHandler handler = null, IAssistantAudioPlayer player = null, Func<long> timestamp=null) {
             if (String.IsNullOrWhiteSpace(key) || !key.Trim().StartsWith("sk-", StringComparison.Ordinal)) throw new InvalidOperationException("Enter or unlock your OpenAI API key to use API speech.");
-            apiKey = key.Trim(); this.personality = NormalizePersonality(personality); this.player = player ?? (IAssistantAudioPlayer)new WindowsAssistantAudioPlayer(); this.timestamp = timestamp ?? (() => Stopwatch.GetTimestamp()); http = handler == null ? new HttpClient() : new HttpClient(handler); http.Timeout = TimeSpan.FromSeconds(90);
+            apiKey = key.Trim(); this.personality = NormalizePersonality(personality); this.player = player ?? new WindowsAssistantAudioPlayer(); this.timestamp = timestamp ?? (() => Stopwatch.GetTimestamp()); http = handler == null ? new HttpClient() : new HttpClient(handler); http.Timeout = TimeSpan.FromSeconds(90);
         }
         public bool Available { get { lock(gate) return !disposed; } }
         internal bool IsGenerating { get { lock(gate) return !disposed&&active!=null; } }
@@ -77,12 +77,12 @@ namespace ComponentAnalysisEditor {
             uint rate=0;ushort align=0;int offset=12;
             while(offset<=audio.Length-8){
                 var id=Encoding.ASCII.GetString(audio,offset,4);uint size=BitConverter.ToUInt32(audio,offset+4);int payload=offset+8;
-                long payloadSize=id=="data"&&size==uint.MaxValue?audio.Length-payload:(long)size;
+                long payloadSize=id=="data"&&size==uint.MaxValue?audio.Length-payload:size;
                 if(payloadSize>audio.Length-payload)return false;
                 if(id=="fmt "){
                     if(payloadSize<16||rate!=0)return false;
                     ushort format=BitConverter.ToUInt16(audio,payload),channels=BitConverter.ToUInt16(audio,payload+2);uint sampleRate=BitConverter.ToUInt32(audio,payload+4),byteRate=BitConverter.ToUInt32(audio,payload+8);ushort blockAlign=BitConverter.ToUInt16(audio,payload+12),bits=BitConverter.ToUInt16(audio,payload+14);
-                    if(format!=1||channels<1||channels>8||sampleRate<8000||sampleRate>384000||(bits!=8&&bits!=16&&bits!=24&&bits!=32)||blockAlign!=channels*(bits/8)||byteRate!=sampleRate*(uint)blockAlign)return false;
+                    if(format!=1||channels<1||channels>8||sampleRate<8000||sampleRate>384000||(bits!=8&&bits!=16&&bits!=24&&bits!=32)||blockAlign!=channels*(bits/8)||byteRate!=sampleRate*blockAlign)return false;
                     rate=byteRate;align=blockAlign;
                 } else if(id=="data"){
                     if(dataLengthOffset>=0)return false;dataLengthOffset=offset+4;dataBytes=(int)payloadSize;

@@ -47,7 +47,7 @@ namespace ComponentAnalysisEditor
             // pipe session (see lifetime contract in VoiceUiController.cs /
             // VoiceTableController.cs / NativeVoiceUi.cs).
 #pragma warning disable CA2000
-            managed = new VoiceUiController((Window)null);
+            managed = new VoiceUiController(null);
             tables = new VoiceTableController(null);
 #pragma warning restore CA2000
             native = new NativeVoiceUi(window, hosted: false);

@@ -183,7 +183,7 @@ namespace ComponentAnalysisEditor
             {
                 string value = values == null ? null : Field(values, name);
                 long parsed;
-                return long.TryParse(value, NumberStyles.Integer, CultureInfo.InvariantCulture, out parsed) ? parsed : (long?)null;
+                return long.TryParse(value, NumberStyles.Integer, CultureInfo.InvariantCulture, out parsed) ? parsed : null;
             };
             var details = usage != null && usage.ContainsKey("input_tokens_details") ? usage["input_tokens_details"] as Dictionary<string, object> : null;
             UsageReceived?.Invoke(new AssistantApiUsage(number(usage, "input_tokens"), number(details, "cached_tokens"), number(usage, "output_tokens")));

@@ -71,7 +71,7 @@ case "read_aloud":readAloud.IsChecked=plan.Value=="on";break;
 case "settings":settingsExpander.IsExpanded=plan.Value=="on";break;
 case "model":model.Text=plan.Value; if(busy) activeModel=plan.Value;break;
 case "folder1":if(!Directory.Exists(plan.Value)) throw new DirectoryNotFoundException("The folder to register was not found."); folder.Text=plan.Value; if(busy) activeFolder=plan.Value;break;
-case "tab":if(plan.Value=="classification"||plan.Value=="results"){Recalculate();AddLog(ShowSummaryPopup(plan.Value=="classification"));break;}tabs.SelectedItem=plan.Value=="chat"?(object)chatTab:guidanceTab;break;
+case "tab":if(plan.Value=="classification"||plan.Value=="results"){Recalculate();AddLog(ShowSummaryPopup(plan.Value=="classification"));break;}tabs.SelectedItem=plan.Value=="chat"?chatTab:guidanceTab;break;
 case "action":if(plan.Value=="stop_speaking")StopSpeaking(); else if(plan.Value=="replay"){ if(!String.IsNullOrWhiteSpace(lastSpeech)) SpeakAnswer(lastSpeech);} else if(plan.Value=="new_conversation"){ StopSpeaking(); ClearInstructionQueue(); ClearPendingClarification(false); history.Clear(); chat.Clear(); ClearComposerAttachments(); instruction.Clear(); lastOperation="none"; AddWelcome(); } else if(plan.Value=="close") Dispatcher.BeginInvoke(DispatcherPriority.ApplicationIdle,new Action(Close));break;
 default:throw new InvalidOperationException("Specify the AI Support control to operate.");
 }

@@ -131,7 +131,7 @@ namespace ComponentAnalysisEditor
 
         private void Observe(WpfCompoundView.SampleJudgementIndicator item, bool add)
         {
-            INotifyPropertyChanged notifying = item as INotifyPropertyChanged;
+            INotifyPropertyChanged notifying = item;
             if (notifying == null) return;
             if (add)
                 PropertyChangedEventManager.AddHandler(notifying, OnItemPropertyChanged, string.Empty);

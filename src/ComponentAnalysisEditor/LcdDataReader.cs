@@ -1544,7 +1544,7 @@ namespace ComponentAnalysisEditor {
             double startTime = chromatogram.StartRT;
             double interval = chromatogram.Interval;
             if (interval <= 0 && chromatogram.ChromList.Count > 1) {
-                interval = (double)(chromatogram.EndRT - chromatogram.StartRT) / (double)(chromatogram.ChromList.Count - 1);
+                interval = (double)(chromatogram.EndRT - chromatogram.StartRT) / (chromatogram.ChromList.Count - 1);
             }
 
             for (int i = 0; i < chromatogram.ChromList.Count; i++) {

@@ -194,7 +194,7 @@ namespace ComponentAnalysisEditor
                 foreach (LipidClassRow row in rows.Values.OrderByDescending(r => r.Area).ThenBy(r => r.LipidClass))
                 {
                     row.Denominator = total;
-                    row.Percent = total > 0 ? row.Area / total * 100 : (double?)null;
+                    row.Percent = total > 0 ? row.Area / total * 100 : null;
                     result.Rows.Add(row);
                 }
             }

@@ -28,8 +28,8 @@ namespace ComponentAnalysisEditor
                 Value = true
             };
             highlightedTrigger.Setters.Add(new System.Windows.Setter(System.Windows.Controls.MenuItem.ForegroundProperty, darkMode ? System.Windows.Media.Brushes.White : System.Windows.Media.Brushes.Black));
-            highlightedTrigger.Setters.Add(new System.Windows.Setter(System.Windows.Controls.MenuItem.BackgroundProperty, darkMode ? (System.Windows.Media.Brush)CreateDarkMenuHoverBackgroundBrush() : MakeBrush(216, 232, 250)));
-            highlightedTrigger.Setters.Add(new System.Windows.Setter(System.Windows.Controls.MenuItem.BorderBrushProperty, darkMode ? (System.Windows.Media.Brush)CreateDarkMenuHoverBorderBrush() : MakeBrush(160, 190, 225)));
+            highlightedTrigger.Setters.Add(new System.Windows.Setter(System.Windows.Controls.MenuItem.BackgroundProperty, darkMode ? CreateDarkMenuHoverBackgroundBrush() : MakeBrush(216, 232, 250)));
+            highlightedTrigger.Setters.Add(new System.Windows.Setter(System.Windows.Controls.MenuItem.BorderBrushProperty, darkMode ? CreateDarkMenuHoverBorderBrush() : MakeBrush(160, 190, 225)));
             style.Triggers.Add(highlightedTrigger);
 
             var submenuOpenTrigger = new System.Windows.Trigger
@@ -38,8 +38,8 @@ namespace ComponentAnalysisEditor
                 Value = true
             };
             submenuOpenTrigger.Setters.Add(new System.Windows.Setter(System.Windows.Controls.MenuItem.ForegroundProperty, darkMode ? System.Windows.Media.Brushes.White : System.Windows.Media.Brushes.Black));
-            submenuOpenTrigger.Setters.Add(new System.Windows.Setter(System.Windows.Controls.MenuItem.BackgroundProperty, darkMode ? (System.Windows.Media.Brush)CreateDarkMenuHoverBackgroundBrush() : MakeBrush(216, 232, 250)));
-            submenuOpenTrigger.Setters.Add(new System.Windows.Setter(System.Windows.Controls.MenuItem.BorderBrushProperty, darkMode ? (System.Windows.Media.Brush)CreateDarkMenuHoverBorderBrush() : MakeBrush(160, 190, 225)));
+            submenuOpenTrigger.Setters.Add(new System.Windows.Setter(System.Windows.Controls.MenuItem.BackgroundProperty, darkMode ? CreateDarkMenuHoverBackgroundBrush() : MakeBrush(216, 232, 250)));
+            submenuOpenTrigger.Setters.Add(new System.Windows.Setter(System.Windows.Controls.MenuItem.BorderBrushProperty, darkMode ? CreateDarkMenuHoverBorderBrush() : MakeBrush(160, 190, 225)));
             style.Triggers.Add(submenuOpenTrigger);
 
             var disabledTrigger = new System.Windows.Trigger
@@ -291,7 +291,7 @@ namespace ComponentAnalysisEditor
             }
 
             listView.Background = darkMode ? MakeBrush(18, 18, 18) : System.Windows.Media.Brushes.White;
-            listView.Foreground = darkMode ? (System.Windows.Media.Brush)System.Windows.Media.Brushes.White : (System.Windows.Media.Brush)System.Windows.Media.Brushes.Black;
+            listView.Foreground = darkMode ? System.Windows.Media.Brushes.White : System.Windows.Media.Brushes.Black;
             listView.BorderBrush = darkMode ? MakeBrush(70, 70, 70) : System.Windows.Media.Brushes.DarkGray;
             listView.ItemContainerStyle = CreateListViewItemStyle(darkMode, compoundList);
             ApplyGridViewHeaderTheme(listView, darkMode, headerAlignment);

@@ -341,13 +341,13 @@ namespace ComponentAnalysisEditor
                 SupportResultMeasurement.Finite(area.TimeFrom) &&
                 SupportResultMeasurement.Finite(area.TimeTo) &&
                 area.TimeTo > area.TimeFrom && !CompoundData.IsPeakUnselected(area);
-            values["area"] = present ? (double?)area.Integral : null;
-            values["height"] = present ? (double?)area.Maxvalue : null;
-            values["rt"] = present ? (double?)area.RT : null;
-            values["peak_width"] = present ? (double?)area.Peak_Width : null;
-            values["concentration"] = present ? (double?)concentration : null;
+            values["area"] = present ? area.Integral : null;
+            values["height"] = present ? area.Maxvalue : null;
+            values["rt"] = present ? area.RT : null;
+            values["peak_width"] = present ? area.Peak_Width : null;
+            values["concentration"] = present ? concentration : null;
             values["snr"] = present && condition.UsesMetric("snr")
-                ? (double?)PeakJudgementCalculationScope.GetMetrics(
+                ? PeakJudgementCalculationScope.GetMetrics(
                     target.SeriesPoints,
                     area.TimeFrom - target.Alignment,
                     area.TimeTo - target.Alignment).SignalToNoise

@@ -60,10 +60,10 @@ namespace ComponentAnalysisEditor
             List<double> kept = values.Where(value => value.HasValue).Select(value => value.Value).ToList();
             if (kept.Count == 0) return values.Select(value => ((double?)null)).ToList();
             double scale = kept.Max();
-            if (scale == 0) return values.Select(value => value.HasValue ? (double?)0 : ((double?)null)).ToList();
+            if (scale == 0) return values.Select(value => value.HasValue ? 0 : ((double?)null)).ToList();
             double mean = kept.Average(value => value / scale);
             double deviation = Math.Sqrt(kept.Average(value => { double q = value / scale - mean; return q * q; }));
-            return values.Select(value => value.HasValue ? (double?)(deviation == 0 ? 0 : (value.Value / scale - mean) / deviation) : ((double?)null)).ToList();
+            return values.Select(value => value.HasValue ? (deviation == 0 ? 0 : (value.Value / scale - mean) / deviation) : ((double?)null)).ToList();
         }
 
         internal static string CreateHtml(SupportHeatmapResult result, CancellationToken token)

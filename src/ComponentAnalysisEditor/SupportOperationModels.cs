@@ -164,7 +164,7 @@ namespace ComponentAnalysisEditor
         internal SupportResultMeasurement(IDictionary<string, double?> values, string judgement)
         {
             numbers = new Dictionary<string, double?>(StringComparer.Ordinal);
-            foreach (var pair in values ?? new Dictionary<string, double?>()) numbers[pair.Key] = pair.Value == null || !Finite(pair.Value.Value) ? (double?)null : pair.Value;
+            foreach (var pair in values ?? new Dictionary<string, double?>()) numbers[pair.Key] = pair.Value == null || !Finite(pair.Value.Value) ? null : pair.Value;
             Judgement = judgement;
         }
         internal double? Number(string metric) { double? value; return numbers.TryGetValue(metric, out value) ? value : null; }

@@ -103,7 +103,7 @@ namespace ComponentAnalysisEditor
 		private static void WriteProtoMessage(Stream output, int fieldNumber, byte[] message)
 		{
 			WriteProtoTag(output, fieldNumber, 2);
-			WriteProtoVarint(output, (ulong)((message != null) ? ((long)message.Length) : 0L));
+			WriteProtoVarint(output, (ulong)((message != null) ? message.Length : 0L));
 			if (message != null && message.Length != 0)
 			{
 				output.Write(message, 0, message.Length);

@@ -498,7 +498,7 @@ namespace ComponentAnalysisEditor
                 CultureInfo.InvariantCulture,
                 out compoundId)
                 ? compoundId
-                : (int?)null;
+                : null;
 
             if (targetSample != null)
             {

@@ -515,7 +515,7 @@ namespace ComponentAnalysisEditor
                 int count = useRows ? area.RowCount : area.ColumnCount;
                 long rawEnd = (long)start + Math.Max(1, count) - 1;
                 int intersectionStart = Math.Max(minimum, start);
-                int intersectionEnd = (int)Math.Min((long)maximum, rawEnd);
+                int intersectionEnd = (int)Math.Min(maximum, rawEnd);
                 if (intersectionEnd >= intersectionStart)
                     indices.Add(Tuple.Create(intersectionStart, intersectionEnd));
             }

@@ -390,18 +390,18 @@ namespace ComponentAnalysisEditor
                     AreaData area = GetReportArea(position.Data, rowInfo.Item2.AreaIndex);
                     if (!ConcentrationSourceValueEquals(input, "Area", row,
                             position.SampleIndex + 2,
-                            area == null || area.Integral == 0 ? "ND" : (object)area.Integral)
+                            area == null || area.Integral == 0 ? "ND" : area.Integral)
                         || !ConcentrationSourceValueEquals(input, "Height", row,
                             position.SampleIndex + 2,
-                            area == null || area.Maxvalue == 0 ? "ND" : (object)area.Maxvalue)
+                            area == null || area.Maxvalue == 0 ? "ND" : area.Maxvalue)
                         || !ConcentrationSourceValueEquals(input, "RT", row,
                             position.SampleIndex + 2,
                             area == null || area.RT - position.Data.Alignment <= 0
-                                ? "ND" : (object)(area.RT - position.Data.Alignment))
+                                ? "ND" : area.RT - position.Data.Alignment)
                         || !ConcentrationSourceValueEquals(input, "Peak_Width", row,
                             position.SampleIndex + 7,
                             area == null || area.Peak_Width == 0
-                                ? "ND" : (object)area.Peak_Width))
+                                ? "ND" : area.Peak_Width))
                         return false;
                 }
             }

@@ -58,10 +58,10 @@ namespace ComponentAnalysisEditor
                     var area = GetReportArea(data, rowInfo.AreaIndex);
                     var comment = rowComments[rowIndex];
                     var judgementColor = GetReportJudgementColor(GetReportJudgementCode(data, area));
-                    put("Area", rowIndex + 1, vb6Column + 2, (area == null || area.Integral == 0) ? "ND" : (object)area.Integral, judgementColor);
-                    put("RT", rowIndex + 1, vb6Column + 2, (area == null || area.RT - data.Alignment <= 0) ? "ND" : (object)(area.RT - data.Alignment), data?.IsChecked == true ? Color.FromArgb(200, 200, 255) : Color.FromArgb(255, 255, 255));
-                    put("Height", rowIndex + 1, vb6Column + 2, (area == null || area.Maxvalue == 0) ? "ND" : (object)area.Maxvalue, null);
-                    put("Peak_Width", rowIndex + 1, vb6Column + 7, (area == null || area.Peak_Width == 0) ? "ND" : (object)area.Peak_Width, null);
+                    put("Area", rowIndex + 1, vb6Column + 2, (area == null || area.Integral == 0) ? "ND" : area.Integral, judgementColor);
+                    put("RT", rowIndex + 1, vb6Column + 2, (area == null || area.RT - data.Alignment <= 0) ? "ND" : area.RT - data.Alignment, data?.IsChecked == true ? Color.FromArgb(200, 200, 255) : Color.FromArgb(255, 255, 255));
+                    put("Height", rowIndex + 1, vb6Column + 2, (area == null || area.Maxvalue == 0) ? "ND" : area.Maxvalue, null);
+                    put("Peak_Width", rowIndex + 1, vb6Column + 7, (area == null || area.Peak_Width == 0) ? "ND" : area.Peak_Width, null);
                     if (vb6Column == 0)
                     {
                         foreach (var sheet in sheets) { put(sheet, rowIndex + 1, 0, info.Compound.Name, null); put(sheet, rowIndex + 1, 1, comment, null); }
@@ -201,7 +201,7 @@ namespace ComponentAnalysisEditor
                             object value = inRange ? sheet.Values[r, c] : null;
                             bool formula = inRange && sheet.Formulas[r, c];
                             bool hadFormula = cell.HasFormula;
-                            object oldFormula = hadFormula ? cell.Formula : (object)cell.Value;
+                            object oldFormula = hadFormula ? cell.Formula : cell.Value;
                             var oldColor = cell.Interior.Color;
                             bool hadValue = hadFormula != formula || !object.Equals(oldFormula, value);
                             bool holdColor = HoldConcentrationReportColor(sheet.Name, r, c);
@@ -344,7 +344,7 @@ namespace ComponentAnalysisEditor
                         for (int column = 0; column < live.Columns; column++)
                         {
                             input.Cancellation.ThrowIfCancellationRequested(); var cell = sheet.Cells[row, column];
-                            live.Formulas[row, column] = cell.HasFormula; live.Values[row, column] = cell.HasFormula ? cell.Formula : (object)cell.Value; live.Colors[row, column] = cell.Interior.Color;
+                            live.Formulas[row, column] = cell.HasFormula; live.Values[row, column] = cell.HasFormula ? cell.Formula : cell.Value; live.Colors[row, column] = cell.Interior.Color;
                         }
                     output.Add(live);
                 }

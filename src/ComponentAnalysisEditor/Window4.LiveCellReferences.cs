@@ -109,21 +109,21 @@ namespace ComponentAnalysisEditor
                         GetReportJudgementCode(data, area));
                     put("Area", output, sample + 2,
                         area == null || area.Integral == 0d ? "ND"
-                            : (object)(area.Integral), judgement);
+                            : area.Integral, judgement);
                     put("RT", output, sample + 2,
                         area == null || area.RT - data.Alignment <= 0d ? "ND"
-                            : (object)(area.RT - data.Alignment),
+                            : area.RT - data.Alignment,
                         data.IsChecked ? Color.FromArgb(200, 200, 255)
                             : Color.FromArgb(255, 255, 255));
                     put("Height", output, sample + 2,
                         area == null || area.Maxvalue == 0d ? "ND"
-                            : (object)area.Maxvalue, null);
+                            : area.Maxvalue, null);
                     put("Peak_Width", output, sample + 7,
                         area == null || area.Peak_Width == 0d ? "ND"
-                            : (object)area.Peak_Width, null);
+                            : area.Peak_Width, null);
                     put("Garuda", sample + 1, output + 1, area?.Integral ?? 0d, null);
                     if (object.ReferenceEquals(index.LastMetadataSource[output], data))
-                        put("Peak_Width", output, 6, (object)data.Status, null);
+                        put("Peak_Width", output, 6, data.Status, null);
                     LiveReportSelectiveRowsCaptured++;
                 }
             }
@@ -423,7 +423,7 @@ namespace ComponentAnalysisEditor
             }
             double selected; int judgement;
             EvaluateTransitionReportGroup(group.Members, responses, out selected, out judgement);
-            result = selected <= 0d ? "ND" : (object)selected;
+            result = selected <= 0d ? "ND" : selected;
             color = judgement == 2
                 ? Color.FromArgb(255, 80, 80)
                 : judgement == 1

@@ -603,8 +603,8 @@ namespace ComponentAnalysisEditor
             if (!Dispatcher.CheckAccess())
             {
                 var capturedChanges = changes == null ? null : changes.ToArray();
-                Dispatcher.BeginInvoke((Action)(() =>
-                    RequestLiveReportSynchronizationCore(completed, capturedChanges)));
+                Dispatcher.BeginInvoke(() =>
+                    RequestLiveReportSynchronizationCore(completed, capturedChanges));
                 return;
             }
             if (liveReportClosed)

@@ -879,11 +879,11 @@ namespace ComponentAnalysisEditor
             for (int i = 0; i < workbook.Worksheets.Count; i++)
             {
                 var candidate = workbook.Worksheets[i];
-                if (((ISheet)candidate).Name == sheetName) return candidate;
+                if (candidate.Name == sheetName) return candidate;
             }
 
             var worksheet = workbook.Worksheets.Add();
-            ((ISheet)worksheet).Name = sheetName;
+            worksheet.Name = sheetName;
             return worksheet;
         }
 

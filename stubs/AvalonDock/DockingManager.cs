@@ -342,7 +342,7 @@ namespace AvalonDock
                 {
                     Background = Brushes.Transparent,
                     ContextMenu = AnchorableContextMenu,
-                    Child = new ContentPresenter { Content = template != null ? (object)anchorable : anchorable.Title, ContentTemplate = template }
+                    Child = new ContentPresenter { Content = template != null ? anchorable : anchorable.Title, ContentTemplate = template }
                 };
                 header.ContextMenuOpening += (sender, args) =>
                 {

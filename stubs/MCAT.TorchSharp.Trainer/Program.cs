@@ -88,7 +88,7 @@ namespace MCAT.TorchSharp.Trainer
                     double learningRate = rate * Math.Pow(gamma, (epoch - 1) / stepSize);
                     foreach (Teacher teacher in training) Adam(weights, teacher, mean, square, learningRate, ++step);
                     loss = Loss(weights, training);
-                    Event("epoch", compound.Key, "epoch", epoch, "total_epochs", epochs, "train_loss", loss, "validation_loss", held.Count > 0 ? (object)Loss(weights, held) : null,
+                    Event("epoch", compound.Key, "epoch", epoch, "total_epochs", epochs, "train_loss", loss, "validation_loss", held.Count > 0 ? Loss(weights, held) : null,
                         "learning_rate", learningRate, "elapsed_seconds", clock.Elapsed.TotalSeconds);
                 }
                 // The keys AI Pick and the AI Inspector read (Window2: BuildAiInspectionResult, ApplyOnnxPredictionsCore, GetRetentionTimeSearchWindows).

@@ -28,7 +28,7 @@ namespace SpreadsheetGear
         internal FormulaEngine(N.IWorkbook book)
         {
             this.book = book;
-            inner = book is HSSFWorkbook ? (IEvaluationWorkbook)HSSFEvaluationWorkbook.Create(book) : XSSFEvaluationWorkbook.Create(book);
+            inner = book is HSSFWorkbook ? HSSFEvaluationWorkbook.Create(book) : XSSFEvaluationWorkbook.Create(book);
             evaluator = new WorkbookEvaluator(this, null, null);
         }
 

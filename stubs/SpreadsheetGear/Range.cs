@@ -578,7 +578,7 @@ namespace SpreadsheetGear
             {
                 return entry.Length == 4;
             }
-            return double.TryParse(entry, NumberStyles.Float, Culture, out number) ? number : (object)entry;
+            return double.TryParse(entry, NumberStyles.Float, Culture, out number) ? number : entry;
         }
 
         private string Entry(object value)

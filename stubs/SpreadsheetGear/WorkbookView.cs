@@ -616,7 +616,7 @@ namespace SpreadsheetGear.Windows.Controls
             double xMin = xs.Min(), xSpan = xs.Max() - xMin;
             // The middle of category i, or on a scatter chart the place of series j's X value i (none where it is blank).
             Func<int, int, double?> xAt = (j, i) => !scatter ? plot.Left + (i + 0.5) * group
-                : i < xValues[j].Length && xValues[j][i].HasValue ? plot.Left + group / 2 + (xSpan > 0 ? (xValues[j][i].Value - xMin) / xSpan : 0.5) * (plot.Width - group) : (double?)null;
+                : i < xValues[j].Length && xValues[j][i].HasValue ? plot.Left + group / 2 + (xSpan > 0 ? (xValues[j][i].Value - xMin) / xSpan : 0.5) * (plot.Width - group) : null;
             for (int i = 0; i < categories.Length; i++)
             {
                 double? at = xAt(0, i);

@@ -1,4 +1,4 @@
-using System;                                    // Imports the standard namespace.
+using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
@@ -7,9 +7,9 @@ using System.Windows;
 using System.Windows.Controls;
 using ComponentAnalysisEditor;
 
-namespace ComponentAnalysisEditor                // Defines the namespace.
+namespace ComponentAnalysisEditor
 {
-    public partial class Window2 : Window                  // Declares the Window2 type.
+    public partial class Window2 : Window
     {
         private static bool ApplyAreaRangeText(CompoundData data, string rangeText, string areaValueText, string thresholdText, bool clearWhenEmpty)
         {

@@ -9,8 +9,7 @@ using Xunit;
 
 namespace MCAT.Tests
 {
-    // Time series and HTML heat map: these need SupportTimeSeries.cs, SupportLipidWorkbook.cs and app/SupportHtmlReport.cs,
-    // which wait for SupportFilePaths (MCAT/Manager/SupportWorkflow.cs) to compile.
+    // Time series and HTML heat map.
     public partial class AnalysisTests
     {
         [Fact]

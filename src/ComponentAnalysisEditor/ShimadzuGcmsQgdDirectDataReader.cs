@@ -178,7 +178,7 @@ namespace ComponentAnalysisEditor
                 if (intensityFormat < 1 || intensityFormat > 4 || pointCount <= 0) continue;
 
                 int intensityByteCount = 2 + intensityFormat;
-                long spectrumLength = 32 + (long)pointCount * intensityByteCount;
+                long spectrumLength = SpectrumHeaderSize + (long)pointCount * intensityByteCount;
                 if (rawOffset + spectrumLength > spectra.Length)
                 {
                     if (fillMissingMz2) throw new InvalidDataException("Incomplete QGD spectrum; Mz2 zero filling was not applied.");

@@ -299,7 +299,7 @@ namespace ComponentAnalysisEditor
         {
             object value; if (!item.TryGetValue(key, out value) || value == null) return new double[0];
             System.Collections.IEnumerable values = value as System.Collections.IEnumerable; if (values == null || value is string) throw new FormatException("Invalid training array: " + key);
-            List<double> result = new List<double>(); foreach (object item2 in values) { double number = Convert.ToDouble(item2, CultureInfo.InvariantCulture); if (double.IsNaN(number) || double.IsInfinity(number)) throw new FormatException("Non-finite training array: " + key); result.Add(number); }
+            List<double> result = new List<double>(); foreach (object element in values) { double number = Convert.ToDouble(element, CultureInfo.InvariantCulture); if (double.IsNaN(number) || double.IsInfinity(number)) throw new FormatException("Non-finite training array: " + key); result.Add(number); }
             return result.ToArray();
         }
     }

@@ -565,9 +565,9 @@ namespace ComponentAnalysisEditor
                         book = excelApp.Workbooks.Add(Type.Missing);
                     }
 
-                    Worksheet sheet1;
-                    sheet1 = book.ActiveSheet as Worksheet;
-                    if (sheet1 == null)
+                    Worksheet activeSheet;
+                    activeSheet = book.ActiveSheet as Worksheet;
+                    if (activeSheet == null)
                     {
                         MessageBox.Show("Could not get the active Excel sheet.", "Copy to Clip", MessageBoxButton.OK, MessageBoxImage.Exclamation);
                         return;
@@ -577,7 +577,7 @@ namespace ComponentAnalysisEditor
                     int m = 0;
                     for (int i = 0; i < 200; i++)
                     {
-                        Range a = (Range)sheet1.Cells[4 * i + 4, 1];
+                        Range a = (Range)activeSheet.Cells[4 * i + 4, 1];
 
                         if (a.Value2 == null)
                         {
@@ -594,16 +594,16 @@ namespace ComponentAnalysisEditor
                         m = m + 1;
                     }
 
-                    Range rngCell = sheet1.Cells[m * 4 + 3, 3];
+                    Range rngCell = activeSheet.Cells[m * 4 + 3, 3];
                     rngCell.Select();
 
 
 
-                    int shapeCountBefore = sheet1.Shapes.Count;
+                    int shapeCountBefore = activeSheet.Shapes.Count;
                     bool pasteSucceeded = false;
                     try
                     {
-                        sheet1.Paste(Type.Missing, Type.Missing);
+                        activeSheet.Paste(Type.Missing, Type.Missing);
                         pasteSucceeded = true;
                     }
                     catch (Exception pasteEx)
@@ -611,7 +611,7 @@ namespace ComponentAnalysisEditor
                         MessageBox.Show("Failed to paste into Excel: " + pasteEx.Message,
                             "Copy to Clip", MessageBoxButton.OK, MessageBoxImage.Exclamation);
                     }
-                    Microsoft.Office.Interop.Excel.Shapes shapes = sheet1.Shapes;
+                    Microsoft.Office.Interop.Excel.Shapes shapes = activeSheet.Shapes;
                     Microsoft.Office.Interop.Excel.Shape pastedShape = null;
                     if (pasteSucceeded && shapes != null && shapes.Count > shapeCountBefore)
                     {
@@ -627,14 +627,14 @@ namespace ComponentAnalysisEditor
 
                     try
                     {
-                        ((Range)sheet1.Cells[m * 4 + 3, 1]).Value2 = _comment;
-                        ((Range)sheet1.Cells[m * 4 + 4, 2]).Value2 = AppConfig.FormatDisplayNumber(UIManager.Instance.CurrentDisplayedCompound.RT, "rt", false);
-                        ((Range)sheet1.Cells[m * 4 + 5, 2]).Value2 = AppConfig.FormatDisplayNumber(UIManager.Instance.CurrentDisplayedCompound.Maxvalue, "height", true);
-                        ((Range)sheet1.Cells[m * 4 + 6, 2]).Value2 = AppConfig.FormatDisplayNumber(UIManager.Instance.CurrentDisplayedCompound.Baseline, "baseline", false);
-                        ((Range)sheet1.Cells[m * 4 + 3, 2]).Value2 = UIManager.Instance.CurrentDisplayedCompound.Comment2.ToString();
-                        ((Range)sheet1.Cells[m * 4 + 4, 1]).Value2 = "RT:";
-                        ((Range)sheet1.Cells[m * 4 + 5, 1]).Value2 = "Intensity:";
-                        ((Range)sheet1.Cells[m * 4 + 6, 1]).Value2 = "baseline:";
+                        ((Range)activeSheet.Cells[m * 4 + 3, 1]).Value2 = _comment;
+                        ((Range)activeSheet.Cells[m * 4 + 4, 2]).Value2 = AppConfig.FormatDisplayNumber(UIManager.Instance.CurrentDisplayedCompound.RT, "rt", false);
+                        ((Range)activeSheet.Cells[m * 4 + 5, 2]).Value2 = AppConfig.FormatDisplayNumber(UIManager.Instance.CurrentDisplayedCompound.Maxvalue, "height", true);
+                        ((Range)activeSheet.Cells[m * 4 + 6, 2]).Value2 = AppConfig.FormatDisplayNumber(UIManager.Instance.CurrentDisplayedCompound.Baseline, "baseline", false);
+                        ((Range)activeSheet.Cells[m * 4 + 3, 2]).Value2 = UIManager.Instance.CurrentDisplayedCompound.Comment2.ToString();
+                        ((Range)activeSheet.Cells[m * 4 + 4, 1]).Value2 = "RT:";
+                        ((Range)activeSheet.Cells[m * 4 + 5, 1]).Value2 = "Intensity:";
+                        ((Range)activeSheet.Cells[m * 4 + 6, 1]).Value2 = "baseline:";
                     }
                     catch
                     {

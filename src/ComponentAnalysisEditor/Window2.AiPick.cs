@@ -570,11 +570,11 @@ namespace ComponentAnalysisEditor
 							progress.Report("AI prediction: model " + modelIndex + "/" + modelFiles.Length + " running, compound=" + compoundName + ", selected=0/" + matches.Count + ", updated=" + updated);
 						}
 						int selected = 0;
-						foreach (CompoundData item2 in matches)
+						foreach (CompoundData match in matches)
 						{
 							cancellationToken.ThrowIfCancellationRequested();
 							selected++;
-							if (item2 == null || item2.Compound == null || item2.SeriesPoints == null || !CanApplyRetentionTimeCorrection(item2, retentionTimeCorrection, progress, out var searchReferenceRt))
+							if (match == null || match.Compound == null || match.SeriesPoints == null || !CanApplyRetentionTimeCorrection(match, retentionTimeCorrection, progress, out var searchReferenceRt))
 							{
 								continue;
 							}
@@ -587,22 +587,22 @@ namespace ComponentAnalysisEditor
 								}
 								continue;
 							}
-							ApplyOnnxTextMetadata(item2, onnxMetadata, false, false, 0.0);
+							ApplyOnnxTextMetadata(match, onnxMetadata, false, false, 0.0);
 							if (applyThreshold)
 							{
-								item2.Intensity_threshold = threshold;
+								match.Intensity_threshold = threshold;
 							}
-							if (!PredictRangesWithOnnx(session, inputName, item2, targetLength, referenceLength, p95Length, peakCount, peakWidthPoints, peakWidthMinutes, robustNormalization, postprocessV2, minConfidence, useTrainedPeakWidth, out var predictedRanges, searchWindows))
+							if (!PredictRangesWithOnnx(session, inputName, match, targetLength, referenceLength, p95Length, peakCount, peakWidthPoints, peakWidthMinutes, robustNormalization, postprocessV2, minConfidence, useTrainedPeakWidth, out var predictedRanges, searchWindows))
 							{
 								if (postprocessV2)
 								{
-									item2.ClearAreas(item2.Intensity_threshold, item2.Area_value);
-									item2.SetUnselectedPeakJudgement();
-									item2.ReevaluatePeakJudgements();
+									match.ClearAreas(match.Intensity_threshold, match.Area_value);
+									match.SetUnselectedPeakJudgement();
+									match.ReevaluatePeakJudgements();
 									updated++;
 									if (analyzed != null)
 									{
-										analyzed.Add(item2);
+										analyzed.Add(match);
 									}
 								}
 								if (progress != null)
@@ -611,34 +611,34 @@ namespace ComponentAnalysisEditor
 								}
 								continue;
 							}
-							item2.ClearAreas(item2.Intensity_threshold, item2.Area_value);
+							match.ClearAreas(match.Intensity_threshold, match.Area_value);
 							int accepted = 0;
 							int thresholdFiltered = 0;
 							int qualityFiltered = 0;
 							foreach (AiPredictionRange range in predictedRanges.Take(CompoundData.GetConfiguredMaxAreaCount()))
 							{
-								if (!PassesAiPickIntensityThreshold(item2, range, item2.Intensity_threshold))
+								if (!PassesAiPickIntensityThreshold(match, range, match.Intensity_threshold))
 								{
 									thresholdFiltered++;
 									continue;
 								}
-								if (!PassesAiPickSignalToNoise(item2, range, minSnr))
+								if (!PassesAiPickSignalToNoise(match, range, minSnr))
 								{
 									qualityFiltered++;
 									continue;
 								}
-								item2.AddArea(range.TimeFrom + item2.Alignment, range.TimeTo + item2.Alignment, item2.Intensity_threshold, item2.Area_value);
+								match.AddArea(range.TimeFrom + match.Alignment, range.TimeTo + match.Alignment, match.Intensity_threshold, match.Area_value);
 								accepted++;
 							}
 							if (accepted == 0 && (thresholdFiltered > 0 || qualityFiltered > 0))
 							{
-								item2.SetUnselectedPeakJudgement();
-								item2.ReevaluatePeakJudgements();
+								match.SetUnselectedPeakJudgement();
+								match.ReevaluatePeakJudgements();
 							}
 							updated++;
 							if (analyzed != null)
 							{
-								analyzed.Add(item2);
+								analyzed.Add(match);
 							}
 							if (progress != null)
 							{

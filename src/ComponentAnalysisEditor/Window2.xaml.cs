@@ -92,34 +92,34 @@ namespace ComponentAnalysisEditor
 
                 IRange range = book.Worksheets["Compound name"].Cells;
                 IWorksheet comment = book.Worksheets["comment"];
-                IRange range2 = comment.Cells;
+                IRange commentCells = comment.Cells;
                 IWorksheetWindowInfo windowInfo = comment.WindowInfo;
                 IWorksheet comment2Worksheet = book.Worksheets["comment2"];
-                IRange range4 = comment2Worksheet.Cells;
-                IWorksheetWindowInfo windowInfo2 = comment2Worksheet.WindowInfo;
-                IRange range3 = book.Worksheets["Status"].Cells;
+                IRange comment2Cells = comment2Worksheet.Cells;
+                IWorksheetWindowInfo comment2WindowInfo = comment2Worksheet.WindowInfo;
+                IRange statusCells = book.Worksheets["Status"].Cells;
                 IWorksheet worksheet = book.Worksheets["Alignment"];
-                IRange range5 = worksheet.Cells;
-                IWorksheetWindowInfo windowInfo3 = worksheet.WindowInfo;
-                IWorksheet worksheet2 = book.Worksheets["Range Start - End"];
-                IRange range6 = worksheet2.Cells;
-                IWorksheetWindowInfo windowInfo4 = worksheet2.WindowInfo;
-                IWorksheet worksheet3 = book.Worksheets["ISTD"];
-                IRange range7 = worksheet3.Cells;
-                IWorksheetWindowInfo windowInfo5 = worksheet3.WindowInfo;
-                IWorksheet worksheet4 = book.Worksheets["Calibration"];
-                IRange range8 = worksheet4.Cells;
-                IWorksheetWindowInfo windowInfo6 = worksheet4.WindowInfo;
-                IWorksheet worksheet5 = book.Worksheets["Area_value"];
-                IRange range9 = worksheet5.Cells;
-                IWorksheetWindowInfo windowInfo7 = worksheet5.WindowInfo;
+                IRange alignmentCells = worksheet.Cells;
+                IWorksheetWindowInfo alignmentWindowInfo = worksheet.WindowInfo;
+                IWorksheet rangeStartEndWorksheet = book.Worksheets["Range Start - End"];
+                IRange rangeStartEndCells = rangeStartEndWorksheet.Cells;
+                IWorksheetWindowInfo rangeStartEndWindowInfo = rangeStartEndWorksheet.WindowInfo;
+                IWorksheet istdWorksheet = book.Worksheets["ISTD"];
+                IRange istdCells = istdWorksheet.Cells;
+                IWorksheetWindowInfo istdWindowInfo = istdWorksheet.WindowInfo;
+                IWorksheet calibrationWorksheet = book.Worksheets["Calibration"];
+                IRange calibrationCells = calibrationWorksheet.Cells;
+                IWorksheetWindowInfo calibrationWindowInfo = calibrationWorksheet.WindowInfo;
+                IWorksheet areaValueWorksheet = book.Worksheets["Area_value"];
+                IRange areaValueCells = areaValueWorksheet.Cells;
+                IWorksheetWindowInfo areaValueWindowInfo = areaValueWorksheet.WindowInfo;
 
-                IRange range10 = book.Worksheets["Intensity_threshold"].Cells;
+                IRange intensityThresholdCells = book.Worksheets["Intensity_threshold"].Cells;
 
-                IWorksheetWindowInfo windowInfo8 = worksheet5.WindowInfo;
-                IRange range12 = book.Worksheets["IsChecked"].Cells;
+                IWorksheetWindowInfo windowInfo8 = areaValueWorksheet.WindowInfo;
+                IRange isCheckedCells = book.Worksheets["IsChecked"].Cells;
 
-                IWorksheetWindowInfo windowInfo9 = worksheet5.WindowInfo;
+                IWorksheetWindowInfo windowInfo9 = areaValueWorksheet.WindowInfo;
 
                 int num = Convert.ToInt32("3");
                 range[0, 0].Value = "ID";
@@ -135,111 +135,111 @@ namespace ComponentAnalysisEditor
                             range[k + 1, i].Interior.Color = SpreadsheetGear.Color.FromArgb(220, 255, 255);
                     }
 
-                    range6[0, 0].Value = "ID";
-                    range6[0, 1].Value = "Compund name";
-                    range6[0, 2].Value = "comment";
-                    range6[0, i + 2].Value = sample.Name;
+                    rangeStartEndCells[0, 0].Value = "ID";
+                    rangeStartEndCells[0, 1].Value = "Compund name";
+                    rangeStartEndCells[0, 2].Value = "comment";
+                    rangeStartEndCells[0, i + 2].Value = sample.Name;
                     for (int k = 0; k < sample.Data.Count; k++)
                     {
-                        range6[k + 1, i + 2].Value = FormatAreaRanges(sample.Data[k], num);
-                        range6[k + 1, 0].Formula = Convert.ToString(sample.Data[k].Compound.Id);
-                        range6[k + 1, 1].Formula = sample.Data[k].Compound.Name;
-                        WriteCommentCell(range6[k + 1, 2], sample.Data[k].Comment.Trim());
-                        SetRangeCellColor(range6[k + 1, i + 2], GetWorstJaState(sample.Data[k]));
+                        rangeStartEndCells[k + 1, i + 2].Value = FormatAreaRanges(sample.Data[k], num);
+                        rangeStartEndCells[k + 1, 0].Formula = Convert.ToString(sample.Data[k].Compound.Id);
+                        rangeStartEndCells[k + 1, 1].Formula = sample.Data[k].Compound.Name;
+                        WriteCommentCell(rangeStartEndCells[k + 1, 2], sample.Data[k].Comment.Trim());
+                        SetRangeCellColor(rangeStartEndCells[k + 1, i + 2], GetWorstJaState(sample.Data[k]));
                     }
 
-                    range2[0, i + 1].Value = sample.Name;
-                    range2[0, 0].Value = "ID";
-                    range2[0, 1].Value = "Compound name";
-                    range4[0, i + 1].Value = sample.Name;
-                    range4[0, 0].Value = "ID";
-                    range4[0, 1].Value = "Compound name";
-                    range3[0, i + 1].Value = sample.Name;
-                    range3[0, 0].Value = "ID";
-                    range3[0, 1].Value = "Compound name";
+                    commentCells[0, i + 1].Value = sample.Name;
+                    commentCells[0, 0].Value = "ID";
+                    commentCells[0, 1].Value = "Compound name";
+                    comment2Cells[0, i + 1].Value = sample.Name;
+                    comment2Cells[0, 0].Value = "ID";
+                    comment2Cells[0, 1].Value = "Compound name";
+                    statusCells[0, i + 1].Value = sample.Name;
+                    statusCells[0, 0].Value = "ID";
+                    statusCells[0, 1].Value = "Compound name";
                     for (int l = 0; l < sample.Data.Count; l++)
                     {
-                        range2[l + 1, 0].Formula = Convert.ToString(sample.Data[l].Compound.Id);
-                        WriteCommentCell(range2[l + 1, i + 1], sample.Data[l].Comment.Trim());
-                        range2[l + 1, 1].Formula = sample.Data[l].Compound.Name;
-                        range4[l + 1, 0].Formula = Convert.ToString(sample.Data[l].Compound.Id);
-                        WriteCommentCell(range4[l + 1, i + 1], sample.Data[l].Comment2);
-                        range4[l + 1, 1].Formula = sample.Data[l].Compound.Name;
-                        range3[l + 1, 0].Formula = Convert.ToString(sample.Data[l].Compound.Id);
-                        WriteCommentCell(range3[l + 1, i + 1], sample.Data[l].Status);
-                        range3[l + 1, 1].Formula = sample.Data[l].Compound.Name;
+                        commentCells[l + 1, 0].Formula = Convert.ToString(sample.Data[l].Compound.Id);
+                        WriteCommentCell(commentCells[l + 1, i + 1], sample.Data[l].Comment.Trim());
+                        commentCells[l + 1, 1].Formula = sample.Data[l].Compound.Name;
+                        comment2Cells[l + 1, 0].Formula = Convert.ToString(sample.Data[l].Compound.Id);
+                        WriteCommentCell(comment2Cells[l + 1, i + 1], sample.Data[l].Comment2);
+                        comment2Cells[l + 1, 1].Formula = sample.Data[l].Compound.Name;
+                        statusCells[l + 1, 0].Formula = Convert.ToString(sample.Data[l].Compound.Id);
+                        WriteCommentCell(statusCells[l + 1, i + 1], sample.Data[l].Status);
+                        statusCells[l + 1, 1].Formula = sample.Data[l].Compound.Name;
                     }
 
-                    range5[0, i + 2].Value = sample.Name;
-                    range5[0, 0].Value = "ID";
-                    range5[0, 1].Value = "Compound name";
-                    range5[0, 2].Value = "comment";
+                    alignmentCells[0, i + 2].Value = sample.Name;
+                    alignmentCells[0, 0].Value = "ID";
+                    alignmentCells[0, 1].Value = "Compound name";
+                    alignmentCells[0, 2].Value = "comment";
                     for (int m = 0; m < sample.Data.Count; m++)
                     {
-                        range5[m + 1, 0].Formula = Convert.ToString(sample.Data[m].Compound.Id);
-                        range5[m + 1, i + 2].Value = sample.Data[m].Alignment;
-                        range5[m + 1, 1].Formula = sample.Data[m].Compound.Name;
-                        WriteCommentCell(range5[m + 1, 2], sample.Data[m].Comment);
+                        alignmentCells[m + 1, 0].Formula = Convert.ToString(sample.Data[m].Compound.Id);
+                        alignmentCells[m + 1, i + 2].Value = sample.Data[m].Alignment;
+                        alignmentCells[m + 1, 1].Formula = sample.Data[m].Compound.Name;
+                        WriteCommentCell(alignmentCells[m + 1, 2], sample.Data[m].Comment);
                     }
 
-                    range7[0, i + 2].Value = sample.Name;
-                    range7[0, 0].Value = "ID";
-                    range7[0, 1].Value = "Compound name";
-                    range7[0, 2].Value = "comment";
+                    istdCells[0, i + 2].Value = sample.Name;
+                    istdCells[0, 0].Value = "ID";
+                    istdCells[0, 1].Value = "Compound name";
+                    istdCells[0, 2].Value = "comment";
                     for (int n = 0; n < sample.Data.Count; n++)
                     {
-                        range7[n + 1, 0].Formula = Convert.ToString(sample.Data[n].Compound.Id);
-                        range7[n + 1, i + 2].Value = sample.Data[n].ISTD;
-                        range7[n + 1, 1].Formula = sample.Data[n].Compound.Name;
-                        WriteCommentCell(range7[n + 1, 2], sample.Data[n].Comment);
+                        istdCells[n + 1, 0].Formula = Convert.ToString(sample.Data[n].Compound.Id);
+                        istdCells[n + 1, i + 2].Value = sample.Data[n].ISTD;
+                        istdCells[n + 1, 1].Formula = sample.Data[n].Compound.Name;
+                        WriteCommentCell(istdCells[n + 1, 2], sample.Data[n].Comment);
                     }
 
-                    range9[0, i + 2].Value = sample.Name;
-                    range9[0, 0].Value = "ID";
-                    range9[0, 1].Value = "Compound name";
-                    range9[0, 2].Value = "comment";
-                    for (int num3 = 0; num3 < sample.Data.Count; num3++)
+                    areaValueCells[0, i + 2].Value = sample.Name;
+                    areaValueCells[0, 0].Value = "ID";
+                    areaValueCells[0, 1].Value = "Compound name";
+                    areaValueCells[0, 2].Value = "comment";
+                    for (int areaValueIndex = 0; areaValueIndex < sample.Data.Count; areaValueIndex++)
                     {
-                        range9[num3 + 1, 0].Formula = Convert.ToString(sample.Data[num3].Compound.Id);
-                        range9[num3 + 1, i + 2].Value = FormatAreaStrings(sample.Data[num3], (AreaData a) => a.Area_value);
-                        range9[num3 + 1, 1].Formula = sample.Data[num3].Compound.Name;
-                        WriteCommentCell(range9[num3 + 1, 2], sample.Data[num3].Comment);
+                        areaValueCells[areaValueIndex + 1, 0].Formula = Convert.ToString(sample.Data[areaValueIndex].Compound.Id);
+                        areaValueCells[areaValueIndex + 1, i + 2].Value = FormatAreaStrings(sample.Data[areaValueIndex], (AreaData a) => a.Area_value);
+                        areaValueCells[areaValueIndex + 1, 1].Formula = sample.Data[areaValueIndex].Compound.Name;
+                        WriteCommentCell(areaValueCells[areaValueIndex + 1, 2], sample.Data[areaValueIndex].Comment);
                     }
 
-                    range10[0, i + 2].Value = sample.Name;
-                    range10[0, 0].Value = "ID";
-                    range10[0, 1].Value = "Compound name";
-                    range10[0, 2].Value = "comment";
-                    for (int num3 = 0; num3 < sample.Data.Count; num3++)
+                    intensityThresholdCells[0, i + 2].Value = sample.Name;
+                    intensityThresholdCells[0, 0].Value = "ID";
+                    intensityThresholdCells[0, 1].Value = "Compound name";
+                    intensityThresholdCells[0, 2].Value = "comment";
+                    for (int intensityThresholdIndex = 0; intensityThresholdIndex < sample.Data.Count; intensityThresholdIndex++)
                     {
-                        range10[num3 + 1, 0].Formula = Convert.ToString(sample.Data[num3].Compound.Id);
-                        range10[num3 + 1, i + 2].Value = FormatAreaStrings(sample.Data[num3], (AreaData a) => a.Intensity_threshold);
-                        range10[num3 + 1, 1].Formula = sample.Data[num3].Compound.Name;
-                        WriteCommentCell(range10[num3 + 1, 2], sample.Data[num3].Comment);
+                        intensityThresholdCells[intensityThresholdIndex + 1, 0].Formula = Convert.ToString(sample.Data[intensityThresholdIndex].Compound.Id);
+                        intensityThresholdCells[intensityThresholdIndex + 1, i + 2].Value = FormatAreaStrings(sample.Data[intensityThresholdIndex], (AreaData a) => a.Intensity_threshold);
+                        intensityThresholdCells[intensityThresholdIndex + 1, 1].Formula = sample.Data[intensityThresholdIndex].Compound.Name;
+                        WriteCommentCell(intensityThresholdCells[intensityThresholdIndex + 1, 2], sample.Data[intensityThresholdIndex].Comment);
                     }
 
-                    range12[0, i + 2].Value = sample.Name;
-                    range12[0, 0].Value = "ID";
-                    range12[0, 1].Value = "Compound name";
-                    range12[0, 2].Value = "comment";
-                    for (int s1 = 0; s1 < sample.Data.Count; s1++)
+                    isCheckedCells[0, i + 2].Value = sample.Name;
+                    isCheckedCells[0, 0].Value = "ID";
+                    isCheckedCells[0, 1].Value = "Compound name";
+                    isCheckedCells[0, 2].Value = "comment";
+                    for (int isCheckedIndex = 0; isCheckedIndex < sample.Data.Count; isCheckedIndex++)
                     {
-                        range12[s1 + 1, 0].Formula = Convert.ToString(sample.Data[s1].Compound.Id);
-                        range12[s1 + 1, i + 2].Value = sample.Data[s1].IsChecked;
-                        range12[s1 + 1, 1].Formula = sample.Data[s1].Compound.Name;
-                        WriteCommentCell(range12[s1 + 1, 2], sample.Data[s1].Comment);
+                        isCheckedCells[isCheckedIndex + 1, 0].Formula = Convert.ToString(sample.Data[isCheckedIndex].Compound.Id);
+                        isCheckedCells[isCheckedIndex + 1, i + 2].Value = sample.Data[isCheckedIndex].IsChecked;
+                        isCheckedCells[isCheckedIndex + 1, 1].Formula = sample.Data[isCheckedIndex].Compound.Name;
+                        WriteCommentCell(isCheckedCells[isCheckedIndex + 1, 2], sample.Data[isCheckedIndex].Comment);
                     }
 
-                    range8[0, i + 2].Value = sample.Name;
-                    range8[0, 0].Value = "ID";
-                    range8[0, 1].Value = "Compound name";
-                    range8[0, 2].Value = "comment";
-                    for (int num4 = 0; num4 < sample.Data.Count; num4++)
+                    calibrationCells[0, i + 2].Value = sample.Name;
+                    calibrationCells[0, 0].Value = "ID";
+                    calibrationCells[0, 1].Value = "Compound name";
+                    calibrationCells[0, 2].Value = "comment";
+                    for (int calibrationIndex = 0; calibrationIndex < sample.Data.Count; calibrationIndex++)
                     {
-                        range8[num4 + 1, 0].Formula = Convert.ToString(sample.Data[num4].Compound.Id);
-                        range8[num4 + 1, i + 2].Value = sample.Data[num4].Calib;
-                        range8[num4 + 1, 1].Formula = sample.Data[num4].Compound.Name;
-                        WriteCommentCell(range8[num4 + 1, 2], sample.Data[num4].Comment);
+                        calibrationCells[calibrationIndex + 1, 0].Formula = Convert.ToString(sample.Data[calibrationIndex].Compound.Id);
+                        calibrationCells[calibrationIndex + 1, i + 2].Value = sample.Data[calibrationIndex].Calib;
+                        calibrationCells[calibrationIndex + 1, 1].Formula = sample.Data[calibrationIndex].Compound.Name;
+                        WriteCommentCell(calibrationCells[calibrationIndex + 1, 2], sample.Data[calibrationIndex].Comment);
                     }
 
                     i++;

@@ -31,22 +31,22 @@ namespace ComponentAnalysisEditor
             var newsheet = workbook.Worksheets["Calibration"];
             var wC = newsheet.Cells;
             newsheet.Cells.Clear();
-            var num = PcaMaxComponents;
-            int num1 = 1;
+            var summaryColumnOffset = PcaMaxComponents;
+            int compoundRow = 1;
             int c2 = 2;
             while (rArea[0, c2].Value != null)
             {
                 cancellationToken.ThrowIfCancellationRequested();
                 c2++;
             }
-            while (rS[num1, 0].Value != null)
+            while (rS[compoundRow, 0].Value != null)
             {
                 cancellationToken.ThrowIfCancellationRequested();
-                wC[num1 + 1, 0].Formula = rS[num1, 0].Text;
-                wC[num1 + 1, 1].Formula = rS[num1, 1].Text;
-                wC[num1 + 1, 2].Formula = rS[num1, 7].Text;
-                wC[num1 + 1, 3].Formula = rS[num1, 8].Text;
-                num1 += 1;
+                wC[compoundRow + 1, 0].Formula = rS[compoundRow, 0].Text;
+                wC[compoundRow + 1, 1].Formula = rS[compoundRow, 1].Text;
+                wC[compoundRow + 1, 2].Formula = rS[compoundRow, 7].Text;
+                wC[compoundRow + 1, 3].Formula = rS[compoundRow, 8].Text;
+                compoundRow += 1;
             }
             wC[0, 0].Value = "Compound name";
             wC[0, 1].Value = "comment";
@@ -55,10 +55,10 @@ namespace ComponentAnalysisEditor
             for (int i = 1; i < c2; i++)
             {
                 cancellationToken.ThrowIfCancellationRequested();
-                if (rS[0, num + i].Text != "")
+                if (rS[0, summaryColumnOffset + i].Text != "")
                 {
-                    wC[0, 4 + i].Value = rS[0, num + i].Value;
-                    if (TryGetSnapshotCalibrationConcentration(rS[0, num + i].Text, concentrations, out var snapshotConcentration))
+                    wC[0, 4 + i].Value = rS[0, summaryColumnOffset + i].Value;
+                    if (TryGetSnapshotCalibrationConcentration(rS[0, summaryColumnOffset + i].Text, concentrations, out var snapshotConcentration))
                     {
                         wC[1, 4 + i].Formula = snapshotConcentration.ToString(CultureInfo.InvariantCulture);
                     }
@@ -76,61 +76,61 @@ namespace ComponentAnalysisEditor
             wC[0, c2 + 11].Value = "Correl";
             wC[0, c2 + 12].Value = "Weighting";
 
-            num1 = 1;
-            while (rS[num1, 0].Text != "")
+            compoundRow = 1;
+            while (rS[compoundRow, 0].Text != "")
             {
                 cancellationToken.ThrowIfCancellationRequested();
                 var source = wC[1, 6, 1, 3 + c2];
-                var target = wC[num1 + 1, 6, num1 + 1, 3 + c2];
+                var target = wC[compoundRow + 1, 6, compoundRow + 1, 3 + c2];
                 var sourceArea = source.Address;
                 var targetArea = target.Address;
 
-                wC[num1 + 1, c2 + 6].Value = BuildZeroInterceptSlopeFormula(sourceArea, targetArea, weightingMode);
-                wC[num1 + 1, c2 + 7].Value = BuildLinearSlopeFormula(sourceArea, targetArea, weightingMode);
-                wC[num1 + 1, c2 + 8].Value = BuildLinearInterceptFormula(sourceArea, targetArea, weightingMode);
-                wC[num1 + 1, c2 + 9].Value = BuildZeroInterceptRSquaredFormula(sourceArea, targetArea, weightingMode);
-                wC[num1 + 1, c2 + 10].Value = BuildLinearRSquaredFormula(sourceArea, targetArea, weightingMode);
-                wC[num1 + 1, c2 + 11].Value = BuildLinearCorrelationFormula(sourceArea, targetArea, weightingMode);
-                wC[num1 + 1, c2 + 12].Value = CalibrationWeighting.GetDisplayName(weightingMode);
+                wC[compoundRow + 1, c2 + 6].Value = BuildZeroInterceptSlopeFormula(sourceArea, targetArea, weightingMode);
+                wC[compoundRow + 1, c2 + 7].Value = BuildLinearSlopeFormula(sourceArea, targetArea, weightingMode);
+                wC[compoundRow + 1, c2 + 8].Value = BuildLinearInterceptFormula(sourceArea, targetArea, weightingMode);
+                wC[compoundRow + 1, c2 + 9].Value = BuildZeroInterceptRSquaredFormula(sourceArea, targetArea, weightingMode);
+                wC[compoundRow + 1, c2 + 10].Value = BuildLinearRSquaredFormula(sourceArea, targetArea, weightingMode);
+                wC[compoundRow + 1, c2 + 11].Value = BuildLinearCorrelationFormula(sourceArea, targetArea, weightingMode);
+                wC[compoundRow + 1, c2 + 12].Value = CalibrationWeighting.GetDisplayName(weightingMode);
 
                 for (int i = 1; i < c2; i++)
                 {
                     cancellationToken.ThrowIfCancellationRequested();
-                    if (string.IsNullOrWhiteSpace(Convert.ToString(rS[num1, 8].Value, CultureInfo.InvariantCulture)))
+                    if (string.IsNullOrWhiteSpace(Convert.ToString(rS[compoundRow, 8].Value, CultureInfo.InvariantCulture)))
                     {
-                        wC[num1 + 1, i + 4].Value = rS[num1, num + i + c2].Value;
+                        wC[compoundRow + 1, i + 4].Value = rS[compoundRow, summaryColumnOffset + i + c2].Value;
                     }
                     else
                     {
                         if (TryGetSnapshotCalibrationConcentration(wC[0, i + 4].Text, concentrations, out var duplicateSnapshotConcentration))
                         {
-                            if (TryReadReportRowIndex(rS[num1, 8], out var hyouji1))
+                            if (TryReadReportRowIndex(rS[compoundRow, 8], out var hyouji1))
                             {
-                                wC[num1 + 1, i + 4].Value = rS[hyouji1 - 1, num + i + c2].Value;
+                                wC[compoundRow + 1, i + 4].Value = rS[hyouji1 - 1, summaryColumnOffset + i + c2].Value;
                             }
                         }
                         else
                         {
-                            wC[num1 + 1, i + 4].Value = rS[num1, num + i + c2].Value;
+                            wC[compoundRow + 1, i + 4].Value = rS[compoundRow, summaryColumnOffset + i + c2].Value;
                         }
                     }
                 }
                 var tempD = 0d;
                 var d7 = 0d;
-                if (!TryReadReportNumberValue(wC[num1+1, c2+7].Value, out var aa))
+                if (!TryReadReportNumberValue(wC[compoundRow+1, c2+7].Value, out var aa))
                 {
                     aa = 0;
                 }
-                if (!TryReadReportNumberValue(wC[num1+1, c2+8].Value, out var bb))
+                if (!TryReadReportNumberValue(wC[compoundRow+1, c2+8].Value, out var bb))
                 {
                     bb = 0;
                 }
                 for (int i = 2; i < c2; i++)
                 {
                     cancellationToken.ThrowIfCancellationRequested();
-                    if (wC[num1 + 1, i + 4].Value?.ToString() != null && wC[1, 4 + i].Value?.ToString() != null)
+                    if (wC[compoundRow + 1, i + 4].Value?.ToString() != null && wC[1, 4 + i].Value?.ToString() != null)
                     {
-                        if (!TryReadReportNumber(wC[num1 + 1, i + 4], out tempD))
+                        if (!TryReadReportNumber(wC[compoundRow + 1, i + 4], out tempD))
                         {
                             tempD = 0;
                             d7 = 0;
@@ -148,14 +148,14 @@ namespace ComponentAnalysisEditor
                     }
                     if ((((tempD - bb) / aa) * 0.5 > d7) || (((tempD - bb) / aa) * 1.5 < d7))
                     {
-                        wC[num1 + 1, i + 4].Interior.Color = Color.FromArgb(255, 108, 108);
+                        wC[compoundRow + 1, i + 4].Interior.Color = Color.FromArgb(255, 108, 108);
                     }
                     else if ((((tempD - bb) / aa) * 0.8 > d7) || (((tempD - bb) / aa) * 1.2 < d7))
                     {
-                        wC[num1 + 1, i + 4].Interior.Color = Color.FromArgb(255, 208, 208);
+                        wC[compoundRow + 1, i + 4].Interior.Color = Color.FromArgb(255, 208, 208);
                     }
                 }
-                num1 += 1;
+                compoundRow += 1;
             }
             Trace.WriteLine("Calibration rows ms=" + timer.ElapsedMilliseconds);
 
@@ -168,12 +168,12 @@ namespace ComponentAnalysisEditor
                 {
                     wC[0, c2 + 13 + reibai].Value = wC[0, h1].Text;
                     wC[1, c2 + 13 + reibai].Value = wC[1, h1].Text;
-                    num1 = 2;
-                    while (wC[num1, 0].Text != "")
+                    compoundRow = 2;
+                    while (wC[compoundRow, 0].Text != "")
                     {
                         cancellationToken.ThrowIfCancellationRequested();
-                        wC[num1, c2 + 13 + reibai].Value = wC[num1, h1].Value;
-                        num1 += 1;
+                        wC[compoundRow, c2 + 13 + reibai].Value = wC[compoundRow, h1].Value;
+                        compoundRow += 1;
                     }
                     wC[1, h1].EntireColumn.Delete();
                     h1 -= 1;
@@ -187,80 +187,80 @@ namespace ComponentAnalysisEditor
             double[] slope = new Double[10000];
             double[] z = new double[10000];
             int cc2;
-            num1 = 2;
-            while (wC[num1, 0].Text != "")
+            compoundRow = 2;
+            while (wC[compoundRow, 0].Text != "")
             {
                 cancellationToken.ThrowIfCancellationRequested();
-                if (TryReadReportNumber(wC[num1, c2 + 9], out var r2))
+                if (TryReadReportNumber(wC[compoundRow, c2 + 9], out var r2))
                 {
-                    z[num1] = ReadReportResponse(wC[num1, c2 + 6]);
-                    if (!TryReadReportNumber(wC[num1, c2 + 7], out slope[num1]))
+                    z[compoundRow] = ReadReportResponse(wC[compoundRow, c2 + 6]);
+                    if (!TryReadReportNumber(wC[compoundRow, c2 + 7], out slope[compoundRow]))
                     {
-                        slope[num1] = 0;
-                        intercept[num1] = 0;
+                        slope[compoundRow] = 0;
+                        intercept[compoundRow] = 0;
                     }
-                    if (!TryReadReportNumber(wC[num1, c2 + 8], out intercept[num1]))
+                    if (!TryReadReportNumber(wC[compoundRow, c2 + 8], out intercept[compoundRow]))
                     {
-                        slope[num1] = 0;
-                        intercept[num1] = 0;
+                        slope[compoundRow] = 0;
+                        intercept[compoundRow] = 0;
                     }
 
                     if (r2 >= 0.99)
                     {
-                        wC[num1, c2 + 9].Interior.Color = Color.FromArgb(224, 255, 224);
+                        wC[compoundRow, c2 + 9].Interior.Color = Color.FromArgb(224, 255, 224);
                     }
                     else if (r2 > 0.9)
                     {
-                        wC[num1, c2 + 9].Interior.Color = Color.FromArgb(255, 255, 175);
+                        wC[compoundRow, c2 + 9].Interior.Color = Color.FromArgb(255, 255, 175);
                     }
                     else
                     {
-                        wC[num1, c2 + 9].Interior.Color = Color.FromArgb(255, 208, 208);
+                        wC[compoundRow, c2 + 9].Interior.Color = Color.FromArgb(255, 208, 208);
                     }
                 }
                 else
                 {
-                    wC[num1, c2 + 9].Interior.Color = Color.FromArgb(224, 224, 224);
+                    wC[compoundRow, c2 + 9].Interior.Color = Color.FromArgb(224, 224, 224);
                 }
-                if (TryReadReportNumber(wC[num1, c2 + 10], out var r3))
+                if (TryReadReportNumber(wC[compoundRow, c2 + 10], out var r3))
                 {
                     if (r3 >= 0.99)
                     {
-                        wC[num1, c2 + 10].Interior.Color = Color.FromArgb(224, 255, 224);
+                        wC[compoundRow, c2 + 10].Interior.Color = Color.FromArgb(224, 255, 224);
                     }
                     else if (r3 > 0.9)
                     {
-                        wC[num1, c2 + 10].Interior.Color = Color.FromArgb(255, 255, 175);
+                        wC[compoundRow, c2 + 10].Interior.Color = Color.FromArgb(255, 255, 175);
                     }
                     else
                     {
-                        wC[num1, c2 + 10].Interior.Color = Color.FromArgb(255, 208, 208);
+                        wC[compoundRow, c2 + 10].Interior.Color = Color.FromArgb(255, 208, 208);
                     }
                 }
                 else
                 {
-                    wC[num1, c2 + 10].Interior.Color = Color.FromArgb(224, 224, 224);
+                    wC[compoundRow, c2 + 10].Interior.Color = Color.FromArgb(224, 224, 224);
                 }
-                if (TryReadReportNumber(wC[num1, c2 + 11], out var r4))
+                if (TryReadReportNumber(wC[compoundRow, c2 + 11], out var r4))
                 {
                     if (r4 >= 0.99)
                     {
-                        wC[num1, c2 + 11].Interior.Color = Color.FromArgb(224, 255, 224);
+                        wC[compoundRow, c2 + 11].Interior.Color = Color.FromArgb(224, 255, 224);
                     }
                     else if (r4 > 0.9)
                     {
-                        wC[num1, c2 + 11].Interior.Color = Color.FromArgb(255, 255, 175);
+                        wC[compoundRow, c2 + 11].Interior.Color = Color.FromArgb(255, 255, 175);
                     }
                     else
                     {
-                        wC[num1, c2 + 11].Interior.Color = Color.FromArgb(255, 208, 208);
+                        wC[compoundRow, c2 + 11].Interior.Color = Color.FromArgb(255, 208, 208);
                     }
                 }
                 else
                 {
-                    wC[num1, c2 + 11].Interior.Color = Color.FromArgb(224, 224, 224);
+                    wC[compoundRow, c2 + 11].Interior.Color = Color.FromArgb(224, 224, 224);
                 }
-                num1 += 1;
+                compoundRow += 1;
             }
 
             cc2 = c2 + 8 + 5;
@@ -271,24 +271,24 @@ namespace ComponentAnalysisEditor
                 {
                     wC[0, cc2 + reibai + 2].Value = wC[0, cc2].Text + "_calc";
                     wC[1, cc2 + reibai + 2].Value = "calc";
-                    num1 = 2;
-                    while (wC[num1, 0].Text != "")
+                    compoundRow = 2;
+                    while (wC[compoundRow, 0].Text != "")
                     {
                         cancellationToken.ThrowIfCancellationRequested();
-                        if (TryReadReportNumber(wC[num1, cc2], out var response))
+                        if (TryReadReportNumber(wC[compoundRow, cc2], out var response))
                         {
                         
                         if (interceptIndex == 0)
                         {
-                                wC[num1, cc2 + reibai + 2].Value = "=IFERROR((" + response.ToString(CultureInfo.InvariantCulture) + "-" + wC[num1, c2 + 8].Address + ")/" + wC[num1, c2 + 7].Address + ",\"\")";
+                                wC[compoundRow, cc2 + reibai + 2].Value = "=IFERROR((" + response.ToString(CultureInfo.InvariantCulture) + "-" + wC[compoundRow, c2 + 8].Address + ")/" + wC[compoundRow, c2 + 7].Address + ",\"\")";
                         }
                         else if (interceptIndex == 1)
                         {
-                                wC[num1, cc2 + reibai + 2].Value = "=IFERROR(" + response.ToString(CultureInfo.InvariantCulture) + "/" + wC[num1, c2 + 6].Address + ",\"\")";
+                                wC[compoundRow, cc2 + reibai + 2].Value = "=IFERROR(" + response.ToString(CultureInfo.InvariantCulture) + "/" + wC[compoundRow, c2 + 6].Address + ",\"\")";
                             }
                         }
                         
-                        num1 += 1;
+                        compoundRow += 1;
                     }
                 }
                 cc2 += 1;

@@ -472,16 +472,16 @@ namespace ComponentAnalysisEditor
 
 			internal void Record(IRange cell)
 			{
-				LiveCellKey item = new LiveCellKey
+				LiveCellKey cellKey = new LiveCellKey
 				{
 					Sheet = cell.Worksheet.Name,
 					Row = cell.Row,
 					Column = cell.Column
 				};
 				bool hasFormula = cell.HasFormula;
-				writes[item] = new LiveSnapshotWrite
+				writes[cellKey] = new LiveSnapshotWrite
 				{
-					Key = item,
+					Key = cellKey,
 					Formula = hasFormula,
 					Value = (hasFormula ? cell.Formula : cell.Value),
 					Color = cell.Interior.Color
@@ -499,29 +499,29 @@ namespace ComponentAnalysisEditor
 					color = null;
 				}
 				bool hasFormula = cell.HasFormula;
-				object obj = (hasFormula ? cell.Formula : cell.Value);
-				bool flag = formula != hasFormula || !object.Equals(obj, value);
-				bool flag2 = color.HasValue && !cell.Interior.Color.Equals(color.Value);
+				object currentValue = (hasFormula ? cell.Formula : cell.Value);
+				bool valueChanged = formula != hasFormula || !object.Equals(currentValue, value);
+				bool colorChanged = color.HasValue && !cell.Interior.Color.Equals(color.Value);
 				Color? reportPublicationForeground = ((!color.HasValue) ? null : GetReportPublicationForeground(cell, color.Value));
-				bool flag3 = reportPublicationForeground.HasValue && !cell.Font.Color.Equals(reportPublicationForeground.Value);
-				if (flag || flag2 || flag3)
+				bool fontColorChanged = reportPublicationForeground.HasValue && !cell.Font.Color.Equals(reportPublicationForeground.Value);
+				if (valueChanged || colorChanged || fontColorChanged)
 				{
-					Remember(cell, flag3);
-					if (flag)
+					Remember(cell, fontColorChanged);
+					if (valueChanged)
 					{
 						SetLiveCellValue(cell, value, formula);
 					}
-					if (flag2)
+					if (colorChanged)
 					{
 						cell.Interior.Color = color.Value;
 					}
-					if (flag3)
+					if (fontColorChanged)
 					{
 						cell.Font.Color = reportPublicationForeground.Value;
 					}
 				}
 				Record(cell);
-				return flag;
+				return valueChanged;
 			}
 
 			internal void SetColor(IRange cell, Color color)
@@ -563,14 +563,14 @@ namespace ComponentAnalysisEditor
 			internal void Commit(Dictionary<string, LiveSheet> snapshots)
 			{
 				token.ThrowIfCancellationRequested();
-				foreach (LiveSnapshotWrite value in writes.Values)
+				foreach (LiveSnapshotWrite write in writes.Values)
 				{
-					LiveSheet value2;
-					if (snapshots != null && snapshots.TryGetValue(value.Key.Sheet, out value2) && value.Key.Row < value2.Rows && value.Key.Column < value2.Columns)
+					LiveSheet snapshot;
+					if (snapshots != null && snapshots.TryGetValue(write.Key.Sheet, out snapshot) && write.Key.Row < snapshot.Rows && write.Key.Column < snapshot.Columns)
 					{
-						value2.Values[value.Key.Row, value.Key.Column] = value.Value;
-						value2.Formulas[value.Key.Row, value.Key.Column] = value.Formula;
-						value2.Colors[value.Key.Row, value.Key.Column] = value.Color;
+						snapshot.Values[write.Key.Row, write.Key.Column] = write.Value;
+						snapshot.Formulas[write.Key.Row, write.Key.Column] = write.Formula;
+						snapshot.Colors[write.Key.Row, write.Key.Column] = write.Color;
 					}
 				}
 				committed = true;

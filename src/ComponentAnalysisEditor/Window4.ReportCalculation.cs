@@ -65,409 +65,409 @@ namespace ComponentAnalysisEditor
 
 		private static void CalculateReportSummaryCore(IWorkbook workbook, int quantIndex, int interceptIndex, double minmin, int metadataRowCount, CancellationToken cancellationToken = default(CancellationToken), IList<TransitionReportRow> transitionRows = null)
 		{
-			IWorksheet worksheet = workbook.Worksheets["Area"];
-			IRange cells = worksheet.Cells;
-			IWorksheet worksheet2 = workbook.Worksheets["RT"];
-			IRange cells2 = worksheet2.Cells;
-			IWorksheet worksheet3 = workbook.Worksheets["Height"];
-			IRange cells3 = worksheet3.Cells;
-			IRange cells4 = workbook.Worksheets["Peak_Width"].Cells;
-			IWorksheet worksheet4 = workbook.Worksheets[DefaultWorksheetName];
-			IRange cells5 = worksheet4.Cells;
-			IWorksheet worksheet5 = workbook.Worksheets["Calibration"];
-			IRange cells6 = worksheet5.Cells;
-			worksheet4.Cells.Clear();
-			worksheet5.Cells.Clear();
+			IWorksheet areaSheet = workbook.Worksheets["Area"];
+			IRange areaCells = areaSheet.Cells;
+			IWorksheet rtSheet = workbook.Worksheets["RT"];
+			IRange rtCells = rtSheet.Cells;
+			IWorksheet heightSheet = workbook.Worksheets["Height"];
+			IRange heightCells = heightSheet.Cells;
+			IRange peakWidthCells = workbook.Worksheets["Peak_Width"].Cells;
+			IWorksheet summarySheet = workbook.Worksheets[DefaultWorksheetName];
+			IRange summaryCells = summarySheet.Cells;
+			IWorksheet calibrationSheet = workbook.Worksheets["Calibration"];
+			IRange calibrationCells = calibrationSheet.Cells;
+			summarySheet.Cells.Clear();
+			calibrationSheet.Cells.Clear();
 			const int reportComponentLimit = 10;
-			for (int num = 0; num < metadataRowCount; num++)
+			for (int metadataRow = 0; metadataRow < metadataRowCount; metadataRow++)
 			{
 				cancellationToken.ThrowIfCancellationRequested();
-				cells5[num + 1, 5].Formula = cells4[num + 1, 3].Text;
-				cells5[num + 1, 2].Formula = cells4[num + 1, 2].Text;
-				cells5[num + 1, 7].Formula = cells4[num + 1, 4].Text;
+				summaryCells[metadataRow + 1, 5].Formula = peakWidthCells[metadataRow + 1, 3].Text;
+				summaryCells[metadataRow + 1, 2].Formula = peakWidthCells[metadataRow + 1, 2].Text;
+				summaryCells[metadataRow + 1, 7].Formula = peakWidthCells[metadataRow + 1, 4].Text;
 			}
-			int num2 = 1;
-			int num3 = 2;
-			for (; cells[0, num3].Value != null; num3++)
+			int compoundRow = 1;
+			int columnCount = 2;
+			for (; areaCells[0, columnCount].Value != null; columnCount++)
 			{
 				cancellationToken.ThrowIfCancellationRequested();
-				cells5[0, num3 + reportComponentLimit].Formula = cells[0, num3].Text;
+				summaryCells[0, columnCount + reportComponentLimit].Formula = areaCells[0, columnCount].Text;
 			}
-			for (; cells[num2, 0].Value != null; num2++)
+			for (; areaCells[compoundRow, 0].Value != null; compoundRow++)
 			{
 				cancellationToken.ThrowIfCancellationRequested();
-				IRange area = worksheet.Cells[num2, 2, num2, num3 - 1];
-				IRange rt = worksheet2.Cells[num2, 2, num2, num3 - 1];
-				IRange height = worksheet3.Cells[num2, 2, num2, num3 - 1];
-				cells2[num2, num3 + 1].Value = "=FIXED(Average(" + rt + "))";
-				cells2[num2, num3 + 2].Value = "=FIXED(Stdev.p(" + rt + "))";
-				cells2[num2, num3 + 3].Value = "=FIXED(Stdev.p(" + rt + ") / Average(" + rt + ")*100)";
-				cells[num2, num3 + 1].Value = "=FIXED(Average(" + area + "))";
-				cells[num2, num3 + 2].Value = "=FIXED(Stdev.p(" + area + "))";
-				cells[num2, num3 + 3].Value = "=FIXED(Stdev.p(" + area + ") / Average(" + area + ")*100)";
-				cells3[num2, num3 + 1].Value = "=FIXED(Average(" + height + "))";
-				cells3[num2, num3 + 2].Value = "=FIXED(Stdev.p(" + height + "))";
-				cells3[num2, num3 + 3].Value = "=FIXED(Stdev.p(" + height + ") / Average(" + height + ")*100)";
-				cells2[0, num3 + 1].Value = "Average";
-				cells[0, num3 + 1].Value = "Average";
-				cells3[0, num3 + 1].Value = "Average";
-				cells2[0, num3 + 2].Value = "SD";
-				cells[0, num3 + 2].Value = "SD";
-				cells3[0, num3 + 2].Value = "SD";
-				cells2[0, num3 + 3].Value = "RSD";
-				cells[0, num3 + 3].Value = "RSD";
-				cells3[0, num3 + 3].Value = "RSD";
-				if (!cells2[num2, num3 + 1].Text.Contains("#DIV"))
+				IRange area = areaSheet.Cells[compoundRow, 2, compoundRow, columnCount - 1];
+				IRange rt = rtSheet.Cells[compoundRow, 2, compoundRow, columnCount - 1];
+				IRange height = heightSheet.Cells[compoundRow, 2, compoundRow, columnCount - 1];
+				rtCells[compoundRow, columnCount + 1].Value = "=FIXED(Average(" + rt + "))";
+				rtCells[compoundRow, columnCount + 2].Value = "=FIXED(Stdev.p(" + rt + "))";
+				rtCells[compoundRow, columnCount + 3].Value = "=FIXED(Stdev.p(" + rt + ") / Average(" + rt + ")*100)";
+				areaCells[compoundRow, columnCount + 1].Value = "=FIXED(Average(" + area + "))";
+				areaCells[compoundRow, columnCount + 2].Value = "=FIXED(Stdev.p(" + area + "))";
+				areaCells[compoundRow, columnCount + 3].Value = "=FIXED(Stdev.p(" + area + ") / Average(" + area + ")*100)";
+				heightCells[compoundRow, columnCount + 1].Value = "=FIXED(Average(" + height + "))";
+				heightCells[compoundRow, columnCount + 2].Value = "=FIXED(Stdev.p(" + height + "))";
+				heightCells[compoundRow, columnCount + 3].Value = "=FIXED(Stdev.p(" + height + ") / Average(" + height + ")*100)";
+				rtCells[0, columnCount + 1].Value = "Average";
+				areaCells[0, columnCount + 1].Value = "Average";
+				heightCells[0, columnCount + 1].Value = "Average";
+				rtCells[0, columnCount + 2].Value = "SD";
+				areaCells[0, columnCount + 2].Value = "SD";
+				heightCells[0, columnCount + 2].Value = "SD";
+				rtCells[0, columnCount + 3].Value = "RSD";
+				areaCells[0, columnCount + 3].Value = "RSD";
+				heightCells[0, columnCount + 3].Value = "RSD";
+				if (!rtCells[compoundRow, columnCount + 1].Text.Contains("#DIV"))
 				{
-					cells5[num2, 4].Value = cells2[num2, num3 + 1].Text + "±" + cells2[num2, num3 + 2].Text;
+					summaryCells[compoundRow, 4].Value = rtCells[compoundRow, columnCount + 1].Text + "±" + rtCells[compoundRow, columnCount + 2].Text;
 				}
-				cells5[num2, 0].Value = cells[num2, 0].Text;
-				cells5[num2, 1].Value = cells[num2, 1].Text;
-				int num4 = 2;
-				for (; cells[num2, num4].Value != null; num4++)
+				summaryCells[compoundRow, 0].Value = areaCells[compoundRow, 0].Text;
+				summaryCells[compoundRow, 1].Value = areaCells[compoundRow, 1].Text;
+				int sampleColumn = 2;
+				for (; areaCells[compoundRow, sampleColumn].Value != null; sampleColumn++)
 				{
 					cancellationToken.ThrowIfCancellationRequested();
-					double num5;
-					double num6;
+					double response;
+					double peakHeight;
 					if (quantIndex == 0)
 					{
-						num5 = ReadReportResponse(cells[num2, num4]);
-						num6 = ReadReportResponse(cells3[num2, num4]);
+						response = ReadReportResponse(areaCells[compoundRow, sampleColumn]);
+						peakHeight = ReadReportResponse(heightCells[compoundRow, sampleColumn]);
 					}
 					else if (quantIndex == 1)
 					{
-						num5 = ReadReportResponse(cells3[num2, num4]);
-						num6 = num5;
+						response = ReadReportResponse(heightCells[compoundRow, sampleColumn]);
+						peakHeight = response;
 					}
 					else
 					{
-						num5 = 0.0;
-						num6 = 0.0;
+						response = 0.0;
+						peakHeight = 0.0;
 					}
-					if (num6 <= minmin)
+					if (peakHeight <= minmin)
 					{
-						num5 = 0.0;
+						response = 0.0;
 					}
-					cells5[num2, num4 + reportComponentLimit].Value = num5;
+					summaryCells[compoundRow, sampleColumn + reportComponentLimit].Value = response;
 				}
 			}
-			HashSet<string> transitionGroupedRows = ApplyNamedTransitionGroups(worksheet4, transitionRows, num3 - 2, cancellationToken);
-			for (int num7 = 1; num7 <= num2; num7++)
+			HashSet<string> transitionGroupedRows = ApplyNamedTransitionGroups(summarySheet, transitionRows, columnCount - 2, cancellationToken);
+			for (int summaryRow = 1; summaryRow <= compoundRow; summaryRow++)
 			{
 				cancellationToken.ThrowIfCancellationRequested();
-				if (transitionGroupedRows.Contains(TransitionReportKey(cells5, num7))) continue;
-				string text = cells5[num7, 1].Text;
-				if (text.Contains("_qualplus"))
+				if (transitionGroupedRows.Contains(TransitionReportKey(summaryCells, summaryRow))) continue;
+				string commentText = summaryCells[summaryRow, 1].Text;
+				if (commentText.Contains("_qualplus"))
 				{
-					if (cells5[num7 - 1, 6].Text == "")
+					if (summaryCells[summaryRow - 1, 6].Text == "")
 					{
-						cells5[num7 - 1, 6].Formula = cells5[num7, 5].Text;
+						summaryCells[summaryRow - 1, 6].Formula = summaryCells[summaryRow, 5].Text;
 					}
 					else
 					{
-						cells5[num7 - 1, 6].Formula = cells5[num7 - 1, 6].Text + " , " + cells5[num7, 5].Text;
+						summaryCells[summaryRow - 1, 6].Formula = summaryCells[summaryRow - 1, 6].Text + " , " + summaryCells[summaryRow, 5].Text;
 					}
-					int num8 = 2;
-					for (; cells5[num7, num8 + reportComponentLimit].Value != null; num8++)
+					int qualPlusColumn = 2;
+					for (; summaryCells[summaryRow, qualPlusColumn + reportComponentLimit].Value != null; qualPlusColumn++)
 					{
 						cancellationToken.ThrowIfCancellationRequested();
-						double num9 = ReadReportResponse(cells5[num7 - 1, num8 + reportComponentLimit]);
-						double num10 = ReadReportResponse(cells5[num7, num8 + reportComponentLimit]);
-						if (num9 <= 0.0 || num10 <= 0.0)
+						double plusQuanResponse = ReadReportResponse(summaryCells[summaryRow - 1, qualPlusColumn + reportComponentLimit]);
+						double plusQualResponse = ReadReportResponse(summaryCells[summaryRow, qualPlusColumn + reportComponentLimit]);
+						if (plusQuanResponse <= 0.0 || plusQualResponse <= 0.0)
 						{
-							cells5[num7 - 1, num8 + reportComponentLimit].Value = 0;
+							summaryCells[summaryRow - 1, qualPlusColumn + reportComponentLimit].Value = 0;
 						}
 						else
 						{
-							cells5[num7 - 1, num8 + reportComponentLimit].Value = num9;
+							summaryCells[summaryRow - 1, qualPlusColumn + reportComponentLimit].Value = plusQuanResponse;
 						}
 					}
-					cells5[num7, 1].EntireRow.Delete();
-					num7--;
+					summaryCells[summaryRow, 1].EntireRow.Delete();
+					summaryRow--;
 				}
-				else if (text.Contains("_qualbetween"))
+				else if (commentText.Contains("_qualbetween"))
 				{
-					Match match = Regex.Match(text, "_qualbetween(\\d+(?:\\.\\d+)?)[^0-9.]+(\\d+(?:\\.\\d+)?)");
+					Match match = Regex.Match(commentText, "_qualbetween(\\d+(?:\\.\\d+)?)[^0-9.]+(\\d+(?:\\.\\d+)?)");
 					if (match.Success)
 					{
-						double num11 = double.Parse(match.Groups[1].Value, CultureInfo.InvariantCulture) / 100.0;
-						double num12 = double.Parse(match.Groups[2].Value, CultureInfo.InvariantCulture) / 100.0;
-						int num13 = 2;
-						for (; cells5[num7, num13 + reportComponentLimit].Value != null; num13++)
+						double lowerRatio = double.Parse(match.Groups[1].Value, CultureInfo.InvariantCulture) / 100.0;
+						double upperRatio = double.Parse(match.Groups[2].Value, CultureInfo.InvariantCulture) / 100.0;
+						int qualBetweenColumn = 2;
+						for (; summaryCells[summaryRow, qualBetweenColumn + reportComponentLimit].Value != null; qualBetweenColumn++)
 						{
 							cancellationToken.ThrowIfCancellationRequested();
-							double num14 = ReadReportResponse(cells5[num7 - 1, num13 + reportComponentLimit]);
-							double num15 = ReadReportResponse(cells5[num7, num13 + reportComponentLimit]);
-							if (num14 * num11 <= num15 && num14 * num12 >= num15)
+							double betweenQuanResponse = ReadReportResponse(summaryCells[summaryRow - 1, qualBetweenColumn + reportComponentLimit]);
+							double betweenQualResponse = ReadReportResponse(summaryCells[summaryRow, qualBetweenColumn + reportComponentLimit]);
+							if (betweenQuanResponse * lowerRatio <= betweenQualResponse && betweenQuanResponse * upperRatio >= betweenQualResponse)
 							{
 								continue;
 							}
-							if (num14 * num11 * 0.5 <= num15 && num14 * num12 >= num15 * 1.5)
+							if (betweenQuanResponse * lowerRatio * 0.5 <= betweenQualResponse && betweenQuanResponse * upperRatio >= betweenQualResponse * 1.5)
 							{
-								cells5[num7 - 1, num13 + reportComponentLimit].Interior.Color = SpreadsheetGear.Color.FromArgb(255, 255, 80);
+								summaryCells[summaryRow - 1, qualBetweenColumn + reportComponentLimit].Interior.Color = SpreadsheetGear.Color.FromArgb(255, 255, 80);
 							}
 							else
 							{
-								cells5[num7 - 1, num13 + reportComponentLimit].Interior.Color = SpreadsheetGear.Color.FromArgb(255, 80, 80);
+								summaryCells[summaryRow - 1, qualBetweenColumn + reportComponentLimit].Interior.Color = SpreadsheetGear.Color.FromArgb(255, 80, 80);
 							}
 						}
 					}
-					if (cells5[num7 - 1, 6].Text == "")
+					if (summaryCells[summaryRow - 1, 6].Text == "")
 					{
-						cells5[num7 - 1, 6].Formula = cells5[num7, 5].Text;
+						summaryCells[summaryRow - 1, 6].Formula = summaryCells[summaryRow, 5].Text;
 					}
 					else
 					{
-						cells5[num7 - 1, 6].Formula = cells5[num7 - 1, 6].Text + " , " + cells5[num7, 5].Text;
+						summaryCells[summaryRow - 1, 6].Formula = summaryCells[summaryRow - 1, 6].Text + " , " + summaryCells[summaryRow, 5].Text;
 					}
-					cells5[num7, 1].EntireRow.Delete();
-					num7--;
+					summaryCells[summaryRow, 1].EntireRow.Delete();
+					summaryRow--;
 				}
-				else if (text.Contains("_qual"))
+				else if (commentText.Contains("_qual"))
 				{
-					if (cells5[num7 - 1, 6].Text == "")
+					if (summaryCells[summaryRow - 1, 6].Text == "")
 					{
-						cells5[num7 - 1, 6].Formula = cells5[num7, 5].Text;
+						summaryCells[summaryRow - 1, 6].Formula = summaryCells[summaryRow, 5].Text;
 					}
 					else
 					{
-						cells5[num7 - 1, 6].Formula = cells5[num7 - 1, 6].Text + " , " + cells5[num7, 5].Text;
+						summaryCells[summaryRow - 1, 6].Formula = summaryCells[summaryRow - 1, 6].Text + " , " + summaryCells[summaryRow, 5].Text;
 					}
-					cells5[num7, 1].EntireRow.Delete();
-					num7--;
+					summaryCells[summaryRow, 1].EntireRow.Delete();
+					summaryRow--;
 				}
 				else
 				{
-					if (text.Contains("_quanplus"))
+					if (commentText.Contains("_quanplus"))
 					{
-						int num15 = 2;
-						for (; cells5[num7, num15 + reportComponentLimit].Value != null; num15++)
+						int quanPlusColumn = 2;
+						for (; summaryCells[summaryRow, quanPlusColumn + reportComponentLimit].Value != null; quanPlusColumn++)
 						{
 							cancellationToken.ThrowIfCancellationRequested();
-							cells5[num7 - 1, num15 + reportComponentLimit].Value = ReadReportResponse(cells5[num7 - 1, num15 + reportComponentLimit]) + ReadReportResponse(cells5[num7, num15 + reportComponentLimit]);
+							summaryCells[summaryRow - 1, quanPlusColumn + reportComponentLimit].Value = ReadReportResponse(summaryCells[summaryRow - 1, quanPlusColumn + reportComponentLimit]) + ReadReportResponse(summaryCells[summaryRow, quanPlusColumn + reportComponentLimit]);
 						}
-						cells5[num7 - 1, 5].Formula = cells5[num7 - 1, 5].Text + " , " + cells5[num7, 5].Text;
-						cells5[num7, 1].EntireRow.Delete();
-						num7--;
+						summaryCells[summaryRow - 1, 5].Formula = summaryCells[summaryRow - 1, 5].Text + " , " + summaryCells[summaryRow, 5].Text;
+						summaryCells[summaryRow, 1].EntireRow.Delete();
+						summaryRow--;
 					}
-					else if (text.Contains("_quanmin"))
+					else if (commentText.Contains("_quanmin"))
 					{
-						int num16 = 2;
-						for (; cells5[num7, num16 + reportComponentLimit].Value != null; num16++)
+						int quanMinColumn = 2;
+						for (; summaryCells[summaryRow, quanMinColumn + reportComponentLimit].Value != null; quanMinColumn++)
 						{
 							cancellationToken.ThrowIfCancellationRequested();
-							cells5[num7 - 1, num16 + reportComponentLimit].Value = ReportMin(ReadReportResponse(cells5[num7 - 1, num16 + reportComponentLimit]), ReadReportResponse(cells5[num7, num16 + reportComponentLimit]));
+							summaryCells[summaryRow - 1, quanMinColumn + reportComponentLimit].Value = ReportMin(ReadReportResponse(summaryCells[summaryRow - 1, quanMinColumn + reportComponentLimit]), ReadReportResponse(summaryCells[summaryRow, quanMinColumn + reportComponentLimit]));
 						}
-						cells5[num7 - 1, 5].Formula = cells5[num7 - 1, 5].Text + " , " + cells5[num7, 5].Text;
-						cells5[num7, 1].EntireRow.Delete();
-						num7--;
+						summaryCells[summaryRow - 1, 5].Formula = summaryCells[summaryRow - 1, 5].Text + " , " + summaryCells[summaryRow, 5].Text;
+						summaryCells[summaryRow, 1].EntireRow.Delete();
+						summaryRow--;
 					}
-					else if (text.Contains("_quanmax"))
+					else if (commentText.Contains("_quanmax"))
 					{
-						int num17 = 2;
-						for (; cells5[num7, num17 + reportComponentLimit].Value != null; num17++)
+						int quanMaxColumn = 2;
+						for (; summaryCells[summaryRow, quanMaxColumn + reportComponentLimit].Value != null; quanMaxColumn++)
 						{
 							cancellationToken.ThrowIfCancellationRequested();
-							cells5[num7 - 1, num17 + reportComponentLimit].Value = ReportMax(ReadReportResponse(cells5[num7 - 1, num17 + reportComponentLimit]), ReadReportResponse(cells5[num7, num17 + reportComponentLimit]));
+							summaryCells[summaryRow - 1, quanMaxColumn + reportComponentLimit].Value = ReportMax(ReadReportResponse(summaryCells[summaryRow - 1, quanMaxColumn + reportComponentLimit]), ReadReportResponse(summaryCells[summaryRow, quanMaxColumn + reportComponentLimit]));
 						}
-						cells5[num7 - 1, 5].Formula = cells5[num7 - 1, 5].Text + " , " + cells5[num7, 5].Text;
-						cells5[num7, 1].EntireRow.Delete();
-						num7--;
+						summaryCells[summaryRow - 1, 5].Formula = summaryCells[summaryRow - 1, 5].Text + " , " + summaryCells[summaryRow, 5].Text;
+						summaryCells[summaryRow, 1].EntireRow.Delete();
+						summaryRow--;
 					}
-					else if (text.Contains("_quansubt"))
+					else if (commentText.Contains("_quansubt"))
 					{
-						int num18 = 2;
-						for (; cells5[num7, num18 + reportComponentLimit].Value != null; num18++)
+						int quanSubtColumn = 2;
+						for (; summaryCells[summaryRow, quanSubtColumn + reportComponentLimit].Value != null; quanSubtColumn++)
 						{
 							cancellationToken.ThrowIfCancellationRequested();
-							double num19 = ReadReportResponse(cells5[num7 - 1, num18 + reportComponentLimit]);
-							double num20 = ReadReportResponse(cells5[num7, num18 + reportComponentLimit]);
-							cells5[num7 - 1, num18 + reportComponentLimit].Value = num19 - num20;
+							double minuendResponse = ReadReportResponse(summaryCells[summaryRow - 1, quanSubtColumn + reportComponentLimit]);
+							double subtrahendResponse = ReadReportResponse(summaryCells[summaryRow, quanSubtColumn + reportComponentLimit]);
+							summaryCells[summaryRow - 1, quanSubtColumn + reportComponentLimit].Value = minuendResponse - subtrahendResponse;
 						}
-						cells5[num7 - 1, 5].Formula = cells5[num7 - 1, 5].Text + " , " + cells5[num7, 5].Text;
-						cells5[num7, 1].EntireRow.Delete();
-						num7--;
+						summaryCells[summaryRow - 1, 5].Formula = summaryCells[summaryRow - 1, 5].Text + " , " + summaryCells[summaryRow, 5].Text;
+						summaryCells[summaryRow, 1].EntireRow.Delete();
+						summaryRow--;
 					}
-					else if (text.Contains("_quan"))
+					else if (commentText.Contains("_quan"))
 					{
-						int num21 = 2;
-						for (; cells5[num7, num21 + reportComponentLimit].Value != null; num21++)
+						int quanColumn = 2;
+						for (; summaryCells[summaryRow, quanColumn + reportComponentLimit].Value != null; quanColumn++)
 						{
 							cancellationToken.ThrowIfCancellationRequested();
-							double num22 = ReadReportResponse(cells5[num7 - 1, num21 + reportComponentLimit]);
-							double num23 = ReadReportResponse(cells5[num7, num21 + reportComponentLimit]);
-							if (num22 <= 0.0 || num23 <= 0.0)
+							double baseResponse = ReadReportResponse(summaryCells[summaryRow - 1, quanColumn + reportComponentLimit]);
+							double addedResponse = ReadReportResponse(summaryCells[summaryRow, quanColumn + reportComponentLimit]);
+							if (baseResponse <= 0.0 || addedResponse <= 0.0)
 							{
-								cells5[num7 - 1, num21 + reportComponentLimit].Value = 0;
+								summaryCells[summaryRow - 1, quanColumn + reportComponentLimit].Value = 0;
 							}
 							else
 							{
-								cells5[num7 - 1, num21 + reportComponentLimit].Value = num22 + num23;
+								summaryCells[summaryRow - 1, quanColumn + reportComponentLimit].Value = baseResponse + addedResponse;
 							}
 						}
-						cells5[num7 - 1, 5].Formula = cells5[num7 - 1, 5].Text + " , " + cells5[num7, 5].Text;
-						cells5[num7, 1].EntireRow.Delete();
-						num7--;
+						summaryCells[summaryRow - 1, 5].Formula = summaryCells[summaryRow - 1, 5].Text + " , " + summaryCells[summaryRow, 5].Text;
+						summaryCells[summaryRow, 1].EntireRow.Delete();
+						summaryRow--;
 					}
 				}
 			}
-			for (int num24 = 1; num24 <= num2; num24++)
+			for (int ndRow = 1; ndRow <= compoundRow; ndRow++)
 			{
 				cancellationToken.ThrowIfCancellationRequested();
-				int num25 = 2;
-				for (; cells5[num24, num25 + reportComponentLimit].Value != null; num25++)
+				int ndColumn = 2;
+				for (; summaryCells[ndRow, ndColumn + reportComponentLimit].Value != null; ndColumn++)
 				{
 					cancellationToken.ThrowIfCancellationRequested();
-					if (ReadReportResponse(cells5[num24, num25 + reportComponentLimit]) <= 0.0)
+					if (ReadReportResponse(summaryCells[ndRow, ndColumn + reportComponentLimit]) <= 0.0)
 					{
-						cells5[num24, num25 + reportComponentLimit].Formula = "ND";
+						summaryCells[ndRow, ndColumn + reportComponentLimit].Formula = "ND";
 					}
 				}
 			}
-			string[] array = new string[10000];
-			int[] array2 = new int[10000];
-			string[] array3 = new string[10000];
-			string[] array4 = new string[10000];
-			string[] array5 = new string[10000];
-			int[] array6 = new int[10000];
-			num2 = 1;
-			for (; cells5[num2, 0].Value != null; num2++)
+			string[] istdNames = new string[10000];
+			int[] istdRows = new int[10000];
+			string[] compoundNames = new string[10000];
+			string[] comments = new string[10000];
+			string[] calibrationTargetNames = new string[10000];
+			int[] calibrationRows = new int[10000];
+			compoundRow = 1;
+			for (; summaryCells[compoundRow, 0].Value != null; compoundRow++)
 			{
 				cancellationToken.ThrowIfCancellationRequested();
-				array3[num2] = cells5[num2, 0].Text.Trim();
+				compoundNames[compoundRow] = summaryCells[compoundRow, 0].Text.Trim();
 				if (interceptIndex != 0)
 				{
-					cells6[num2 + 1, 0].Formula = cells5[num2, 0].Text;
-					cells6[num2 + 1, 1].Formula = cells5[num2, 1].Text;
+					calibrationCells[compoundRow + 1, 0].Formula = summaryCells[compoundRow, 0].Text;
+					calibrationCells[compoundRow + 1, 1].Formula = summaryCells[compoundRow, 1].Text;
 				}
-				array4[num2] = cells5[num2, 1].Text.Trim();
-				string empty = cells5[num2, 2].Text.Trim();
-				if (string.IsNullOrWhiteSpace(empty))
+				comments[compoundRow] = summaryCells[compoundRow, 1].Text.Trim();
+				string istdName = summaryCells[compoundRow, 2].Text.Trim();
+				if (string.IsNullOrWhiteSpace(istdName))
 				{
-					empty = "_self_";
-					cells5[num2, 2].Value = empty;
+					istdName = "_self_";
+					summaryCells[compoundRow, 2].Value = istdName;
 				}
-				array[num2] = empty;
-				array5[num2] = cells5[num2, 7].Text.Trim();
+				istdNames[compoundRow] = istdName;
+				calibrationTargetNames[compoundRow] = summaryCells[compoundRow, 7].Text.Trim();
 			}
-			int num26 = 1;
+			int referenceRow = 1;
 			string[] separator = new string[1] { "##" };
-			for (; cells5[num26, 0].Value != null; num26++)
+			for (; summaryCells[referenceRow, 0].Value != null; referenceRow++)
 			{
 				cancellationToken.ThrowIfCancellationRequested();
-				for (int num27 = 0; num27 < num2 + 1; num27++)
+				for (int dependentRow = 0; dependentRow < compoundRow + 1; dependentRow++)
 				{
 					cancellationToken.ThrowIfCancellationRequested();
-					if (array[num27] == null || !(array[num27] != ""))
+					if (istdNames[dependentRow] == null || !(istdNames[dependentRow] != ""))
 					{
 						continue;
 					}
-					string text2;
-					if (array[num27].Contains("##"))
+					string istdLookupName;
+					if (istdNames[dependentRow].Contains("##"))
 					{
-						text2 = array[num27].Split(separator, StringSplitOptions.None)[0];
+						istdLookupName = istdNames[dependentRow].Split(separator, StringSplitOptions.None)[0];
 					}
-					else if (array[num27].Contains("_self_") && array[num27].Length > "_self_".Length)
+					else if (istdNames[dependentRow].Contains("_self_") && istdNames[dependentRow].Length > "_self_".Length)
 					{
-						text2 = array[num27].Substring("_self_".Length).Trim();
+						istdLookupName = istdNames[dependentRow].Substring("_self_".Length).Trim();
 					}
 					else
 					{
-						text2 = array[num27];
+						istdLookupName = istdNames[dependentRow];
 					}
-					if (text2.Trim() == array3[num26] || text2.Trim() == array4[num26])
+					if (istdLookupName.Trim() == compoundNames[referenceRow] || istdLookupName.Trim() == comments[referenceRow])
 					{
-						array2[num27] = num26 + 1;
+						istdRows[dependentRow] = referenceRow + 1;
 					}
-					if (array5[num27] != null && array5[num27] != "" && (array5[num27].Trim() == array3[num26] || array5[num27].Trim() == array4[num26]))
+					if (calibrationTargetNames[dependentRow] != null && calibrationTargetNames[dependentRow] != "" && (calibrationTargetNames[dependentRow].Trim() == compoundNames[referenceRow] || calibrationTargetNames[dependentRow].Trim() == comments[referenceRow]))
 					{
-						array6[num27] = num26 + 1;
+						calibrationRows[dependentRow] = referenceRow + 1;
 					}
 				}
 			}
-			cells5[0, 0].Value = "Compound name";
-			cells5[0, 1].Value = "comment";
-			cells5[0, 2].Value = "ISTD name";
-			cells5[0, 3].Value = "ISTD row";
-			cells5[0, 4].Value = "RT";
-			cells5[0, 5].Value = "MRM(quan)";
-			cells5[0, 6].Value = "MRM(qual)";
-			cells5[0, 7].Value = "Calibration target name";
-			cells5[0, 8].Value = "Calib row";
-			for (int num28 = 1; num28 < num3; num28++)
+			summaryCells[0, 0].Value = "Compound name";
+			summaryCells[0, 1].Value = "comment";
+			summaryCells[0, 2].Value = "ISTD name";
+			summaryCells[0, 3].Value = "ISTD row";
+			summaryCells[0, 4].Value = "RT";
+			summaryCells[0, 5].Value = "MRM(quan)";
+			summaryCells[0, 6].Value = "MRM(qual)";
+			summaryCells[0, 7].Value = "Calibration target name";
+			summaryCells[0, 8].Value = "Calib row";
+			for (int istdHeaderColumn = 1; istdHeaderColumn < columnCount; istdHeaderColumn++)
 			{
 				cancellationToken.ThrowIfCancellationRequested();
-				if (cells5[0, 10 + num28].Text != "")
+				if (summaryCells[0, 10 + istdHeaderColumn].Text != "")
 				{
-					cells5[0, 10 + num3 + num28].Value = cells5[0, 10 + num28].Value?.ToString() + "_ISTD";
+					summaryCells[0, 10 + columnCount + istdHeaderColumn].Value = summaryCells[0, 10 + istdHeaderColumn].Value?.ToString() + "_ISTD";
 				}
 			}
-			num2 = 1;
-			for (; cells5[num2, 0].Text != ""; num2++)
+			compoundRow = 1;
+			for (; summaryCells[compoundRow, 0].Text != ""; compoundRow++)
 			{
 				cancellationToken.ThrowIfCancellationRequested();
-				if (array5[num2] != null && array5[num2] != "")
+				if (calibrationTargetNames[compoundRow] != null && calibrationTargetNames[compoundRow] != "")
 				{
-					cells5[num2, 8].Value = array6[num2];
+					summaryCells[compoundRow, 8].Value = calibrationRows[compoundRow];
 				}
-				for (int num28 = 1; num28 < num26; num28++)
+				for (int candidateRow = 1; candidateRow < referenceRow; candidateRow++)
 				{
 					cancellationToken.ThrowIfCancellationRequested();
-					bool num29 = num2 == num28 && array[num28] != "";
-					if (num29 || num28 == num26 - 1)
+					bool isCurrentRow = compoundRow == candidateRow && istdNames[candidateRow] != "";
+					if (isCurrentRow || candidateRow == referenceRow - 1)
 					{
-						for (int num30 = 1; num30 < num3; num30++)
+						for (int selfSampleColumn = 1; selfSampleColumn < columnCount; selfSampleColumn++)
 						{
 							cancellationToken.ThrowIfCancellationRequested();
-							if (array[num2].Contains("_self_"))
+							if (istdNames[compoundRow].Contains("_self_"))
 							{
-								cells5[num2, reportComponentLimit + num3 + num30].Value = cells5[num2, 10 + num30].Value;
+								summaryCells[compoundRow, reportComponentLimit + columnCount + selfSampleColumn].Value = summaryCells[compoundRow, 10 + selfSampleColumn].Value;
 							}
 						}
 					}
-					if (!num29)
+					if (!isCurrentRow)
 					{
 						continue;
 					}
-					cells5[num2, 3].Value = array2[num28];
-					for (int num30 = 1; num30 < num3; num30++)
+					summaryCells[compoundRow, 3].Value = istdRows[candidateRow];
+					for (int ratioSampleColumn = 1; ratioSampleColumn < columnCount; ratioSampleColumn++)
 					{
 						cancellationToken.ThrowIfCancellationRequested();
-						if (cells5[num2, 10 + num30].Value == null || array2[num28] == 0)
+						if (summaryCells[compoundRow, 10 + ratioSampleColumn].Value == null || istdRows[candidateRow] == 0)
 						{
 							continue;
 						}
-						if (TryReadReportNumber(cells5[num2, 10 + num30], out double result) && TryReadReportNumber(cells5[array2[num28] - 1, 10 + num30], out double result2) && result2 != 0.0 && result != 0.0)
+						if (TryReadReportNumber(summaryCells[compoundRow, 10 + ratioSampleColumn], out double compoundResponse) && TryReadReportNumber(summaryCells[istdRows[candidateRow] - 1, 10 + ratioSampleColumn], out double istdResponse) && istdResponse != 0.0 && compoundResponse != 0.0)
 						{
-							double num31 = 1.0;
-							if (array[num28].Contains("##"))
+							double istdFactor = 1.0;
+							if (istdNames[candidateRow].Contains("##"))
 							{
-								string[] array7 = array[num28].Split(separator, StringSplitOptions.None);
+								string[] istdNameParts = istdNames[candidateRow].Split(separator, StringSplitOptions.None);
 								try
 								{
-									if (!TryReadReportNumberValue(array7[1], out num31))
+									if (!TryReadReportNumberValue(istdNameParts[1], out istdFactor))
 									{
-										num31 = 1.0;
+										istdFactor = 1.0;
 									}
 								}
 								catch
 								{
-									num31 = 1.0;
+									istdFactor = 1.0;
 								}
 							}
-							if (num31 > 0.0)
+							if (istdFactor > 0.0)
 							{
-								result *= num31;
+								compoundResponse *= istdFactor;
 							}
-							cells5[num2, reportComponentLimit + num3 + num30].Value = "=" + cells5[num2, 10 + num30].Address + "/" + cells5[array2[num28] - 1, 10 + num30].Address + "*" + FormatFormulaNumber(num31);
+							summaryCells[compoundRow, reportComponentLimit + columnCount + ratioSampleColumn].Value = "=" + summaryCells[compoundRow, 10 + ratioSampleColumn].Address + "/" + summaryCells[istdRows[candidateRow] - 1, 10 + ratioSampleColumn].Address + "*" + FormatFormulaNumber(istdFactor);
 						}
-						if (TryReadReportNumber(cells5[num2, 10 + num30], out result) && !TryReadReportNumber(cells5[array2[num28] - 1, 10 + num30], out result2))
+						if (TryReadReportNumber(summaryCells[compoundRow, 10 + ratioSampleColumn], out compoundResponse) && !TryReadReportNumber(summaryCells[istdRows[candidateRow] - 1, 10 + ratioSampleColumn], out istdResponse))
 						{
-							cells5[num2, reportComponentLimit + num3 + num30].Value = "ISTD er";
+							summaryCells[compoundRow, reportComponentLimit + columnCount + ratioSampleColumn].Value = "ISTD er";
 						}
-						if (!TryReadReportNumber(cells5[num2, 10 + num30], out result) && TryReadReportNumber(cells5[array2[num28] - 1, 10 + num30], out result2))
+						if (!TryReadReportNumber(summaryCells[compoundRow, 10 + ratioSampleColumn], out compoundResponse) && TryReadReportNumber(summaryCells[istdRows[candidateRow] - 1, 10 + ratioSampleColumn], out istdResponse))
 						{
-							cells5[num2, reportComponentLimit + num3 + num30].Value = "ND";
+							summaryCells[compoundRow, reportComponentLimit + columnCount + ratioSampleColumn].Value = "ND";
 						}
 					}
 				}
@@ -476,85 +476,85 @@ namespace ComponentAnalysisEditor
 		private static void CalculateReportCalibrationCore(IWorkbook workbook, int interceptIndex, double minmin, CalibrationWeightingMode weightingMode, Dictionary<string, double> concentrations = null, CancellationToken cancellationToken = default(CancellationToken))
 		{
 			Stopwatch stopwatch = Stopwatch.StartNew();
-			IRange cells = workbook.Worksheets["Area"].Cells;
-			IRange cells2 = workbook.Worksheets[DefaultWorksheetName].Cells;
-			IWorksheet worksheet = workbook.Worksheets["Calibration"];
-			IRange cells3 = worksheet.Cells;
-			cells3.Clear();
-			int num = 2;
-			for (; cells[0, num].Value != null; num++)
+			IRange areaCells = workbook.Worksheets["Area"].Cells;
+			IRange summaryCells = workbook.Worksheets[DefaultWorksheetName].Cells;
+			IWorksheet calibrationSheet = workbook.Worksheets["Calibration"];
+			IRange calibrationCells = calibrationSheet.Cells;
+			calibrationCells.Clear();
+			int columnCount = 2;
+			for (; areaCells[0, columnCount].Value != null; columnCount++)
 			{
 				cancellationToken.ThrowIfCancellationRequested();
 			}
-			List<CalibrationSampleLayout> list = new List<CalibrationSampleLayout>();
-			List<CalibrationSampleLayout> list2 = new List<CalibrationSampleLayout>();
-			for (int num2 = 2; num2 < num; num2++)
+			List<CalibrationSampleLayout> calibrationSamples = new List<CalibrationSampleLayout>();
+			List<CalibrationSampleLayout> unknownSamples = new List<CalibrationSampleLayout>();
+			for (int sampleColumn = 2; sampleColumn < columnCount; sampleColumn++)
 			{
 				cancellationToken.ThrowIfCancellationRequested();
-				string text = cells2[0, 10 + num2].Text;
-				if (string.IsNullOrWhiteSpace(text)) continue;
-				bool flag = TryGetSnapshotCalibrationConcentration(text, concentrations, out double concentration);
-				CalibrationSampleLayout item = new CalibrationSampleLayout
+				string header = summaryCells[0, 10 + sampleColumn].Text;
+				if (string.IsNullOrWhiteSpace(header)) continue;
+				bool isCalibration = TryGetSnapshotCalibrationConcentration(header, concentrations, out double concentration);
+				CalibrationSampleLayout sampleLayout = new CalibrationSampleLayout
 				{
-					SummaryOffset = num2,
-					Header = text,
+					SummaryOffset = sampleColumn,
+					Header = header,
 					Concentration = concentration,
-					IsCalibration = flag
+					IsCalibration = isCalibration
 				};
-				(flag ? list : list2).Add(item);
+				(isCalibration ? calibrationSamples : unknownSamples).Add(sampleLayout);
 			}
-			if (list.Count == 0)
+			if (calibrationSamples.Count == 0)
 			{
-				cells3[0, 0].Value = "No CC samples. Calibration calculation skipped.";
+				calibrationCells[0, 0].Value = "No CC samples. Calibration calculation skipped.";
 				Trace.WriteLine("Calibration skipped: no CC samples; ms=" + stopwatch.ElapsedMilliseconds);
 				return;
 			}
-			int num3 = list.Count + 2;
-			int num4 = num3 + 6;
-			int num5 = num3 + 13;
-			int num6 = num5 + list2.Count + 2;
-			cells3[0, 0].Value = "Compound name";
-			cells3[0, 1].Value = "comment";
-			cells3[0, 2].Value = "Used Calibration";
-			cells3[1, 5].Value = "Conc.";
-			for (int i = 0; i < list.Count; i++)
+			int num3 = calibrationSamples.Count + 2;
+			int regressionColumn = num3 + 6;
+			int unknownStartColumn = num3 + 13;
+			int calcStartColumn = unknownStartColumn + unknownSamples.Count + 2;
+			calibrationCells[0, 0].Value = "Compound name";
+			calibrationCells[0, 1].Value = "comment";
+			calibrationCells[0, 2].Value = "Used Calibration";
+			calibrationCells[1, 5].Value = "Conc.";
+			for (int i = 0; i < calibrationSamples.Count; i++)
 			{
-				CalibrationSampleLayout calibrationSampleLayout = list[i];
+				CalibrationSampleLayout calibrationSampleLayout = calibrationSamples[i];
 				calibrationSampleLayout.OutputColumn = 6 + i;
-				cells3[0, calibrationSampleLayout.OutputColumn].Value = calibrationSampleLayout.Header;
-				cells3[1, calibrationSampleLayout.OutputColumn].Value = calibrationSampleLayout.Concentration;
+				calibrationCells[0, calibrationSampleLayout.OutputColumn].Value = calibrationSampleLayout.Header;
+				calibrationCells[1, calibrationSampleLayout.OutputColumn].Value = calibrationSampleLayout.Concentration;
 			}
-			for (int j = 0; j < list2.Count; j++)
+			for (int j = 0; j < unknownSamples.Count; j++)
 			{
-				CalibrationSampleLayout calibrationSampleLayout2 = list2[j];
-				calibrationSampleLayout2.OutputColumn = num5 + j;
-				cells3[0, calibrationSampleLayout2.OutputColumn].Value = calibrationSampleLayout2.Header;
-				cells3[1, calibrationSampleLayout2.OutputColumn].Value = "X";
-				cells3[0, num6 + j].Value = calibrationSampleLayout2.Header + "_calc";
-				cells3[1, num6 + j].Value = "calc";
+				CalibrationSampleLayout unknownLayout = unknownSamples[j];
+				unknownLayout.OutputColumn = unknownStartColumn + j;
+				calibrationCells[0, unknownLayout.OutputColumn].Value = unknownLayout.Header;
+				calibrationCells[1, unknownLayout.OutputColumn].Value = "X";
+				calibrationCells[0, calcStartColumn + j].Value = unknownLayout.Header + "_calc";
+				calibrationCells[1, calcStartColumn + j].Value = "calc";
 			}
-			cells3[0, num4].Value = "Slope (Intercept=0)";
-			cells3[0, num4 + 1].Value = "Slope";
-			cells3[0, num4 + 2].Value = "Intercept";
-			cells3[0, num4 + 3].Value = "R^2 (Intercept=0)";
-			cells3[0, num4 + 4].Value = "R^2";
-			cells3[0, num4 + 5].Value = "Correl";
-			cells3[0, num4 + 6].Value = "Weighting";
-			int num7 = 1;
-			while (cells2[num7, 0].Value != null)
+			calibrationCells[0, regressionColumn].Value = "Slope (Intercept=0)";
+			calibrationCells[0, regressionColumn + 1].Value = "Slope";
+			calibrationCells[0, regressionColumn + 2].Value = "Intercept";
+			calibrationCells[0, regressionColumn + 3].Value = "R^2 (Intercept=0)";
+			calibrationCells[0, regressionColumn + 4].Value = "R^2";
+			calibrationCells[0, regressionColumn + 5].Value = "Correl";
+			calibrationCells[0, regressionColumn + 6].Value = "Weighting";
+			int summaryRow = 1;
+			while (summaryCells[summaryRow, 0].Value != null)
 			{
 				cancellationToken.ThrowIfCancellationRequested();
-				int num8 = num7 + 1;
-				cells3[num8, 0].Value = cells2[num7, 0].Text;
-				cells3[num8, 1].Value = cells2[num7, 1].Text;
-				cells3[num8, 2].Value = cells2[num7, 7].Text;
-				cells3[num8, 3].Value = cells2[num7, 8].Value;
-				foreach (CalibrationSampleLayout item2 in list.Concat(list2))
+				int calibrationRow = summaryRow + 1;
+				calibrationCells[calibrationRow, 0].Value = summaryCells[summaryRow, 0].Text;
+				calibrationCells[calibrationRow, 1].Value = summaryCells[summaryRow, 1].Text;
+				calibrationCells[calibrationRow, 2].Value = summaryCells[summaryRow, 7].Text;
+				calibrationCells[calibrationRow, 3].Value = summaryCells[summaryRow, 8].Value;
+				foreach (CalibrationSampleLayout columnLayout in calibrationSamples.Concat(unknownSamples))
 				{
-					int sourceRow = num7;
-					if (item2.IsCalibration && !string.IsNullOrWhiteSpace(Convert.ToString(cells2[num7, 8].Value, CultureInfo.InvariantCulture)))
+					int sourceRow = summaryRow;
+					if (columnLayout.IsCalibration && !string.IsNullOrWhiteSpace(Convert.ToString(summaryCells[summaryRow, 8].Value, CultureInfo.InvariantCulture)))
 					{
-						if (!TryReadReportRowIndex(cells2[num7, 8], out int rowIndex))
+						if (!TryReadReportRowIndex(summaryCells[summaryRow, 8], out int rowIndex))
 						{
 							continue;
 						}
@@ -562,49 +562,49 @@ namespace ComponentAnalysisEditor
 						sourceRow = rowIndex - 1;
 					}
 
-					int column = 10 + num + item2.SummaryOffset;
-					cells3[num8, item2.OutputColumn].Value = cells2[sourceRow, column].Value;
+					int column = 10 + columnCount + columnLayout.SummaryOffset;
+					calibrationCells[calibrationRow, columnLayout.OutputColumn].Value = summaryCells[sourceRow, column].Value;
 				}
-				List<CalibrationCurvePoint> points = list.Select((CalibrationSampleLayout sample) => new CalibrationCurvePoint
+				List<CalibrationCurvePoint> points = calibrationSamples.Select((CalibrationSampleLayout sample) => new CalibrationCurvePoint
 				{
 					Concentration = sample.Concentration,
-					SourceRow = num8,
+					SourceRow = calibrationRow,
 					SourceColumn = sample.OutputColumn
 				}).ToList();
-				if (TryBuildSubsetRegressionFormulaParts(cells3, points, weightingMode, out string pairStart, out string slopeStart, out string interceptStart, out string interceptEnd, out string slopeEnd, out string rSquaredEnd, out string pairEnd))
+				if (TryBuildSubsetRegressionFormulaParts(calibrationCells, points, weightingMode, out string pairStart, out string slopeStart, out string interceptStart, out string interceptEnd, out string slopeEnd, out string rSquaredEnd, out string pairEnd))
 				{
-					cells3[num8, num4].Formula = BuildZeroInterceptSlopeFormulaFromParts(pairStart, slopeEnd, pairEnd);
-					cells3[num8, num4 + 1].Formula = BuildLinearSlopeFormulaFromParts(pairStart, slopeStart, interceptStart, interceptEnd, slopeEnd, pairEnd);
-					cells3[num8, num4 + 2].Formula = BuildLinearInterceptFormulaFromParts(pairStart, slopeStart, interceptStart, interceptEnd, slopeEnd, pairEnd);
-					cells3[num8, num4 + 3].Formula = BuildZeroInterceptRSquaredFormulaFromParts(pairStart, slopeEnd, rSquaredEnd, pairEnd);
-					cells3[num8, num4 + 4].Formula = BuildLinearRSquaredFormulaFromParts(pairStart, slopeStart, interceptStart, interceptEnd, slopeEnd, rSquaredEnd, pairEnd);
-					cells3[num8, num4 + 5].Formula = BuildLinearCorrelationFormulaFromParts(pairStart, slopeStart, interceptStart, interceptEnd, slopeEnd, rSquaredEnd, pairEnd);
+					calibrationCells[calibrationRow, regressionColumn].Formula = BuildZeroInterceptSlopeFormulaFromParts(pairStart, slopeEnd, pairEnd);
+					calibrationCells[calibrationRow, regressionColumn + 1].Formula = BuildLinearSlopeFormulaFromParts(pairStart, slopeStart, interceptStart, interceptEnd, slopeEnd, pairEnd);
+					calibrationCells[calibrationRow, regressionColumn + 2].Formula = BuildLinearInterceptFormulaFromParts(pairStart, slopeStart, interceptStart, interceptEnd, slopeEnd, pairEnd);
+					calibrationCells[calibrationRow, regressionColumn + 3].Formula = BuildZeroInterceptRSquaredFormulaFromParts(pairStart, slopeEnd, rSquaredEnd, pairEnd);
+					calibrationCells[calibrationRow, regressionColumn + 4].Formula = BuildLinearRSquaredFormulaFromParts(pairStart, slopeStart, interceptStart, interceptEnd, slopeEnd, rSquaredEnd, pairEnd);
+					calibrationCells[calibrationRow, regressionColumn + 5].Formula = BuildLinearCorrelationFormulaFromParts(pairStart, slopeStart, interceptStart, interceptEnd, slopeEnd, rSquaredEnd, pairEnd);
 				}
-				cells3[num8, num4 + 6].Value = CalibrationWeighting.GetDisplayName(weightingMode);
-				for (int k = 0; k < list2.Count; k++)
+				calibrationCells[calibrationRow, regressionColumn + 6].Value = CalibrationWeighting.GetDisplayName(weightingMode);
+				for (int k = 0; k < unknownSamples.Count; k++)
 				{
-					CalibrationSampleLayout calibrationSampleLayout3 = list2[k];
-					if (!TryReadReportNumber(cells3[num8, calibrationSampleLayout3.OutputColumn], out var _))
+					CalibrationSampleLayout unknownCalcLayout = unknownSamples[k];
+					if (!TryReadReportNumber(calibrationCells[calibrationRow, unknownCalcLayout.OutputColumn], out var _))
 					{
 						continue;
 					}
-					string address = cells3[num8, calibrationSampleLayout3.OutputColumn].Address;
-					int num9 = num6 + k;
+					string address = calibrationCells[calibrationRow, unknownCalcLayout.OutputColumn].Address;
+					int calcColumn = calcStartColumn + k;
 					if (interceptIndex == 0)
 					{
-						cells3[num8, num9].Formula = "=IFERROR((" + address + "-" + cells3[num8, num4 + 2].Address + ")/" + cells3[num8, num4 + 1].Address + ",\"\")";
+						calibrationCells[calibrationRow, calcColumn].Formula = "=IFERROR((" + address + "-" + calibrationCells[calibrationRow, regressionColumn + 2].Address + ")/" + calibrationCells[calibrationRow, regressionColumn + 1].Address + ",\"\")";
 					}
 					else
 					{
-						cells3[num8, num9].Formula = "=IFERROR(" + address + "/" + cells3[num8, num4].Address + ",\"\")";
+						calibrationCells[calibrationRow, calcColumn].Formula = "=IFERROR(" + address + "/" + calibrationCells[calibrationRow, regressionColumn].Address + ",\"\")";
 					}
 				}
-				num7++;
+				summaryRow++;
 			}
-			Trace.WriteLine("Calibration direct layout cumulative ms=" + stopwatch.ElapsedMilliseconds + "; standards=" + list.Count + "; unknowns=" + list2.Count);
-			cells3["3:3"].Insert();
-			ApplyCalibrationQualityConditionalFormats(worksheet);
-			ApplyCalibrationQualityColors(worksheet, interceptIndex == 0);
+			Trace.WriteLine("Calibration direct layout cumulative ms=" + stopwatch.ElapsedMilliseconds + "; standards=" + calibrationSamples.Count + "; unknowns=" + unknownSamples.Count);
+			calibrationCells["3:3"].Insert();
+			ApplyCalibrationQualityConditionalFormats(calibrationSheet);
+			ApplyCalibrationQualityColors(calibrationSheet, interceptIndex == 0);
 			Trace.WriteLine("Calibration colors cumulative ms=" + stopwatch.ElapsedMilliseconds);
 		}
 	}

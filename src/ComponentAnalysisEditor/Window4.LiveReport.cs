@@ -115,42 +115,42 @@ namespace ComponentAnalysisEditor
                         }
                     }
                 }
-                var tempD = 0d;
-                var d7 = 0d;
-                if (!TryReadReportNumberValue(wC[compoundRow+1, c2+7].Value, out var aa))
+                var pointResponse = 0d;
+                var pointConcentration = 0d;
+                if (!TryReadReportNumberValue(wC[compoundRow+1, c2+7].Value, out var linearSlope))
                 {
-                    aa = 0;
+                    linearSlope = 0;
                 }
-                if (!TryReadReportNumberValue(wC[compoundRow+1, c2+8].Value, out var bb))
+                if (!TryReadReportNumberValue(wC[compoundRow+1, c2+8].Value, out var linearIntercept))
                 {
-                    bb = 0;
+                    linearIntercept = 0;
                 }
                 for (int i = 2; i < c2; i++)
                 {
                     cancellationToken.ThrowIfCancellationRequested();
                     if (wC[compoundRow + 1, i + 4].Value?.ToString() != null && wC[1, 4 + i].Value?.ToString() != null)
                     {
-                        if (!TryReadReportNumber(wC[compoundRow + 1, i + 4], out tempD))
+                        if (!TryReadReportNumber(wC[compoundRow + 1, i + 4], out pointResponse))
                         {
-                            tempD = 0;
-                            d7 = 0;
+                            pointResponse = 0;
+                            pointConcentration = 0;
                         }
-                        if (!TryReadReportNumber(wC[1, 4 + i], out d7))
+                        if (!TryReadReportNumber(wC[1, 4 + i], out pointConcentration))
                         {
-                            tempD = 0;
-                            d7 = 0;
+                            pointResponse = 0;
+                            pointConcentration = 0;
                         }
                     }
                     else
                     {
-                        tempD = 0;
-                        d7 = 0;
+                        pointResponse = 0;
+                        pointConcentration = 0;
                     }
-                    if ((((tempD - bb) / aa) * 0.5 > d7) || (((tempD - bb) / aa) * 1.5 < d7))
+                    if ((((pointResponse - linearIntercept) / linearSlope) * 0.5 > pointConcentration) || (((pointResponse - linearIntercept) / linearSlope) * 1.5 < pointConcentration))
                     {
                         wC[compoundRow + 1, i + 4].Interior.Color = Color.FromArgb(255, 108, 108);
                     }
-                    else if ((((tempD - bb) / aa) * 0.8 > d7) || (((tempD - bb) / aa) * 1.2 < d7))
+                    else if ((((pointResponse - linearIntercept) / linearSlope) * 0.8 > pointConcentration) || (((pointResponse - linearIntercept) / linearSlope) * 1.2 < pointConcentration))
                     {
                         wC[compoundRow + 1, i + 4].Interior.Color = Color.FromArgb(255, 208, 208);
                     }
@@ -191,7 +191,7 @@ namespace ComponentAnalysisEditor
             while (wC[compoundRow, 0].Text != "")
             {
                 cancellationToken.ThrowIfCancellationRequested();
-                if (TryReadReportNumber(wC[compoundRow, c2 + 9], out var r2))
+                if (TryReadReportNumber(wC[compoundRow, c2 + 9], out var zeroInterceptRSquared))
                 {
                     z[compoundRow] = ReadReportResponse(wC[compoundRow, c2 + 6]);
                     if (!TryReadReportNumber(wC[compoundRow, c2 + 7], out slope[compoundRow]))
@@ -205,11 +205,11 @@ namespace ComponentAnalysisEditor
                         intercept[compoundRow] = 0;
                     }
 
-                    if (r2 >= 0.99)
+                    if (zeroInterceptRSquared >= 0.99)
                     {
                         wC[compoundRow, c2 + 9].Interior.Color = Color.FromArgb(224, 255, 224);
                     }
-                    else if (r2 > 0.9)
+                    else if (zeroInterceptRSquared > 0.9)
                     {
                         wC[compoundRow, c2 + 9].Interior.Color = Color.FromArgb(255, 255, 175);
                     }
@@ -222,13 +222,13 @@ namespace ComponentAnalysisEditor
                 {
                     wC[compoundRow, c2 + 9].Interior.Color = Color.FromArgb(224, 224, 224);
                 }
-                if (TryReadReportNumber(wC[compoundRow, c2 + 10], out var r3))
+                if (TryReadReportNumber(wC[compoundRow, c2 + 10], out var linearRSquared))
                 {
-                    if (r3 >= 0.99)
+                    if (linearRSquared >= 0.99)
                     {
                         wC[compoundRow, c2 + 10].Interior.Color = Color.FromArgb(224, 255, 224);
                     }
-                    else if (r3 > 0.9)
+                    else if (linearRSquared > 0.9)
                     {
                         wC[compoundRow, c2 + 10].Interior.Color = Color.FromArgb(255, 255, 175);
                     }
@@ -241,13 +241,13 @@ namespace ComponentAnalysisEditor
                 {
                     wC[compoundRow, c2 + 10].Interior.Color = Color.FromArgb(224, 224, 224);
                 }
-                if (TryReadReportNumber(wC[compoundRow, c2 + 11], out var r4))
+                if (TryReadReportNumber(wC[compoundRow, c2 + 11], out var correlation))
                 {
-                    if (r4 >= 0.99)
+                    if (correlation >= 0.99)
                     {
                         wC[compoundRow, c2 + 11].Interior.Color = Color.FromArgb(224, 255, 224);
                     }
-                    else if (r4 > 0.9)
+                    else if (correlation > 0.9)
                     {
                         wC[compoundRow, c2 + 11].Interior.Color = Color.FromArgb(255, 255, 175);
                     }

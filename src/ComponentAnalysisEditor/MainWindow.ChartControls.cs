@@ -586,8 +586,6 @@ namespace ComponentAnalysisEditor
                 // ドラッグ開始（AutoYFit設定なし）
 
                 isDragged = true;
-                var p1 = e.GetPosition(this.chartSingle);
-                double coord1 = chartSingle.ViewXY.XAxes[0].ValueToCoord(dragValue, true);
             }
         }
 

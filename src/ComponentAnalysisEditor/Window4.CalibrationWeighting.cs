@@ -575,7 +575,6 @@ namespace ComponentAnalysisEditor
 
                 IWorkbook workbook = wiz4.ActiveWorkbook;
                 if (workbook == null) { TextBox_update.Text = "Calibration workbook is not available."; return; }
-                var samples = DataManager.Instance.Samples;
 
                     var cells = workbook.Worksheets["Calibration"].Cells;
 

@@ -611,7 +611,7 @@ namespace SpreadsheetGear.Windows.Controls
             dc.DrawRectangle(null, ChartPen, plot);
             double group = plot.Width / Math.Max(1, categories.Length);
             bool scatter = chart.ChartType == ChartType.XYScatterLines;
-            List<double?[]> xValues = series.Select(s => chart.Range(s.XValues).Select(c => c.Value as double?).ToArray()).ToList();
+            List<double?[]> xValues = scatter ? series.Select(s => chart.Range(s.XValues).Select(c => c.Value as double?).ToArray()).ToList() : new List<double?[]>();
             double[] xs = xValues.SelectMany(v => v).Where(v => v.HasValue).Select(v => v.Value).DefaultIfEmpty(0).ToArray();
             double xMin = xs.Min(), xSpan = xs.Max() - xMin;
             // The middle of category i, or on a scatter chart the place of series j's X value i (none where it is blank).

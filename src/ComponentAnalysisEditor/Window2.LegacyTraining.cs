@@ -29,13 +29,15 @@ namespace ComponentAnalysisEditor
             internal int Epochs, Batch, Dim, Layers, Heads, Ffn, Seed, EarlyStoppingPatience;
             internal double Lr, Dropout, ValidationRatio;
             internal bool NoEpoch, EarlyStoppingRequested;
+            internal CapturedSupportTrainingSettings Settings;
+            internal AiTrainingSession Session;
         }
 
-        // The trainer takes its settings from Config as captured now; PAUSE/RESUME/CANCEL reach it through the running session.
+        // The trainer takes the settings captured for this run; PAUSE/RESUME/CANCEL reach it through the run's session.
         private static AiTrainingProcessResult RunAiTraining(AiTrainingArgs args, CancellationToken token, IProgress<string> progress)
         {
             return RunAiTrainingProcessControlled(args.InputPath, args.ModelDir, progress, args.ResumeModelZip ?? "auto",
-                new CapturedSupportTrainingSettings(), trainingSession);
+                args.Settings, args.Session);
         }
 
         private async Task RunSupportTrainingAsync(IProgress<string> externalProgress, string inputPath, string modelDir, string resume, CapturedSupportTrainingSettings settings, AiTrainingSession session, string[] names, int compoundCount, int recordCount)
@@ -71,7 +73,9 @@ namespace ComponentAnalysisEditor
                         ValidationSetName = settings.ValidationSetName,
                         ValidationRatio = settings.ValidationRatio,
                         EarlyStoppingRequested = settings.UseEarlyStopping,
-                        EarlyStoppingPatience = settings.EarlyStoppingPatience
+                        EarlyStoppingPatience = settings.EarlyStoppingPatience,
+                        Settings = settings,
+                        Session = session
                     };
                     CancellationToken token = session.CancellationToken;
                     IProgress<string> workerProgress = new Progress<string>(status => externalProgress?.Report(status));

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Text;
 using System.Windows;
 using SpreadsheetGear;
@@ -490,12 +491,24 @@ namespace ComponentAnalysisEditor
         private static List<List<string>> ReadCsvRows(string path)
         {
             List<List<string>> rows = new List<List<string>>();
+            string record = null;
             foreach (string line in ReadAllLinesWithFallback(path))
             {
-                if (!string.IsNullOrWhiteSpace(line))
+                // A quoted field that EscapeCsvField wrote with a line break goes on in the next line.
+                record = record == null ? line : record + "\n" + line;
+                if (record.Count(ch => ch == '"') % 2 != 0)
                 {
-                    rows.Add(ParseCsvLine(line));
+                    continue;
                 }
+                if (!string.IsNullOrWhiteSpace(record))
+                {
+                    rows.Add(ParseCsvLine(record));
+                }
+                record = null;
+            }
+            if (record != null)
+            {
+                rows.Add(ParseCsvLine(record));
             }
             return rows;
         }
